@@ -1,0 +1,4 @@
+namespace CalleLix.ZALDETOR.Forms
+{
+	public delegate void VisualEffectEventHandler(object sender, VisualEffectEventArgs e);
+}

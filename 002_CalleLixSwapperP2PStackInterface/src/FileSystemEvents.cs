@@ -1,0 +1,5 @@
+using CalleLix.ZALDETOR;
+
+namespace CalleLix.Swapper.P2PStack.Interfaces
+{
+}

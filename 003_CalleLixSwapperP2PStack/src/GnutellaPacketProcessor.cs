@@ -1,0 +1,113 @@
+using System;
+using System.Collections;
+using System.Net.Sockets;
+using CalleLix.ZALDETOR;
+using CalleLix.ZALDETOR.Streams;
+
+namespace CalleLix.Swapper.P2PStack
+{
+    public sealed class GnutellaPacketProcessor
+    {
+        private GnutellaPacketProcessor()
+        {
+        }
+
+        public class Packet
+        {
+            public readonly DescriptorHeader dh;
+            public readonly Payload p;
+            public readonly Exception ex;
+
+            public byte[] ToArray()
+            {
+                var r = new byte[dh.GetRawData().Length + p.GetRawData().Length];
+                dh.GetRawData().CopyTo(r, 0);
+                p.GetRawData().CopyTo(r, dh.GetRawData().Length);
+                return r;
+            }
+
+            public Packet(DescriptorHeader dh, Payload p)
+            {
+                this.dh = dh;
+                this.p = p;
+                this.ex = null;
+            }
+
+            public Packet(Exception ex)
+            {
+                this.ex = ex;
+                this.dh = null;
+                this.p = null;
+            }
+        }
+
+        /// <summary>
+        /// Wraps the single buffer in a one-chunk stream so both overloads share one parser.
+        /// </summary>
+        public static IList Parse(BufferOffset bo)
+        {
+            var chunks = new ChunkyStream.IChunk[1];
+            chunks[0] = new ChunkyStream.ChunkBufferOffset(bo);
+            var cs = new ChunkyStream(chunks);
+            return Parse((System.IO.Stream)cs);
+        }
+
+        /// <summary>
+        /// Never throws: any failure ends parsing and is appended as a Packet carrying only the
+        /// exception, so callers must check ex on the last entry.
+        /// </summary>
+        public static IList Parse(System.IO.Stream st)
+        {
+            var packet_list = new ArrayList();
+            try
+            {
+                while (true)
+                {
+                    byte[] dh_bytes = new byte[DescriptorHeader.SpecLength];
+                    {
+                        // A zero-byte read at a header boundary is the only clean end of stream; a
+                        // short read is an error.
+                        int cnt = st.Read(dh_bytes, 0, dh_bytes.Length);
+                        if (cnt == 0) return packet_list; // EOS
+                        // A single Read is expected to fill the whole buffer, so a stream
+                        // returning partial reads is reported as incomplete.
+                        if (dh_bytes.Length != cnt) throw new P2PStackException("Incomplete Descriptor Header");
+                    }
+                    var dh = new DescriptorHeader(dh_bytes, false);
+                    var pll = dh.PayloadLength;
+                    // Rejects a negative or oversized length before allocating the payload buffer.
+                    if (pll < 0 || pll > ConnectionGnutellaGnet.Vs.PayloadLengthMax) throw new P2PStackException(string.Format("Invalid payload length = {0}", pll));
+                    byte[] p_bytes = new byte[pll];
+                    {
+                        int cnt = st.Read(p_bytes, 0, p_bytes.Length);
+                        if (p_bytes.Length != cnt) throw new P2PStackException("Incomplete Packet");
+                    }
+                    Payload p = null;
+                    switch (dh.Type)
+                    {
+                        case DescriptorHeader.PayloadDescriptor.Ping: p = new Ping(p_bytes); break;
+                        case DescriptorHeader.PayloadDescriptor.Pong: p = new Pong(Pong.PongSource.GnutellaPong, p_bytes); break;
+                        case DescriptorHeader.PayloadDescriptor.Query: p = new Query(p_bytes); break;
+                        case DescriptorHeader.PayloadDescriptor.QueryHit: p = new QueryHit(p_bytes); break;
+                        case DescriptorHeader.PayloadDescriptor.Bye: p = new Bye(p_bytes); break;
+                        case DescriptorHeader.PayloadDescriptor.Route: p = new Route(p_bytes); break;
+                        case DescriptorHeader.PayloadDescriptor.Push: p = new Push(p_bytes); break;
+                        // Only this factory may return null, in which case the packet is skipped
+                        // without validation.
+                        case DescriptorHeader.PayloadDescriptor.VendorMessage: p = VendorMessages.VendorMessage.Create(dh, p_bytes); break;
+                        default: throw new P2PStackException("Unknown packet type");
+                    }
+                    if (p == null) continue;
+                    if (!p.Validate()) throw new P2PStackException("Failure validating packet");
+                    packet_list.Add(new Packet(dh, p));
+                }
+            }
+            catch (Exception e)
+            {
+                // Packets parsed before the failure are kept ahead of the error entry.
+                packet_list.Add(new Packet(e));
+                return packet_list;
+            }
+        }
+    }
+}
