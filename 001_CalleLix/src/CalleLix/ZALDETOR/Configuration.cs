@@ -10,7 +10,6 @@ namespace CalleLix.ZALDETOR {
 	using System.Text;
     using System.IO;
     using Microsoft.ApplicationBlocks.ExceptionManagement;
-    using CalleLix.ZALDETOR.Misc;
     using CalleLix.ZALDETOR.Crypto;
     using CalleLix.ZALDETOR.Forms;
 

@@ -4,7 +4,6 @@ namespace CalleLix.ZALDETOR {
 	using System.Collections;
     using Microsoft.ApplicationBlocks.ExceptionManagement;
     using CalleLix.ZALDETOR.Filters;
-    using CalleLix.ZALDETOR.Misc;
     using System.IO;
     using System.Collections.Specialized;
 

@@ -7,7 +7,6 @@ using Microsoft.ApplicationBlocks.ExceptionManagement;
 using CalleLix.ZALDETOR.Drawing;
 using System.Web.UI.WebControls;
 using CalleLix.ZALDETOR.Filters;
-using CalleLix.ZALDETOR.Extensional;
 using System.Web.UI;
 using CalleLix.ZALDETOR.Caching;
 

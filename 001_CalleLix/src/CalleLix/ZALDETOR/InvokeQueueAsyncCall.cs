@@ -103,6 +103,14 @@ namespace CalleLix.ZALDETOR
 			this.SlotsRemaining=SlotsTotal;
 			QueueUserWorkItemCB=new WaitCallback(QueueUserWorkItemCallback);
 		}
+
+		/// <summary>
+		/// hProfile is a Handles.HInvokeQueueAsycCallProfile handle; it names this queue's Stats.
+		/// </summary>
+		public InvokeQueueAsyncCall(int SlotsTotal, int hProfile) : this(SlotsTotal)
+		{
+			this.Stats=new Stats(Vs.Stats, string.Format("Profile {0}", hProfile));
+		}
 		#endregion
 
 		public readonly Stats Stats = new Stats(Vs.Stats);

@@ -2,7 +2,7 @@ using System;
 using System.ComponentModel;
 using System.Drawing;
 using System.Windows.Forms;
-using System.Windows.Forms.Win32;
+using static CalleLix.ZALDETOR.Forms.Win32;
 using CalleLix.ZALDETOR;
 using Microsoft.ApplicationBlocks.ExceptionManagement;
 

@@ -1,6 +1,6 @@
 using System.Drawing;
 using System.Windows.Forms;
-using System.Windows.Forms.Win32;
+using static CalleLix.ZALDETOR.Forms.Win32;
 using CalleLix.ZALDETOR;
 using Microsoft.ApplicationBlocks.ExceptionManagement;
 namespace CalleLix.ZALDETOR.Forms
@@ -11,6 +11,7 @@ namespace CalleLix.ZALDETOR.Forms
   /// </summary>
   public class DataGridStringColumn : DataGridOwnerDrawColumn
   {
+    public DataGridStringColumn() : base(null, 0, 0, 0, null) { }
     /// <summary>
     /// One shared instance is reused for every cell; only val changes, so the icon stays null.
     /// </summary>

@@ -5,7 +5,6 @@ using System.Windows.Forms;
 using System.Drawing.Drawing2D;
 using System.Collections;
 using CalleLix.ZALDETOR.Caching;
-using CalleLix.ZALDETOR.IO;
 using Microsoft.ApplicationBlocks.ExceptionManagement;
 
 

@@ -120,7 +120,7 @@ namespace CalleLix.ZALDETOR.Forms
 				if (this.i!=null)
 				{
 					Point i = new Point(Bounds.X+l, Bounds.Y + (Bounds.Height - this.i.Height)/2);
-					System.Windows.Forms.Win32.ImageHelper.DrawImage(g, this.i, i, false);
+					Win32.ImageHelper.DrawImage(g, this.i, i, false);
 					l += this.i.Width + 4;
 				}
 				SizeF size = g.MeasureString(val, font);

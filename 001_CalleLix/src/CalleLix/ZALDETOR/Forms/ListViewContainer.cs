@@ -6,7 +6,6 @@ using System.Text.RegularExpressions;
 using System.Web;
 using System.Web.Security;
 using System.Windows.Forms;
-using CalleLix.ZALDETOR.Comparers;
 
 using Microsoft.ApplicationBlocks.ExceptionManagement;
 

@@ -3,7 +3,6 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Windows.Forms;
 using Microsoft.ApplicationBlocks.ExceptionManagement;
-using CalleLix.ZALDETOR.Threading;
 
 namespace CalleLix.ZALDETOR.Forms
 {

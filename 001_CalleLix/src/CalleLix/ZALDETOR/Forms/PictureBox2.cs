@@ -7,7 +7,6 @@ namespace CalleLix.ZALDETOR.Forms
   using System.Windows.Forms;
   using CalleLix.ZALDETOR;
   using CalleLix.ZALDETOR.Streams;
-  using CalleLix.ZALDETOR.Threading.QueueDispatch;
 
   /// <summary>
   /// Loads images by URL in the background and shares results through GUIStuff.CacheImageById. Only

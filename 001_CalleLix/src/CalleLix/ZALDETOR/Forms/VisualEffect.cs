@@ -92,14 +92,14 @@ namespace CalleLix.ZALDETOR.Forms {
     private void StepShim(int StepNum,int EstStepsLeft) {
       if(null!=cForm) {
         // Repaints of the form are held while a step moves controls, so it is drawn once per step.
-        System.Windows.Forms.Win32.LockWindowUpdate(cForm.Handle);
+        Win32.LockWindowUpdate(cForm.Handle);
       }
       try {
         Step(StepNum,EstStepsLeft);
       }
       finally {
         if(null!=cForm) {
-          System.Windows.Forms.Win32.LockWindowUpdate(System.IntPtr.Zero);
+          Win32.LockWindowUpdate(System.IntPtr.Zero);
         }
       }
     }
@@ -118,14 +118,14 @@ namespace CalleLix.ZALDETOR.Forms {
 
     private void CompleteNowShim() {
       if(null!=cForm) {
-        System.Windows.Forms.Win32.LockWindowUpdate(cForm.Handle);
+        Win32.LockWindowUpdate(cForm.Handle);
       }
       try {
         CompleteNow();
       }
       finally {
         if(null!=cForm) {
-          System.Windows.Forms.Win32.LockWindowUpdate(System.IntPtr.Zero);
+          Win32.LockWindowUpdate(System.IntPtr.Zero);
         }
       }
     }

@@ -5,7 +5,6 @@ using System.Threading;
 using System.Windows.Forms;
 using System.ComponentModel;
 using Microsoft.ApplicationBlocks.ExceptionManagement;
-using CalleLix.Core;
 
 namespace CalleLix.ZALDETOR.Forms
 {

@@ -2,7 +2,6 @@ using System.Collections;
 using System.Drawing;
 using System.Windows.Forms;
 using System.ComponentModel;
-using CalleLix.Core;
 
 namespace CalleLix.ZALDETOR.Forms
 {

@@ -238,7 +238,7 @@ namespace CalleLix.ZALDETOR.Forms
             if (s.Height == 0 && s.Width == 0)
             {
                 if (UseTextHelper)
-                    s = System.Windows.Forms.Win32.TextHelper.GetTextSize(g, Text, f);
+                    s = Win32.TextHelper.GetTextSize(g, Text, f);
                 else
                 {
                     SizeF sizef = g.MeasureString(Text, f);
@@ -569,7 +569,7 @@ namespace CalleLix.ZALDETOR.Forms
             {
                 // The image is centred vertically in the padded area.
                 Point p = new Point(r.X, r.Y + (r.Height - Image.Height) / 2);
-                if (Paint) System.Windows.Forms.Win32.ImageHelper.DrawImage(g, Image, p, !Enabled);
+                if (Paint) Win32.ImageHelper.DrawImage(g, Image, p, !Enabled);
             }
 
             // PadItem is added before the image. For example, an 8-pixel image with PadItem 2 adds
@@ -604,7 +604,7 @@ namespace CalleLix.ZALDETOR.Forms
                     g.Clip = new Region(new Rectangle(new Point(r.X, r.Y), new Size(r.Width, r.Height)));
                 }
                 if (UseTextHelper)
-                    System.Windows.Forms.Win32.TextHelper.DrawText(g, Text, new Point(r.X, r.Y + (r.Height - s.Height) / 2), t.Font, t.ForeColor);
+                    Win32.TextHelper.DrawText(g, Text, new Point(r.X, r.Y + (r.Height - s.Height) / 2), t.Font, t.ForeColor);
                 else
                     g.DrawString(Text, t.Font, t.ForeBrush, r.X, r.Y + (r.Height - s.Height) / 2);
 
