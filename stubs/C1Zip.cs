@@ -1,6 +1,6 @@
 // Stand-in for ComponentOne C1Zip (outside code): C1.C1Zip.ZLib.ZStream, the zlib stream (RFC 1950) that
 // 003 Compression.cs drives for Gnutella "Content-Encoding: deflate" links and QRP tables, and C1ZipFile, the
-// zip writer 003 ReportErrors.cs uses. The zlib work is handed on to SharpZipLib's Deflater and Inflater
+// zip writer 003 ReportErrors.cs uses and the zip reader 004 SwapperService.cs unpacks upgrades with. The zlib work is handed on to SharpZipLib's Deflater and Inflater
 // (System.IO.Compression.DeflateStream.Flush does no sync flush under Mono). Zip files are handed on to
 // System.IO.Compression.ZipArchive.
 using System;
@@ -143,7 +143,7 @@ namespace C1.C1Zip
 		BestCompression
 	}
 
-	/// <summary>A zip file being written: Create, add files through Entries, Close.</summary>
+	/// <summary>A zip file being written (Create, add files through Entries, Close) or read (Open, enumerate Entries, Close).</summary>
 	public class C1ZipFile
 	{
 		private ZipArchive archive;
@@ -162,7 +162,14 @@ namespace C1.C1Zip
 			archive = new ZipArchive(new FileStream(path, FileMode.Create, FileAccess.ReadWrite), ZipArchiveMode.Create);
 		}
 
-		/// <summary>Writes the zip's directory and closes the file.</summary>
+		/// <summary>Opens an existing zip file for reading its entries.</summary>
+		public void Open(string path)
+		{
+			Close();
+			archive = new ZipArchive(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read), ZipArchiveMode.Read);
+		}
+
+		/// <summary>Writes the zip's directory (when written) and closes the file.</summary>
 		public void Close()
 		{
 			if (archive != null)
@@ -186,9 +193,18 @@ namespace C1.C1Zip
 					source.CopyTo(target);
 			}
 		}
+
+		/// <summary>Walks the entries of the zip file opened for reading.</summary>
+		internal System.Collections.IEnumerator Read()
+		{
+			if (archive == null || archive.Mode != ZipArchiveMode.Read)
+				throw new InvalidOperationException("No zip file is open for reading.");
+			foreach (ZipArchiveEntry entry in archive.Entries)
+				yield return new C1ZipEntry(entry);
+		}
 	}
 
-	public class C1ZipEntryCollection
+	public class C1ZipEntryCollection : System.Collections.IEnumerable
 	{
 		private readonly C1ZipFile owner;
 
@@ -200,6 +216,47 @@ namespace C1.C1Zip
 		public void Add(string[] files)
 		{
 			owner.Add(files);
+		}
+
+		/// <summary>The entries (C1ZipEntry) of the zip file opened for reading.</summary>
+		public System.Collections.IEnumerator GetEnumerator()
+		{
+			return owner.Read();
+		}
+	}
+
+	/// <summary>A file inside a zip file opened for reading.</summary>
+	public class C1ZipEntry
+	{
+		// The DOS attribute bits zip tools keep in the low word of an entry's external attributes.
+		private const FileAttributes Kept = FileAttributes.ReadOnly | FileAttributes.Hidden | FileAttributes.System | FileAttributes.Archive;
+		private readonly ZipArchiveEntry entry;
+
+		internal C1ZipEntry(ZipArchiveEntry entry)
+		{
+			this.entry = entry;
+		}
+
+		/// <summary>The name inside the zip, with any folders ("/"-separated).</summary>
+		public string FileName
+		{
+			get { return entry.FullName; }
+		}
+
+		/// <summary>The file's attributes as stored in the zip; Normal when none are.</summary>
+		public FileAttributes Attributes
+		{
+			get
+			{
+				FileAttributes a = (FileAttributes)entry.ExternalAttributes & Kept;
+				return a == 0 ? FileAttributes.Normal : a;
+			}
+		}
+
+		/// <summary>A stream of the entry's uncompressed bytes.</summary>
+		public Stream OpenReader()
+		{
+			return entry.Open();
 		}
 	}
 }

@@ -11,8 +11,8 @@ using System.Runtime.CompilerServices;
 //      Build Number
 //      Revision
 //
-[assembly: AssemblyCompany(Version.Company)]
-[assembly: AssemblyCopyright(Version.Copyright)]
-[assembly: AssemblyConfiguration(Version.Configuration)]
-[assembly: AssemblyVersion(Version.Number)]
+[assembly: AssemblyCompany(CalleLix.Swapper.P2PStack.VersionInfo.Company)]
+[assembly: AssemblyCopyright(CalleLix.Swapper.P2PStack.VersionInfo.Copyright)]
+[assembly: AssemblyConfiguration(CalleLix.Swapper.P2PStack.VersionInfo.Configuration)]
+[assembly: AssemblyVersion(CalleLix.Swapper.P2PStack.VersionInfo.Number)]
 [assembly: AssemblyTrademark("")]

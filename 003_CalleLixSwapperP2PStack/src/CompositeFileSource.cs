@@ -176,7 +176,7 @@ namespace CalleLix.Swapper.P2PStack {
     }
 
     public bool FieldGet(string FieldName, out object Val) {
-      if (FieldApplicatorFieldAttribute.FieldGet(FieldName, out Val, this)) { return true; }
+      if (FieldApplicatorFieldAttribute.FieldGet(FieldName, out Val, this, null)) { return true; }
       // For fields not defined on the composite, the value held by the most sources wins; null
       // values do not count.
       if (SourceList.Count < 2) return PrimarySource.FieldGet(FieldName, out Val);

@@ -779,6 +779,8 @@ namespace CalleLix.Swapper.P2PStack
             NoInit = 0,
             Out = 1,
             In = 2,
+            None = NoInit,
+            Unsolicited = In,
         }
 
         /// <summary>
@@ -794,6 +796,11 @@ namespace CalleLix.Swapper.P2PStack
             Active = 4,
             Closed = 5,
             Any = 6,
+            Initial = NoInit,
+            Opened = NoInit,
+            Sending = Active,
+            Open = Active,
+            Requested = Active_Wait,
         }
 
         public enum Type : int

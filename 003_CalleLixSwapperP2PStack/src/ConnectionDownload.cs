@@ -468,7 +468,7 @@ namespace CalleLix.Swapper.P2PStack
           this.req.BeginGetResponse(ResponseCB, state);
         }
         else
-          IcmpManager.Instance.Send(IcmpManager.IcmpPacket.CreateEchoRequest(), addr, Vs.TimeoutInitiateRequest, PingCallback, wrThis);
+          IcmpManager.Instance.Send(IcmpManager.IcmpPacket.CreateEchoRequest(), addr, TimeSpan.FromMilliseconds(Vs.TimeoutInitiateRequest), PingCallback, wrThis);
       }
     }
 

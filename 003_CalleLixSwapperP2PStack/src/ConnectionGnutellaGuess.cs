@@ -3,7 +3,6 @@ using System.Collections;
 using System.Net.Sockets;
 using System.Net;
 using CalleLix.ZALDETOR;
-using CalleLix.ZALDETOR.Blunders;
 using CalleLix.ZALDETOR.Net;
 using CalleLix.Swapper.P2PStack.VendorMessages;
 
@@ -141,7 +140,7 @@ namespace CalleLix.Swapper.P2PStack
 				}
 				else if (dgp.p is OobQueryHitAvailable)
 				{
-					serventGnutella.TraceTransmittingData(epPeerTarget, Connection.csThis, dgp.dh, dgp.p, false, cOriginator);
+					serventGnutella.TraceTransmittingData(epPeerTarget, csThis, dgp.dh, dgp.p, false, cOriginator);
 					OobQueryHitAvailable oha = (OobQueryHitAvailable)VendorMessage.Create(dgp.dh, dgp.p.GetRawData());
 					// The hit count goes out in one byte, so values above 255 are capped at 255.
 					OobQueryHitAck ack = new OobQueryHitAck(oha.QueryId, (byte)Math.Min(255, oha.HitCount));
@@ -160,7 +159,7 @@ namespace CalleLix.Swapper.P2PStack
 				}
 				if (null != dgpReturn)
 				{
-					serventGnutella.TraceTransmittingData(epPeerTarget, Connection.csThis, dgpReturn.dh, dgpReturn.p, true, this);
+					serventGnutella.TraceTransmittingData(epPeerTarget, csThis, dgpReturn.dh, dgpReturn.p, true, this);
 					byte[] bRet = dgpReturn.ToArray();
 					// Replies go out through the socket that received the request, so a multicast
 					// ping is answered from the multicast socket.

@@ -9,8 +9,8 @@ using System.Text.RegularExpressions;
 using Microsoft.ApplicationBlocks.ExceptionManagement;
 using CalleLix.ZALDETOR;
 using CalleLix.ZALDETOR.Net;
-using CalleLix.ZALDETOR.Net.SocketSleeve;
-using FileSystem;
+using static CalleLix.ZALDETOR.Net.SocketSleeve;
+using static CalleLix.Swapper.P2PStack.FileSystem;
 using CalleLix.Swapper.P2PStack.TransferStuff;
 using CalleLix.Swapper.P2PStack.Interfaces;
 

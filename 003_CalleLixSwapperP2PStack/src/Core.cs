@@ -50,7 +50,7 @@ namespace CalleLix.Swapper.P2PStack
     {
       // Runs before the Instance field initializer, so AppSettingsDefault is already set when the
       // private constructor copies it into MostRecentAppSettings.
-      var AppSettingsDefault = new Swapper.P2PStack.Interfaces.AppSettingsBase(Guid.Empty);
+      var AppSettingsDefault = new P2PStack.Interfaces.AppSettingsBase(Guid.Empty);
       AppSettingsDefault.Name = RM.GetString("CoreAgent");
       AppSettingsDefault.UserAgent = RM.GetString("CoreAgent");
       AppSettingsDefault.VendorCode = RM.GetString("CoreVendorCode");

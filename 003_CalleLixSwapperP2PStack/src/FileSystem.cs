@@ -33,6 +33,7 @@ namespace CalleLix.Swapper.P2PStack
       void Map();
       bool IsReady { get; }
       bool IsShared { get; }
+      new long Size { get; }
     }
     #endregion
     #region -= events =-

@@ -3,8 +3,8 @@ using System.Collections;
 using System.Net;
 using System.Net.Sockets;
 using CalleLix.ZALDETOR;
-using CalleLix.ZALDETOR.Comparers;
-using CalleLix.ZALDETOR.HashCodes;
+using static CalleLix.ZALDETOR.Comparers;
+using static CalleLix.ZALDETOR.HashCodes;
 using CalleLix.Swapper.P2PStack.Extensions;
 
 namespace CalleLix.Swapper.P2PStack

@@ -79,15 +79,14 @@ namespace CalleLix.Swapper.P2PStack
 			GoCalled=true;
 			InternalTcpPort_p=portTcp;
 			InternalUdpPort_p=portUdp;
-			new Thread(new ThreadStart(GoOnThread)).Start();
+			Thread t=new Thread(new ThreadStart(GoOnThread));
+			t.SetApartmentState(ApartmentState.STA);
+			t.Start();
 		}
 		private bool GoCalled=false;
 		private void GoOnThread()
 		{
 			Thread.CurrentThread.Name = "NatPortMapper";
-			// The UPnP COM objects are used from a single-threaded apartment, so this is set
-			// before any of them is created.
-			Thread.CurrentThread.ApartmentState = System.Threading.ApartmentState.STA;
 			try
 			{
 				IUPnPDeviceFinder df = UPnPStuff.CreateDeviceFinder();

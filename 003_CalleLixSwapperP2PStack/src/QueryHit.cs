@@ -10,7 +10,7 @@ using CalleLix.ZALDETOR;
 using CalleLix.Swapper.P2PStack.TransferStuff;
 using CalleLix.Swapper.P2PStack.Extensions;
 using CalleLix.Swapper.P2PStack.MetaDataStuff;
-using CalleLix.Swapper.P2PStack.FileSystem;
+using static CalleLix.Swapper.P2PStack.FileSystem;
 using CalleLix.Swapper.P2PStack.Interfaces;
 
 namespace CalleLix.Swapper.P2PStack

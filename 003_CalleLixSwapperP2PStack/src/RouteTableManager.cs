@@ -7,7 +7,7 @@ using System.Web;
 
 using CalleLix.ZALDETOR;
 using CalleLix.ZALDETOR.Caching;
-using CalleLix.ZALDETOR.TimerThread;
+using static CalleLix.ZALDETOR.TimerThread;
 using CalleLix.Swapper.P2PStack;
 
 #endregion

@@ -10,7 +10,7 @@ namespace CalleLix.Swapper.P2PStack {
     using System.Text.RegularExpressions;
     using System.Web;
     using CalleLix.ZALDETOR;
-    using CalleLix.ZALDETOR.AuthenticationServices;
+    using static CalleLix.ZALDETOR.AuthenticationServices;
     using CalleLix.ZALDETOR.Caching;
     using CalleLix.ZALDETOR.Net;
     using CalleLix.Swapper.P2PStack.Extensions;

@@ -7,8 +7,6 @@ using System.Threading;
 using CalleLix.ZALDETOR;
 using CalleLix.ZALDETOR.Enumerables;
 using CalleLix.ZALDETOR.Net;
-using CalleLix.ZALDETOR.Performance;
-using APM = CalleLix.ZALDETOR.APM;
 
 namespace CalleLix.Swapper.P2PStack
 {
@@ -29,6 +27,9 @@ namespace CalleLix.Swapper.P2PStack
             public static bool LogOutgoingHeaders = false;
             // Do we allow connections to self
             public static bool AllowSelfLoops = false;
+            // Trace levels of the stack's general and network output (the Trace page's Verbose box sets both)
+            public static readonly System.Diagnostics.TraceSwitch tsGeneral = new System.Diagnostics.TraceSwitch("General", "General trace output", "Warning");
+            public static readonly System.Diagnostics.TraceSwitch tsNetwork = new System.Diagnostics.TraceSwitch("Network", "Network trace output", "Warning");
 		}
 
 		#endregion

@@ -7,7 +7,6 @@ using Microsoft.ApplicationBlocks.ExceptionManagement;
 using CalleLix.Swapper.P2PStack;
 using CalleLix.Swapper.P2PStack.Interfaces;
 using CalleLix.Swapper.P2PStack.TransferStuff;
-using CalleLix.ZALDETOR.Performance;
 using CalleLix.ZALDETOR;
 using CalleLix.ZALDETOR.Crypto;
 using CalleLix.ZALDETOR.Enumerables;

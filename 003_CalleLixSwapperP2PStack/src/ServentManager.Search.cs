@@ -4,7 +4,6 @@ using Microsoft.ApplicationBlocks.ExceptionManagement;
 using CalleLix.ZALDETOR;
 using CalleLix.ZALDETOR.Net;
 using CalleLix.ZALDETOR.Storage;
-using CalleLix.ZALDETOR.Runtime.Caching;
 using CalleLix.Swapper.P2PStack.Interfaces;
 
 namespace CalleLix.Swapper.P2PStack

@@ -9,7 +9,6 @@ using System.Collections.Specialized;
 using Microsoft.ApplicationBlocks.ExceptionManagement;
 using CalleLix.ZALDETOR;
 using CalleLix.ZALDETOR.Net;
-using CalleLix.ZALDETOR.Runtime.Caching;
 using CalleLix.ZALDETOR.Storage;
 using CalleLix.Swapper.P2PStack.Interfaces;
 using CalleLix.Swapper.P2PStack.TransferStuff;

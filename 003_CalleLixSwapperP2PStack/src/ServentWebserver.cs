@@ -10,7 +10,7 @@ using CalleLix.ZALDETOR;
 
 namespace CalleLix.Swapper.P2PStack
 {
-    public class ServentWebserver : ServentBase 
+    public partial class ServentWebserver : ServentBase 
     {
         /// <summary>
         /// Sharing counts as active only while uploads are allowed and the high-water mark is above

@@ -57,7 +57,7 @@ namespace CalleLix.Swapper.P2PStack
             DebugMessages.WriteLine("WnetWalk vvvvvvvvvvvvvvvvvvvvvvvvvvvvvvvvvvvvvvvvvvvv");
             try
             {
-                foreach (WNet.NETRESOURCE resource in WNet.Enumerable(WNet.ResourceScope.GlobalNet, WNet.ResourceType.Disk, WNet.ResourceUsage.All ^ WNet.ResourceUsage.Sibling, true))
+                foreach (WNet.NETRESOURCE resource in WNet.Enumerable(WNet.ResourceScope.RESOURCE_GLOBALNET, WNet.ResourceType.RESOURCETYPE_DISK, WNet.ResourceUsage.RESOURCEUSAGE_ALL ^ WNet.ResourceUsage.RESOURCEUSAGE_SIBLING, true))
                 {
                     if (!FindWNetShares) return;
                     DebugMessages.WriteLine("WnetWalk found share: {0}", resource);
@@ -188,7 +188,7 @@ namespace CalleLix.Swapper.P2PStack
                     string path = (string)UnIndexedPaths.Dequeue();
                     try
                     {
-                        foreach (string file in new Enumerables.FileEnumerable(path, ZaldetorFilters.AlwaysNeverFilter.Always, this.ServerManager.FileInclusionFilter))
+                        foreach (string file in new ZALDETOR.Enumerables.FileEnumerable(path, ZaldetorFilters.AlwaysNeverFilter.Always, this.ServerManager.FileInclusionFilter))
                         {
                             UnIndexedFiles.Enqueue(file);
                             fileCount++;

@@ -6,9 +6,8 @@ using System.Diagnostics;
 using System.Web;
 
 using CalleLix.ZALDETOR;
-using CalleLix.ZALDETOR.WebHelpers;
+using static CalleLix.ZALDETOR.WebHelpers;
 using CalleLix.ZALDETOR.Crypto;
-using CalleLix.ZALDETOR.Threading;
 using CalleLix.ZALDETOR.Forms;
  
 namespace CalleLix.Swapper.P2PStack

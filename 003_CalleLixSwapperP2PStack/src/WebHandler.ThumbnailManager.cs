@@ -14,9 +14,8 @@ using Microsoft.ApplicationBlocks.ExceptionManagement;
 using CalleLix.ZALDETOR;
 using CalleLix.ZALDETOR.Crypto;
 using CalleLix.ZALDETOR.Forms;
-using CalleLix.ZALDETOR.WebHelpers;
+using static CalleLix.ZALDETOR.WebHelpers;
 using CalleLix.ZALDETOR.Streams;
-using CalleLix.ZALDETOR.ADO;
 using CalleLix.ZALDETOR.Storage;
 using CalleLix.ZALDETOR.Storage.CompoundFile;
 using CalleLix.Swapper.P2PStack.Interfaces;
@@ -27,7 +26,7 @@ namespace CalleLix.Swapper.P2PStack
 	/// <summary>
 	/// Thumbnail Manager
 	/// </summary>
-	public class ThumbnailManager : WebHandlerBase
+	public partial class ThumbnailManager : WebHandlerBase
 	{   
 		public readonly Size DefaultSize;
 		public readonly ImageFormat DefaultFormat;

@@ -9,9 +9,8 @@ namespace CalleLix.Swapper.P2PStack
     /// <summary>
     /// Name identifies the handler; HandleWebRequest returns true only when it produced a response.
     /// </summary>
-    string Name { get; set; }
+    string Name { get; }
     bool HandleWebRequest(ServentWebserver ws, ConnectionWebserver conn, ZALDETORWeb.RequestInfo ri, NameValueCollection nvResponse);
-    void Dispose();
   }
 
   public abstract class WebHandlerBase : CalleLix.ZALDETOR.BaseDisposable, IWebHandler

@@ -4,7 +4,6 @@ using System.Collections.Specialized;
 using System.Web;
 using System.Xml;
 using CalleLix.ZALDETOR;
-using CalleLix.ZALDETOR.Xml;
 
 namespace CalleLix.Swapper.P2PStack.Extensions
 {

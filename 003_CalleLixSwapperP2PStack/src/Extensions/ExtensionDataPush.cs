@@ -373,7 +373,7 @@ namespace CalleLix.Swapper.P2PStack.Extensions
                      if (cgc.ActiveConnection && CompareHelpers.Compare(ppm.ServentId, cgc.ServentId))
                      {
                         cgc.SendData(
-                           ppm.GenerateHeader(null, Descriptor.PayloadDescriptor.Push),
+                           ppm.GenerateHeader(null, 1),
                            ppm);
 
                         // 202 means the push was delivered straight to the target.

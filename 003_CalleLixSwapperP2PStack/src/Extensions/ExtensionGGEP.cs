@@ -308,7 +308,7 @@ namespace CalleLix.Swapper.P2PStack.Extensions
             switch (this.compression)
             {
                case Compression.Deflate:
-                  bo = new BufferOffset(Swapper.P2PStack.Compression.Deflate(bo.buffer, bo.offset, bo.size, Vs.UncompressedMaxLen));
+                  bo = new BufferOffset(P2PStack.Compression.Deflate(bo.buffer, bo.offset, bo.size, Vs.UncompressedMaxLen));
                break;
                case Compression.None:
                break;
@@ -332,7 +332,7 @@ namespace CalleLix.Swapper.P2PStack.Extensions
          if (bo.size > 192)
          {
             var
-               boComp = new BufferOffset(Swapper.P2PStack.Compression.Compress(bo.buffer, bo.offset, bo.size));
+               boComp = new BufferOffset(P2PStack.Compression.Compress(bo.buffer, bo.offset, bo.size));
 
             if (boComp.size < .75 * bo.size)
             {

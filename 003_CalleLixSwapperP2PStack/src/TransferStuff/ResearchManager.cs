@@ -7,8 +7,7 @@ namespace CalleLix.Swapper.P2PStack.TransferStuff
 	using System.Threading;
 
 	using CalleLix.ZALDETOR;
-	using Threads=CalleLix.ZALDETOR.Threads;
-	using CalleLix.ZALDETOR.SimpleEvent;
+	using static CalleLix.ZALDETOR.SimpleEvent;
 
 	using CalleLix.Swapper.P2PStack;
 

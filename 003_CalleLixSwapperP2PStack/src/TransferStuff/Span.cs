@@ -9,7 +9,6 @@ using Microsoft.ApplicationBlocks.ExceptionManagement;
 using CalleLix.ZALDETOR;
 using System.ComponentModel;
 using CalleLix.ZALDETOR.Crypto;
-using CalleLix.ZALDETOR.Psl;
 
 namespace CalleLix.Swapper.P2PStack.TransferStuff
 {

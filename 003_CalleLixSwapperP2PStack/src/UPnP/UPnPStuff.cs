@@ -22,7 +22,7 @@ namespace CalleLix.Swapper.P2PStack.UPnP
     }
     public static UPNPLib.IUPnPDeviceFinder CreateDeviceFinder()
     {
-      return (UPNPLib.IUPnPDeviceFinder)Activator.CreateInstance(Type.GetTypeFromCLSID(UPnPStuff.Clsids.CLSID_UPnPDeviceFinder));
+      return new UPNPLib.UPnPDeviceFinder();
     }
     public static string ToString(UPNPLib.IUPnPDevice device)
     {

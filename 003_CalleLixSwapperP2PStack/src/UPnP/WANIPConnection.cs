@@ -6,7 +6,7 @@ using UPNPLib;
 
 namespace CalleLix.Swapper.P2PStack.UPnP
 {
-  public class WANIPConnection : ServiceBase
+  public partial class WANIPConnection : ServiceBase
   {
     public const string ServiceTypeIdentifier = "urn:upnp-org:serviceId:WANIPConnection";
     public WANIPConnection(UPNPLib.IUPnPService service)

@@ -6,7 +6,6 @@ using System.Net.Sockets;
 using CalleLix.ZALDETOR;
 using CalleLix.ZALDETOR.Crypto;
 using CalleLix.ZALDETOR.Caching;
-using CalleLix.ZALDETOR.Collections.Generic.TimedExpiring;
 
 namespace CalleLix.Swapper.P2PStack.VendorMessages
 {
@@ -97,7 +96,7 @@ namespace CalleLix.Swapper.P2PStack.VendorMessages
                 if (sendTickCountByGuid.Find(key, out oTB))
                 {
                     TrackingBreadCrumb tb = (TrackingBreadCrumb)oTB;
-                    Vs.Stats.Increment(string.Format("ConnectbackUdp matching receipts (port={0})", tb.Port));
+                    Payload.Vs.Stats.Increment(string.Format("ConnectbackUdp matching receipts (port={0})", tb.Port));
                     sendTickCountByGuid.Remove(key);
                     return true;
                 }
@@ -111,7 +110,7 @@ namespace CalleLix.Swapper.P2PStack.VendorMessages
         public static void TrackConnectionbackSends(IPEndPoint ipepTo, ConnectbackUdp cu)
         {
             sendTickCountByGuid.Add(Base16.Encode(cu.Guid,0,cu.Guid.Length,false), new TrackingBreadCrumb(cu.Port));
-            Vs.Stats.Increment(string.Format("ConnectbackUdp sends (port={0})", cu.Port));
+            Payload.Vs.Stats.Increment(string.Format("ConnectbackUdp sends (port={0})", cu.Port));
         }
     }
 }

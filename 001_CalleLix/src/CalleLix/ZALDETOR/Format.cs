@@ -61,19 +61,27 @@ namespace CalleLix.ZALDETOR
 		/// </summary>
 		public static string TimeSpan(TimeSpan ts, bool clock)
 		{
+			return TimeSpan(ts, clock, null);
+		}
+
+		/// <summary>
+		/// As TimeSpan(ts, clock), with the numbers written by provider (null: the current culture).
+		/// </summary>
+		public static string TimeSpan(TimeSpan ts, bool clock, IFormatProvider provider)
+		{
 			string sign = (ts.Ticks < 0) ? "-" : "";
 			ts = ts.Duration();
 			if (clock)
 			{
 				return (ts.TotalHours >= 1)
-					? string.Format("{0}{1}:{2:00}:{3:00}", sign, (long)ts.TotalHours, ts.Minutes, ts.Seconds)
-					: string.Format("{0}{1}:{2:00}", sign, ts.Minutes, ts.Seconds);
+					? string.Format(provider, "{0}{1}:{2:00}:{3:00}", sign, (long)ts.TotalHours, ts.Minutes, ts.Seconds)
+					: string.Format(provider, "{0}{1}:{2:00}", sign, ts.Minutes, ts.Seconds);
 			}
 			StringBuilder sb = new StringBuilder(sign);
-			if (ts.Days > 0) sb.AppendFormat("{0}d ", ts.Days);
-			if (ts.Hours > 0) sb.AppendFormat("{0}h ", ts.Hours);
-			if (ts.Minutes > 0) sb.AppendFormat("{0}m ", ts.Minutes);
-			if (ts.Seconds > 0 || sb.Length == sign.Length) sb.AppendFormat("{0}s", ts.Seconds);
+			if (ts.Days > 0) sb.AppendFormat(provider, "{0}d ", ts.Days);
+			if (ts.Hours > 0) sb.AppendFormat(provider, "{0}h ", ts.Hours);
+			if (ts.Minutes > 0) sb.AppendFormat(provider, "{0}m ", ts.Minutes);
+			if (ts.Seconds > 0 || sb.Length == sign.Length) sb.AppendFormat(provider, "{0}s", ts.Seconds);
 			return sb.ToString().TrimEnd();
 		}
 

@@ -275,6 +275,43 @@ namespace CalleLix.ZALDETOR
 			return sb.ToString();
 		}
 
+		/// <summary>
+		/// The bytes of a hex dump as Network Monitor copies it, one line per 16 bytes:
+		/// "00000010  47 4E 55 54 45 4C 4C 41  GNUTELLA". On each line a leading offset (hex digits
+		/// longer than a byte, with or without "0x" and ':') is skipped, then the two-digit hex
+		/// tokens are read, at most 16, up to the first other token (the ASCII column).
+		/// </summary>
+		public static byte[] NetmonText2Buf(string text)
+		{
+			ArrayList bytes = new ArrayList();
+			foreach (string line in text.Split('\n'))
+			{
+				string[] tokens = line.Split(new char[] { ' ', '\t', '\r' }, StringSplitOptions.RemoveEmptyEntries);
+				int i = 0;
+				if (tokens.Length > 0)
+				{
+					string first = tokens[0].TrimEnd(':');
+					if (first.StartsWith("0x", StringComparison.OrdinalIgnoreCase)) first = first.Substring(2);
+					if (first.Length > 2 && IsHex(first)) i = 1;
+				}
+				for (int n = 0; i < tokens.Length && n < 16; i++, n++)
+				{
+					if (tokens[i].Length != 2 || !IsHex(tokens[i])) break;
+					bytes.Add(Convert.ToByte(tokens[i], 16));
+				}
+			}
+			return (byte[])bytes.ToArray(typeof(byte));
+		}
+
+		private static bool IsHex(string s)
+		{
+			foreach (char c in s)
+			{
+				if (!Uri.IsHexDigit(c)) return false;
+			}
+			return true;
+		}
+
 		public static string Buf2HexString(byte[] buf, bool upperCase, bool spaced)
 		{
 			return Buf2HexString(buf, 0, buf.Length, upperCase, spaced);

@@ -31,6 +31,14 @@ namespace CalleLix.ZALDETOR
 				Key = key;
 			}
 
+			/// <summary>
+			/// The key as text (a string key as it is).
+			/// </summary>
+			public string Name
+			{
+				get { return Convert.ToString(Key); }
+			}
+
 			public long Val
 			{
 				get { return val; }
@@ -91,6 +99,34 @@ namespace CalleLix.ZALDETOR
 				lock (ht)
 				{
 					return ht.Count;
+				}
+			}
+		}
+
+		/// <summary>
+		/// A snapshot of the keys.
+		/// </summary>
+		public ICollection Keys
+		{
+			get
+			{
+				lock (ht)
+				{
+					return new ArrayList(ht.Keys);
+				}
+			}
+		}
+
+		/// <summary>
+		/// A snapshot of the counters (Stat), each live: later changes show in its Val.
+		/// </summary>
+		public ICollection Values
+		{
+			get
+			{
+				lock (ht)
+				{
+					return new ArrayList(ht.Values);
 				}
 			}
 		}

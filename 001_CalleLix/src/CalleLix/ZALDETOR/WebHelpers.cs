@@ -227,6 +227,18 @@ namespace CalleLix.ZALDETOR
 		}
 		#endregion
 
+		#region Html
+		/// <summary>
+		/// Text for an HTML page: encoded, with each line break (CRLF, LF or CR) turned into
+		/// &lt;br&gt;. Null gives "".
+		/// </summary>
+		public static string HtmlBreakText(string s)
+		{
+			if (s == null) return "";
+			return Regex.Replace(HttpUtility.HtmlEncode(s), "\r\n|\n|\r", "<br>\r\n");
+		}
+		#endregion
+
 		#region Gnutella headers
 		/// <summary>
 		/// A servent id as the 32 hex digits sent in X-Gnutella-Servent-ID and Servent-ID.

@@ -10,7 +10,7 @@ namespace CalleLix.ZALDETOR.Forms
 	/// A page in a tree. ChildPages are activated and updated along with their parent, and calls
 	/// from other threads are marshalled to the GUI thread.
 	/// </summary>
-	public class PageBase : UserControl
+	public partial class PageBase : UserControl
   {
     public readonly DateTime CreateTime = DateTime.Now;
     protected DbgMutex m;
