@@ -11,7 +11,7 @@ namespace CalleLix.Swapper.P2PStack.VendorMessages
 {
 	public class ConnectbackUdp: ConnectbackBase
 	{
-        public static readonly VendorMessage.Identification Id;
+        public static readonly VendorMessage.Identification Id = new VendorMessage.Identification("GTKG", 7, 2);
         /// <summary>
         /// Sent GUIDs are held for 60 seconds (60 * 1000 ms); a reply arriving later finds no entry
         /// and is not counted as a receipt.

@@ -10,7 +10,7 @@ namespace CalleLix.Swapper.P2PStack.VendorMessages
         /// </summary>
         protected const int SpecLength = 9;
 
-        public static readonly VendorMessage.Identification Id;
+        public static readonly VendorMessage.Identification Id = new VendorMessage.Identification("BEAR", 4, 1);
 
         public override void PersistAttributeValuePairs(System.Xml.XmlTextWriter w)
         {

@@ -15,7 +15,7 @@ namespace CalleLix.Swapper.P2PStack.VendorMessages
         /// </summary>
         protected const int SpecLength = 9;
 
-        public static readonly VendorMessage.Identification Id;
+        public static readonly VendorMessage.Identification Id = new VendorMessage.Identification("LIME", 11, 1);
 
         public override void PersistAttributeValuePairs(System.Xml.XmlTextWriter w)
         {
@@ -62,7 +62,7 @@ namespace CalleLix.Swapper.P2PStack.VendorMessages
         /// </summary>
         protected const int SpecLength = 9;
 
-        public static readonly VendorMessage.Identification Id;
+        public static readonly VendorMessage.Identification Id = new VendorMessage.Identification("LIME", 12, 1);
 
         public override void PersistAttributeValuePairs(System.Xml.XmlTextWriter w)
         {
