@@ -301,7 +301,9 @@ namespace CalleLix.Swapper.P2PStack
       PathTinfo = PathTinfo;
       tdb = new TransferDatabase(this, PathTinfo);
       ThumbnailManager_p = new ThumbnailManager(this, serventManager.MyStorage);
-      tWalk = Stuff.ThreadCreate(Walk, "File System Walker", true, true);
+      tWalk = Stuff.ThreadCreate(Walk, "File System Walker", true, false);
+      tWalk.SetApartmentState(ApartmentState.STA);
+      tWalk.Start();
     }
     #region -= IWebHandlers =-
 
@@ -428,8 +430,6 @@ namespace CalleLix.Swapper.P2PStack
     }
     private void Walk2()
     {
-      Thread.CurrentThread.ApartmentState = ApartmentState.STA;
-
       IDictionary FoundMap = new Hashtable();
       IDictionary NotFound = new Hashtable();
 

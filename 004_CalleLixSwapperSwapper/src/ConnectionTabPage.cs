@@ -213,6 +213,14 @@ namespace CalleLix.Swapper.Swapper
 
 			public ConnectionItem(ListViewContainer lvc, object[] dr, Connection c) : base(lvc,dr,null,c) { }
 
+			/// <summary>
+			/// Field-name-to-column map shared by every item.
+			/// </summary>
+			static class d
+			{
+				public static Hashtable ax;
+			}
+
 			public override object GetField(string FieldName)
 			{
 				// The name-to-column map is built once on first use and stored in d.ax; the

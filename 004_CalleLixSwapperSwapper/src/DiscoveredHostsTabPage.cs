@@ -8,9 +8,9 @@ using System.Windows.Forms;
 using Microsoft.ApplicationBlocks.ExceptionManagement;
 
 using CalleLix.ZALDETOR;
-using CalleLix.ZALDETOR.Comparers;
+using static CalleLix.ZALDETOR.Comparers;
 using CalleLix.ZALDETOR.Forms;
-using CalleLix.ZALDETOR.Forms.GUIContainer;
+using static CalleLix.ZALDETOR.Forms.GUIContainer;
 using CalleLix.Swapper.P2PStack;
 
 namespace CalleLix.Swapper.Swapper
@@ -179,7 +179,7 @@ namespace CalleLix.Swapper.Swapper
 		    dr[2]=p.NumSharedKBytes;
 		    dr[3]=p.Source;
         // Each dr slot lines up with the column of the same index in the constructor.
-        dr[4]=Extensions.ExtensionBase.PrintSummary(p.Extensions);
+        dr[4]=P2PStack.Extensions.ExtensionBase.PrintSummary(p.Extensions);
 	    }
     }
 

@@ -12,7 +12,6 @@ using Span = CalleLix.Swapper.P2PStack.TransferStuff.Span;
 using Hit = CalleLix.Swapper.P2PStack.TransferStuff.Hit;
 using Connection = CalleLix.Swapper.P2PStack.Connection;
 
-using Math = CalleLix.ZALDETOR.Math;
 using DebugMessages = CalleLix.ZALDETOR.DebugMessages;
 using Format = CalleLix.ZALDETOR.Format;
 using ListView2 = CalleLix.ZALDETOR.Forms.ListView2;
@@ -120,7 +119,7 @@ namespace CalleLix.Swapper.Swapper
 				cnt++;
 				// Despite its name, this counts the items that are not protected, which are the
 				// ones Abort can act on.
-				protectedCnt += ZALDETOR.Stuff.FlagAny(i.t.DownloadAttributes, CalleLix.Swapper.P2PStack.Interfaces.DownloadAttributes.ProtectMeFromDeletion) ? 0 : 1;
+				protectedCnt += ZALDETOR.Stuff.FlagAny(i.t.DownloadAttributes, CalleLix.Swapper.P2PStack.Interfaces.DownloadAttributes.Protected) ? 0 : 1;
 			}
 
 			ContextMenu cm = new ContextMenu();
@@ -155,7 +154,7 @@ namespace CalleLix.Swapper.Swapper
 			{
 				// A malformed URL makes the Uri constructor throw, and that lands in the catch
 				// below along with download failures.
-				fs.Download(P2PStack.FileSourceHelpers.Create(new Uri(url)), P2PStack.Interfaces.DownloadAttributes.ReallyImmediate, out bool dummy);
+				fs.Download(P2PStack.FileSourceHelpers.Create(new Uri(url)), P2PStack.Interfaces.DownloadAttributes.None, out bool dummy);
 			}
 			catch (Exception e)
 			{
@@ -185,7 +184,7 @@ namespace CalleLix.Swapper.Swapper
 			{
 				// Only plain user downloads that are still of interest give feedback. Transfers
 				// with another purpose stay silent.
-				if(t.purpose == Transfer.Purpose.None && 0 == (t.DownloadAttributes & CalleLix.Swapper.P2PStack.Interfaces.DownloadAttributes.NoLongerOfInterest))
+				if(t.purpose == Transfer.Purpose.None && 0 == (t.DownloadAttributes & CalleLix.Swapper.P2PStack.Interfaces.DownloadAttributes.Invisible))
 				{
 					CalleLix.ZALDETOR.DebugMessages.WriteLine("Download completed {0}", t.Name);
 					SetText();
@@ -249,7 +248,7 @@ namespace CalleLix.Swapper.Swapper
 			{
 				// Aborted transfers may stay pending for a while, so they are excluded by hash
 				// code to keep them from counting as active.
-				if(t.State == P2PStack.Interfaces.FileSourceState.Operational && !htAbortedTransferHashCodes.Contains(t.GetHashCode()))
+				if(t.State == P2PStack.Interfaces.FileSourceState.Incomplete && !htAbortedTransferHashCodes.Contains(t.GetHashCode()))
 				{
 					cntActive++;
 					// Stops at the first operational transfer, because only zero versus nonzero
@@ -284,7 +283,7 @@ namespace CalleLix.Swapper.Swapper
 			DownloadItem lvi;
 			foreach (Transfer t in fs.PendingItems)
 			{
-				if (!ZALDETOR.Stuff.FlagAny(t.DownloadAttributes, CalleLix.Swapper.P2PStack.Interfaces.DownloadAttributes.NoLongerOfInterest)
+				if (!ZALDETOR.Stuff.FlagAny(t.DownloadAttributes, CalleLix.Swapper.P2PStack.Interfaces.DownloadAttributes.Invisible)
 					&& !htAbortedTransferHashCodes.Contains(t.GetHashCode()))
 				{
 					lvi = (DownloadItem)ZALDETOR.Stuff.DictionaryFind(ItemUserDataMap, t, null);
@@ -356,8 +355,8 @@ namespace CalleLix.Swapper.Swapper
 		protected string InfoString()
 		{
 			DebugMessages.Assert(!InvokeRequired);
-			HtmlInfopane s = new HtmlInfopane();
-			s.WriteStart();
+			HtmlTextWriter2 s = new HtmlTextWriter2(new StringWriter());
+			s.WriteBeginPage();
 			ArrayList al = new ArrayList(listView.SelectedItems);
 			int cnt = al.Count;
 			for(int i=0; i<cnt; i++)
@@ -366,17 +365,17 @@ namespace CalleLix.Swapper.Swapper
 				CalleLix.Swapper.P2PStack.TransferStuff.Transfer t = li.t;
 
 
-				s.WriteTableStart("FileInfo:");
+				s.WriteBeginTable("FileInfo:");
 				s.WriteTableRowNameValue("Filename", li.t.Name);
 				s.WriteTableRowNameValue("Content-Type", li.t.ContentType);
 				s.WriteTableRowNameValue("BytesDownloaded", t.BytesDownloaded);
 				s.WriteTableRowNameValue("Size", t.Size);
 				s.WriteTableRowNameValue("Attributes", t.DownloadAttributes);
-				s.WriteTableStop();
+				s.WriteEndTable();
 				s.WriteNewline();
 
 
-				s.WriteTableStart("Servers:");
+				s.WriteBeginTable("Servers:");
 				s.WriteTableColumnHeadings("Server", "Vendor", "Attempts", "Push", "Active", "Amt", "Err");
 				ArrayList alHits = new ArrayList(t.Hits);
 				// Sources are listed by bytes downloaded, largest first, with ties broken by
@@ -392,21 +391,21 @@ namespace CalleLix.Swapper.Swapper
 						Format.FileSize(h.BytesDownloaded),
 						h.Error);
 				}
-				s.WriteTableStop();
+				s.WriteEndTable();
 				s.WriteNewline();
 
-				s.WriteTableStart("Connection Log:");
+				s.WriteBeginTable("Connection Log:");
 				s.WriteTableColumnHeadings("Time", "Server", "Message");
 				foreach (Connection.CLog l in li.t.SLogs.List())
 				{
 					s.WriteTableRow(l.dt, l.cRemoteMachineServiceIDReadable, l.Message);
 				}
-				s.WriteTableStop();
+				s.WriteEndTable();
 				// The section break goes only between items, not after the last one.
 				if(i<cnt-1) s.WriteSectionBreak();
 			}
-			s.WriteStop();
-			return s.ToString();
+			s.WriteEndPage();
+			return s.InnerWriter.ToString();
 		}
 
 		protected override void OnSelectionChanged(ICollection colSelected)
@@ -458,7 +457,7 @@ namespace CalleLix.Swapper.Swapper
 			ArrayList alDelete = new ArrayList(colSelected.Count);
 			foreach(DownloadItem li in colSelected)
 			{
-				if(0==(li.t.DownloadAttributes & CalleLix.Swapper.P2PStack.Interfaces.DownloadAttributes.ProtectMeFromDeletion))
+				if(0==(li.t.DownloadAttributes & CalleLix.Swapper.P2PStack.Interfaces.DownloadAttributes.Protected))
 				{
 					alDelete.Add(li);
 				}

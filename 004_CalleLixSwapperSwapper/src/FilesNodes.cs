@@ -1,12 +1,11 @@
 using System;
 using System.Windows.Forms;
 
-using CalleLix.Swapper.Files;
-
 using CalleLix.ZALDETOR;
 using CalleLix.ZALDETOR.Forms;
 using CalleLix.ZALDETOR.Filters;
-using CalleLix.ZALDETOR.Stuff;
+using static CalleLix.ZALDETOR.Stuff;
+using RegexCommon = CalleLix.ZALDETOR.RegexHelpers.Common;
 
 namespace CalleLix.Swapper.Swapper {
     public class FilesNodes {

@@ -147,7 +147,7 @@ namespace CalleLix.Swapper.Swapper
         if ((bool)r.GetField("IsLocal"))
         {
           filesLocal++;
-          Transfer t = r as Transfer;
+          Transfer t = r.FileSource as Transfer;
           if (t != null) shareAffinities[t.ShareAffinity] = true;
         }
         else
@@ -511,10 +511,10 @@ namespace CalleLix.Swapper.Swapper
         {
           // A local thumbnail takes priority; otherwise a thumbnail URL from the metadata is used
           // if present. Thumbnail errors are ignored so the property grid still shows.
-          if ((lfs != null) && (lfs.GetThumbnail() != null))
+          if ((lfs != null) && (serventManager.fs.ThumbnailManager.GetImage(lfs) != null))
           {
             PictureBox pb = new PictureBox();
-            pb.Image = lfs.GetThumbnail();
+            pb.Image = serventManager.fs.ThumbnailManager.GetImage(lfs);
             pb.SizeMode = PictureBoxSizeMode.CenterImage;
             pb.Size = pb.Image.Size;
             pb.Dock = DockStyle.Top;
@@ -1147,7 +1147,7 @@ namespace CalleLix.Swapper.Swapper
         ppCount = -1;
         // A file already marked for download is queued again whenever another source for it turns
         // up. NoConcurrentDownloads is passed on these repeat requests.
-        if (download) Download(fs, DownloadAttributes.NoConcurrentDownloads);
+        if (download) Download(fs, DownloadAttributes.HoleFill);
       }
 
       public bool Download()

@@ -11,7 +11,7 @@ using Microsoft.ApplicationBlocks.ExceptionManagement;
 using P2P = CalleLix.Swapper.P2PStack;
 using CalleLix.ZALDETOR;
 using CalleLix.ZALDETOR.Forms;
-using CalleLix.ZALDETOR.Forms.GUIContainer;
+using static CalleLix.ZALDETOR.Forms.GUIContainer;
 
 namespace CalleLix.Swapper.Swapper
 {

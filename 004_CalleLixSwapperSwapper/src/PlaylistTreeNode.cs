@@ -8,7 +8,6 @@ using Microsoft.ApplicationBlocks.ExceptionManagement;
 using CalleLix.ZALDETOR;
 using CalleLix.ZALDETOR.Forms;
 using CalleLix.ZALDETOR.Filters;
-using CalleLix.ZALDETOR.IO;
 using CalleLix.Swapper.P2PStack;
 using CalleLix.Swapper.P2PStack.Interfaces;
 

@@ -241,7 +241,7 @@ namespace CalleLix.Swapper.Swapper
       try
       {
         var extensions = new System.Collections.ArrayList();
-        extensions.Add(P2PStack.Extensions.ExtensionLegacy.Create(P2PStack.Extensions.ExtensionDataURN.Create(urn)));
+        extensions.Add(P2PStack.Extensions.ExtensionLegacy.Create((P2PStack.Extensions.ExtensionDataBase)P2PStack.Extensions.ExtensionDataURN.Create(urn)));
         // Criteria is null and is not cleaned; the search is driven by the URN extension alone.
         return Search2(displayName, extensions, null,false,0,long.MaxValue,null,null);
       }

@@ -59,7 +59,7 @@ namespace CalleLix.Swapper.Swapper
       qf.RewriteNonRouteableNonPushHits = Vs.RewriteNonRouteableNonPushHits;
 
       // The client counts as firewalled when it has never accepted an incoming connection.
-      qf.BehindFirewall = !App.Instance.serventManager.HasAcceptedIncomingConnections;
+      qf.BehindFirewall = !App.Instance.serventManager.IncomingTcpVerified;
       qf.Pause = false;
       qf.NewHit+=new CalleLix.Swapper.P2PStack.QueryFilter.NewHitEventHandler(qf_NewHit);
       SetText();
@@ -75,7 +75,7 @@ namespace CalleLix.Swapper.Swapper
       // replies to it are routed to this filter.
       var searchID = CalleLix.ZALDETOR.Crypto.Salt.CreateGuid();
       qf.WatchSearchId(searchID);
-      App.Instance.serventManager.Search(searchID,qf.q.Criteria, qf.q.Extensions);
+      App.Instance.serventManager.Search(new CalleLix.Swapper.P2PStack.Interfaces.SearchParams(searchID,qf.q.Criteria, qf.q.Extensions, false));
     }
 
     public override bool CanClose

@@ -6,13 +6,11 @@ using System.Windows.Forms;
 
 using CalleLix.ZALDETOR;
 using CalleLix.ZALDETOR.Forms;
-using CalleLix.ZALDETOR.Net.SocketSleeve;
-using CalleLix.ZALDETOR.Stuff;
-using CalleLix.Swapper.Mp3Stuff;
+using CalleLix.ZALDETOR.Net;
+using static CalleLix.ZALDETOR.Stuff;
 using CalleLix.Swapper.P2PStack;
 using CalleLix.Swapper.P2PStack.Interfaces;
 using CalleLix.Swapper.P2PStack.TransferStuff;
-using CalleLix.Swapper.P2PStack.WebStuff;
 
 namespace CalleLix.Swapper.Swapper {
     public class StatusBarForm : Form {
@@ -173,8 +171,8 @@ namespace CalleLix.Swapper.Swapper {
                     if (CalleLix.Swapper.P2PStack.Connection.State.Closed != cs) {
                         if (!guiShowActiveOnly || CalleLix.Swapper.P2PStack.Connection.State.Requested == cs || CalleLix.Swapper.P2PStack.Connection.State.Open == cs) {
                             switch (cx.type) {
-                                case CalleLix.Swapper.P2PStack.Connection.Type.Uploader: up++; break;
-                                case CalleLix.Swapper.P2PStack.Connection.Type.Downloader: down++; break;
+                                case CalleLix.Swapper.P2PStack.Connection.Type.Upload: up++; break;
+                                case CalleLix.Swapper.P2PStack.Connection.Type.Download: down++; break;
                                 default: net++; break;
                             }
                         }
@@ -196,7 +194,7 @@ namespace CalleLix.Swapper.Swapper {
                         int shared = 0;
                         int total = 0;
                         foreach (Transfer t in App.Instance.serventManager.fs.Items) {
-                            if (t.State == FileSourceState.Ready) {
+                            if (t.State == FileSourceState.Complete) {
                                 ++total;
                                 shared += t.IsShared ? 1 : 0;
                             }

@@ -9,7 +9,6 @@ using System.Runtime.CompilerServices;
 using System.Windows.Forms;
 using CalleLix.Swapper.Swapper.com.callelix.www;
 using CalleLix.ZALDETOR;
-using CalleLix.ZALDETOR.Threading;
 using CalleLix.ZALDETOR.Streams;
 using CalleLix.Swapper.P2PStack;
 using CalleLix.Swapper.P2PStack.Interfaces;
@@ -101,7 +100,7 @@ namespace CalleLix.Swapper.Swapper
         foreach (string s in Login.UltrapeerAddrPorts)
         {
           WebHelpers.Host(s,out ep);
-          Pong pi = new Pong(Pong.PongSource.IPMessage,ep,0,0,b);
+          Pong pi = new Pong(Pong.PongSource.GWebCache,ep,0,0,b);
           App.Instance.serventGnutella.AddPong(pi);
         }
       }
@@ -136,7 +135,7 @@ namespace CalleLix.Swapper.Swapper
             t.Delete();
             continue;
           }
-          t.IsSharedBase=true;
+          t.ShareAffinity=AlwaysNeverAutomatic.Always;
           string path;
           do
           {
@@ -238,7 +237,7 @@ namespace CalleLix.Swapper.Swapper
         string mag = "magnet:?"+Format.DictionaryURLEncode(nvc);
         IFileSource fsrc = FileSourceHelpers.Create(new Uri(mag));
         bool isnew;
-        ILocalFileSource lfs = serventManager.fs.Download(fsrc,DownloadAttributes.Anywhere | DownloadAttributes.AutoDequeue | DownloadAttributes.IsSelected, out isnew);
+        ILocalFileSource lfs = serventManager.fs.Download(fsrc,DownloadAttributes.None, out isnew);
         if (lfs is Transfer)
         {
           Transfer t = (Transfer)lfs;
@@ -246,7 +245,6 @@ namespace CalleLix.Swapper.Swapper
           {
             t.SimpleTag = CreateVersionTag(App.AppKey,ReqVer2);
           }
-          t.DownloadAttributes &= ~DownloadAttributes.IsSelected;
         }
       }
       catch(Exception e) 

@@ -6,11 +6,9 @@ using System.Windows.Forms;
 using System.Web;
 using CalleLix.Swapper.P2PStack;
 using CalleLix.Swapper.P2PStack.Interfaces;
-using CalleLix.Swapper.P2PStack.HttpRouters;
-using CalleLix.Swapper.P2PStack.ServentWebserver;
 using CalleLix.ZALDETOR;
-using CalleLix.Swapper.IP2PStack;
 using Microsoft.ApplicationBlocks.ExceptionManagement;
+using HTMLViewer = CalleLix.ZALDETOR.Forms.Browser;
 
 namespace CalleLix.Swapper.Swapper
 {
@@ -18,7 +16,7 @@ namespace CalleLix.Swapper.Swapper
 	/// Base page for a tab. It carries a title and a hidden flag, each raising its change event
 	/// only when the value actually differs, and it shows HTML in the inherited info panel.
 	/// </summary>
-	public class TabPageBase : CalleLix.ZALDETOR.Forms.PageBase
+	public partial class TabPageBase : CalleLix.ZALDETOR.Forms.PageBase
 	{
 		public event EventHandler TitleChanged;
 		public event EventHandler PageHiddenChanged;
@@ -87,7 +85,7 @@ namespace CalleLix.Swapper.Swapper
 				hv=new HTMLViewer();
 				this.InfoPanelControl=hv;
 			}
-			hv.ShowURL(url);
+			hv.NavigateUrl(url);
 		}
 
 		public void InfoSetHtml(string html)
@@ -97,10 +95,10 @@ namespace CalleLix.Swapper.Swapper
 			// cleared rather than left showing stale content.
 			if (html==null)
 			{
-				HtmlInfopane hi=new HtmlInfopane();
-				hi.WriteStart();
-				hi.WriteStop();
-				html=hi.ToString();
+				HtmlTextWriter2 hi=new HtmlTextWriter2(new System.IO.StringWriter());
+				hi.WriteBeginPage();
+				hi.WriteEndPage();
+				html=hi.InnerWriter.ToString();
 			}
 			// Each call registers the html under a fresh local URI on the built-in web server, and
 			// the viewer then loads it from there.

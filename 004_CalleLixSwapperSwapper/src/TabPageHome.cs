@@ -11,7 +11,7 @@ using CalleLix.ZALDETOR;
 using CalleLix.ZALDETOR.Forms;
 using CalleLix.Swapper.P2PStack;
 using CalleLix.Swapper.P2PStack.Interfaces;
-using CalleLix.Swapper.P2PStack.ServentWebserver; namespace CalleLix.Swapper.Swapper
+namespace CalleLix.Swapper.Swapper
 {
   public class TabPageHome : TabPageHtml
   {

@@ -7,9 +7,8 @@ using System.IO;
 using System.Web;
 using Microsoft.ApplicationBlocks.ExceptionManagement;
 using CalleLix.ZALDETOR;
-using CalleLix.Swapper.IP2PStack;
 using CalleLix.ZALDETOR.Forms;
-using CalleLix.ZALDETOR.Comparers;
+using static CalleLix.ZALDETOR.Comparers;
 
 namespace CalleLix.Swapper.Swapper
 {

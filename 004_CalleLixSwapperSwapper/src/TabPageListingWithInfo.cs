@@ -6,7 +6,7 @@ using System.Windows.Forms;
 using Microsoft.ApplicationBlocks.ExceptionManagement;
 
 using CalleLix.ZALDETOR;
-using CalleLix.ZALDETOR.Forms.GUIContainer;
+using static CalleLix.ZALDETOR.Forms.GUIContainer;
 using CalleLix.Swapper.P2PStack;
 
 namespace CalleLix.Swapper.Swapper

@@ -4,7 +4,6 @@ using System.Windows.Forms;
 
 using CalleLix.ZALDETOR;
 using CalleLix.ZALDETOR.Forms;
-using CalleLix.ZALDETOR.IO;
 using CalleLix.ZALDETOR.Media;
 
 namespace CalleLix.Swapper.Swapper
@@ -48,9 +47,9 @@ namespace CalleLix.Swapper.Swapper
 
          if (mp.MediaPlayerLoadError)
          {
-            HTMLViewer HtmlViewer = new HTMLViewer();
+            Browser HtmlViewer = new Browser();
             HtmlViewer.Dock = DockStyle.Fill;
-            HtmlViewer.ShowHTML(Raw.Buf2String((byte[])App.RM.GetObject("MediaPlayerError.html")));
+            HtmlViewer.NavigateHtml(Raw.Buf2String((byte[])App.RM.GetObject("MediaPlayerError.html")));
             Controls.Add(HtmlViewer);
             // On load failure mp is never added to Players, so DefaultPlayer must not be read
             // after this return.

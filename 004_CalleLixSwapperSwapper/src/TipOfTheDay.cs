@@ -11,8 +11,6 @@ using System.Collections.Specialized;
 
 using Ipc = System.Web.Services.Protocols;
 
-using TD.SandBar;
-
 using CalleLix.Swapper.P2PStack;
 using CalleLix.ZALDETOR;
 using CalleLix.ZALDETOR.Forms;
@@ -21,7 +19,7 @@ using CalleLix.ZALDETOR.Forms;
 
 namespace CalleLix.Swapper.Swapper
 {
-	public class TipOfTheDay : SwapperDialogForm
+	public class TipOfTheDay : SimpleDialogForm
 	{
 		private System.Windows.Forms.Panel panelBottom;
 		private System.Windows.Forms.Button buttonNext;

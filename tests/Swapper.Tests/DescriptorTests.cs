@@ -24,8 +24,7 @@ namespace Swapper.Tests
 			h.CopyTo(all, 0);
 			b.CopyTo(all, h.Length);
 			IList packets = GnutellaPacketProcessor.Parse(new BufferOffset(all));
-			Assert.Equal(1, packets.Count);
-			GnutellaPacketProcessor.Packet packet = (GnutellaPacketProcessor.Packet)packets[0];
+			GnutellaPacketProcessor.Packet packet = (GnutellaPacketProcessor.Packet)Assert.Single(packets);
 			Assert.Null(packet.ex);
 			Assert.Equal(p.GetDescriptor(), packet.dh.Type);
 			Assert.Equal(b.Length, packet.dh.PayloadLength);
@@ -56,7 +55,7 @@ namespace Swapper.Tests
 			GnutellaPacketProcessor.Packet packet = RoundTrip(Ping.InstanceNoExtensions());
 			Assert.IsType<Ping>(packet.p);
 			Assert.Equal(0, packet.dh.PayloadLength);
-			Assert.Equal(0, packet.p.Extensions.Count);
+			Assert.Empty(packet.p.Extensions);
 		}
 
 		[Fact]
@@ -194,8 +193,8 @@ namespace Swapper.Tests
 			Assert.Equal(7, t.Length);
 			Assert.True(t.Validate());
 			Assert.Equal(Ternary.False, t.OpenDataFlagGGEP);
-			Assert.Equal(0, t.XmlDataChunksByIndex.Count);
-			Assert.Equal(0, t.Extensions.Count);
+			Assert.Empty(t.XmlDataChunksByIndex);
+			Assert.Empty(t.Extensions);
 		}
 		#endregion
 

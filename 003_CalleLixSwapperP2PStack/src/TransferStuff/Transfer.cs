@@ -455,13 +455,14 @@ namespace CalleLix.Swapper.P2PStack.TransferStuff
 		}
 
 		/// <summary>
-		/// Automatic shares, so only Never keeps the file to ourselves.
+		/// Automatic shares, so only Never keeps the file to ourselves; a deleted transfer is not
+		/// shared.
 		/// </summary>
 		public bool IsShared
 		{
 			get
 			{
-				return AlwaysNeverAutomatic.Never != ShareAffinity_p;
+				return AlwaysNeverAutomatic.Never != ShareAffinity_p && FileSourceState.Deleted != State_p;
 			}
 		}
 
@@ -626,13 +627,16 @@ namespace CalleLix.Swapper.P2PStack.TransferStuff
 		}
 
 		/// <summary>
-		/// Only stored fields with a value are saved; the marked members are saved on their own.
+		/// Every field that has a value is saved (TransferDatastore cannot write a null). Marked
+		/// members such as FileInfo.Name always have one, so the saved field list is never empty;
+		/// on reading they are skipped, being read-only.
 		/// </summary>
 		public bool ShouldSerializeField(string fieldName)
 		{
+			object v;
 			lock (fields)
 			{
-				return fields.Contains(fieldName) && null != fields[fieldName];
+				return FieldApplicatorFieldAttribute.FieldGet(fieldName, out v, this, fields) && null != v;
 			}
 		}
 		#endregion

@@ -63,7 +63,7 @@ namespace CalleLix.Swapper.P2PStack.TransferStuff
             x.WriteElementString("LFID_ID", XmlConvert.ToString(transfer.lfid.ID));
             x.WriteStartElement("Urns");
             foreach (string u in transfer.Urns) x.WriteElementString("U", u);
-            x.WriteEndElement();
+            x.WriteFullEndElement();
             if (transfer.DownloadMeshList!=null && transfer.DownloadMeshList.Count>0)
             {
                 x.WriteStartElement("DownloadMesh");
@@ -137,7 +137,7 @@ namespace CalleLix.Swapper.P2PStack.TransferStuff
                     x.WriteEndElement();
                 }
             }
-            x.WriteEndElement();
+            x.WriteFullEndElement();
             // Hits and download settings are kept only while a transfer is awaiting approval; any
             // other state drops them when saved.
             if (transfer.State == FileSourceState.DownloadNotApproved)
@@ -210,7 +210,7 @@ namespace CalleLix.Swapper.P2PStack.TransferStuff
                         x.WriteEndElement();
                     }
                 }
-                x.WriteEndElement();
+                x.WriteFullEndElement();
             }
             x.WriteEndElement();
         }

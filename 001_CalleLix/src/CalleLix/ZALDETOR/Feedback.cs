@@ -28,7 +28,8 @@ namespace CalleLix.ZALDETOR
       SystemExclamation=0x30,
       SystemHand=0x10,
       SystemQuestion=0x20,
-      SystemDefault=0
+      SystemDefault=0,
+      Default=SystemDefault
     }
 
     [DllImport("user32.dll")]

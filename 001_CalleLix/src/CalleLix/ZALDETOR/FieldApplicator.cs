@@ -61,6 +61,7 @@ namespace CalleLix.ZALDETOR
 				}
 		}
 		public FieldApplicator(FieldApplicator fa) : this(fa.FieldsByName) {}
+		public FieldApplicator(IFieldApplicator ifa) : this(ifa, null) {}
 	public FieldApplicator(IFieldApplicator ifa, string[] FieldNames) {
             // An empty or null name list means every name the source reports is copied; names it
             // cannot read are left out.

@@ -73,12 +73,12 @@ namespace CalleLix.ZALDETOR
 
 		/// <summary>
 		/// The files in folder matching the wildcard pattern, with subfolders when recurse is
-		/// true; none when the folder does not exist.
+		/// true; an empty pattern matches every file; none when the folder does not exist.
 		/// </summary>
 		public static string[] GetMatchingFiles(string folder, string pattern, bool recurse)
 		{
 			if (!Directory.Exists(folder)) return Empty.StringArray;
-			return Directory.GetFiles(folder, pattern, recurse ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly);
+			return Directory.GetFiles(folder, pattern.Length == 0 ? "*" : pattern, recurse ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly);
 		}
 	}
 }

@@ -28,6 +28,11 @@ namespace CalleLix.ZALDETOR.Filters
 
 		public FileExtensionFilter(string[] extensions)
 		{
+			AddExtensions(extensions);
+		}
+
+		public void AddExtensions(string[] extensions)
+		{
 			foreach (string e in extensions)
 			{
 				string ext = e.Trim().ToLowerInvariant();

@@ -22,6 +22,11 @@ namespace CalleLix.ZALDETOR.Forms
         bool Pressing_p = false;
         bool Pressed_p = false;
 
+        public XButton()
+        {
+            this.SetStyle(ControlStyles.SupportsTransparentBackColor, true);
+        }
+
         public void MakeTransparent()
         {
             // BackColor is set to Transparent with the hover, pressed and pressing colours left
