@@ -662,9 +662,11 @@ namespace CalleLix.Swapper.Swapper
 			buttonCancel.DialogResult = DialogResult.Cancel;
 			buttonCancel.Location = new Point(392, 8);
 			buttonCancel.Anchor = AnchorStyles.Top | AnchorStyles.Right;
+			// Sized to the dialog's width before the right-anchored buttons go in, so docking does
+			// not move them.
 			Panel panelButtons = new Panel();
+			panelButtons.Size = new Size(480, 40);
 			panelButtons.Dock = DockStyle.Bottom;
-			panelButtons.Height = 40;
 			panelButtons.Controls.Add(buttonOK);
 			panelButtons.Controls.Add(buttonCancel);
 
