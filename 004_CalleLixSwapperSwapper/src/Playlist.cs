@@ -48,7 +48,7 @@ namespace CalleLix.Swapper.Swapper {
             string temp = System.IO.Path.GetTempFileName();
             PlaylistM3u p = new PlaylistM3u(fs);
             p.Save(temp);
-            var filename = fs.PlaceSharedFileInCorrectFolder(temp, Name + ".m3u", P2PStack.TransferStuff.Transfer.SaveLocation.Swarm, null);
+            var filename = fs.PlaceSharedFileInCorrectFolder(temp, Name + ".m3u", P2PStack.TransferStuff.Transfer.SaveLocation.Playlists, null);
             RS.DebugMessages.WriteLine("Playlist C Added file {0}", filename);
             fs.AddFile(filename);
             // Waiting for indexing ensures the new file is known to the file system before the

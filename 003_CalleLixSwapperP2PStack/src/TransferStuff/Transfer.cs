@@ -69,7 +69,6 @@ namespace CalleLix.Swapper.P2PStack.TransferStuff
 			ServerListing,
 			Specified,
 			Thumbnails,
-			Swarm,
 		}
 
 		public class StateChangedEventArgs : EventArgs
