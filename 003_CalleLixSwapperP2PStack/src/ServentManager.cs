@@ -449,6 +449,9 @@ namespace CalleLix.Swapper.P2PStack
             }
             catch (Exception)
             {
+                // No saved settings yet: loading none binds the variables now, so what changes
+                // in this session differs from its bound value and is saved.
+                Config.LoadXml("<settings/>");
             }
             try
             {

@@ -260,6 +260,7 @@ namespace CalleLix.Swapper.Swapper
 			PageSearches.PageTreeNode = n;
 			igpSearches = n;
 			PageDownloads = new DownloadsTabPage();
+			PageDownloads.Init(serventManager.fs);
 			igpDownloads = AddPage(PageDownloads, "Downloads", Images.PageIcons.Icon.Downloads);
 			FileSystemTabPage pageFiles = new FileSystemTabPage();
 			FilesNodes = new FilesNodes(pageFiles, true);
@@ -429,6 +430,15 @@ namespace CalleLix.Swapper.Swapper
 			// other threads, and the pages marshal them through this window.
 			Starter.SplashScreen.LoadMessage = "App::Run";
 			serventManager.Run();
+			// The completed files folder is the shared folder: its files, subfolders included, go
+			// to the file system at every start. It hashes the new ones and takes back what it kept
+			// of the others; a file it is not given leaves the library.
+			ArrayList shared = new ArrayList();
+			foreach (string file in new CalleLix.ZALDETOR.Enumerables.FileEnumerable(serventManager.fs.PathComplete, AlwaysNeverFilter.Always, IndexedDirectories.FileInclusionFilter))
+			{
+				shared.Add(file);
+			}
+			serventManager.fs.AddFiles((string[])shared.ToArray(typeof(string)));
 			// The home page needs the local web server running (its error page waits for the
 			// server's port), so it is shown only now. From here on ActivePage is never null.
 			ActivePage = igpHome;
@@ -526,8 +536,16 @@ namespace CalleLix.Swapper.Swapper
 		{
 			IGetPage igp = (IGetPage)o;
 			ActivePage_p = igp;
-			PageManager.ActivePage = igp.Page;
+			// The title bar is set first, since Set clears the page's own title bar controls and a
+			// page puts them there as it is activated. A node of the page already shown (the file
+			// library's nodes share one page) does not activate it again, so it keeps them.
+			Control[] pageControls = titleControl.PageControls;
 			titleControl.Set(igp, true);
+			if (PageManager.ActivePage == igp.Page)
+			{
+				titleControl.PageControls = pageControls;
+			}
+			PageManager.ActivePage = igp.Page;
 			TreeNode2 n = igp.Node;
 			if (null != n && null != n.TreeView && n.TreeView.SelectedNode != n)
 			{

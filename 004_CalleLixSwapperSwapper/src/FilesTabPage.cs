@@ -294,6 +294,8 @@ namespace CalleLix.Swapper.Swapper
       }
       // Rows are redrawn only when at least one file's affinity actually changed and was saved.
       if (changeCount > 0) MakeExistingRowsDirty();
+      // Filtering again moves the files between the Shared and Not Shared nodes' lists.
+      if (changeCount > 0) FalgFilteredInternal.Refresh();
     }
 
     private void dataGrid_ItemDrag(object sender, ItemDragEventArgs e)
@@ -419,7 +421,7 @@ namespace CalleLix.Swapper.Swapper
         if (!themHash.Contains(path))
         {
           themHash[path] = true;
-          CalleLix.ZALDETOR.Shell.Execute(path);
+          CalleLix.ZALDETOR.Shell.Execute(Path.GetDirectoryName(lfs.FullName));
         }
       }
     }
@@ -984,6 +986,14 @@ namespace CalleLix.Swapper.Swapper
     {
       // Ignores the event until a window handle exists, e.g. while the form is still being built.
       if (base.Handle.ToInt32() == 0) return;
+      // The event comes on the filter bar's worker thread. Under Mono a control without a handle
+      // of its own (the button, hidden so far) does not report InvokeRequired, so the page
+      // hands the event to its own thread.
+      if (base.InvokeRequired)
+      {
+        base.BeginInvoke(new EventHandler(filterbar1_IsFilterableChanged), new object[] { sender, e });
+        return;
+      }
       GUIStuff.SetVisible(FilterButton, filterbar1.IsFilterable);
     }
     private void filterbar1_FiltersChanged(object sender, EventArgs e)

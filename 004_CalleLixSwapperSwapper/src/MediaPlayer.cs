@@ -1,7 +1,8 @@
 // The theater's media player. Windows' media playback engine is not available here (the program runs
 // under Mono on Linux), so this player decodes no sound or video: it shows pictures itself and, for
 // audio and video, keeps a play clock (play, pause, stop, position, moving on to the next item when
-// the item's length, if known, has run out) and shows the item's title with the clock.
+// the item's length, if known, has run out) and shows the item's title with the clock. A picture is
+// shown for Vs.PictureSeconds, then the list moves on.
 using System;
 using System.ComponentModel;
 using System.Diagnostics;
@@ -15,12 +16,19 @@ using CalleLix.ZALDETOR.Media;
 namespace CalleLix.Swapper.Swapper
 {
 	/// <summary>
-	/// Plays the items in ItemsOrder one after the other: a picture is shown, an audio or video item
-	/// runs on a clock. An item's length is known when its Tag is a field applicator with
-	/// "Audio.Duration" (seconds); without it the clock runs until the user moves on.
+	/// Plays the items in ItemsOrder one after the other: a picture is shown for Vs.PictureSeconds,
+	/// an audio or video item runs on a clock. An item's length is known when its Tag is a field
+	/// applicator with "Audio.Duration" (seconds); without it the clock runs until the user moves on.
 	/// </summary>
 	public class MediaPlayer : System.Windows.Forms.UserControl, IMediaPlayer
 	{
+		public sealed class Vs
+		{
+			Vs() { }
+			// Seconds a picture is shown before the list moves on
+			public static int PictureSeconds = 5;
+		}
+
 		static readonly string[] PictureExtensions = { ".jpg", ".jpeg", ".jpe", ".png", ".gif", ".bmp", ".tif", ".tiff", ".ico" };
 
 		private System.Windows.Forms.PictureBox pictureBox;
@@ -150,7 +158,7 @@ namespace CalleLix.Swapper.Swapper
 		}
 
 		/// <summary>
-		/// The current item's length in seconds, 0 when unknown or for a picture.
+		/// The current item's length in seconds (a picture's is its showing time), 0 when unknown.
 		/// </summary>
 		public double MediaDuration
 		{
@@ -233,6 +241,7 @@ namespace CalleLix.Swapper.Swapper
 					if (IsPicture(item.Url))
 					{
 						pictureBox.Image = ReadPicture(item.Url);
+						duration = Vs.PictureSeconds;
 					}
 					else
 					{

@@ -89,6 +89,8 @@ namespace CalleLix.Swapper.Swapper
     protected void PlaylistDelete(object sender, EventArgs e)
     {
       i.Delete();
+      // As the library's Delete does: the file goes too, or the next start indexes it again.
+      Stuff.FileDelete(i.FullName);
     }
 
     protected void PlaylistEdit(object sender, EventArgs e)

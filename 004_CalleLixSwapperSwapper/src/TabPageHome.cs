@@ -28,6 +28,9 @@ namespace CalleLix.Swapper.Swapper
       //
       InitializeComponent();
       browser1.NavigateError += new CalleLix.ZALDETOR.Forms.Browser.NavigateErrorEventHandler(browser1_NavigateError);
+      // Without a HomeURL there is no address: navigating to none fails when the page is first shown
+      // (after the web server runs), and browser1_NavigateError then shows the error page.
+      if (null == App.RM.GetString("HomeURL")) { URL = ""; return; }
       UriBuilder ub = new UriBuilder(App.RM.GetString("HomeURL"));
       // Appends to any query already in HomeURL with no separator, so the resource value decides
       // whether a joining '&' is needed.

@@ -74,7 +74,7 @@ namespace CalleLix.Swapper.Swapper
 				{
 					// Skipped while a mouse button is held so rows do not move under a click or
 					// drag.
-					if (Feedback.IsKeyDown(Keys.LButton) || Feedback.IsKeyDown(Keys.RButton))
+					if ((Control.MouseButtons & (MouseButtons.Left | MouseButtons.Right)) != MouseButtons.None)
 						return;
 					// If the last pass touched under 5% of rows (e.g. 4 of 100), one following
 					// call is skipped; the counter then forces the next call through.

@@ -455,8 +455,9 @@ namespace CalleLix.Swapper.P2PStack.TransferStuff
 
 		/// <summary>
 		/// Automatic shares, so only Never keeps the file to ourselves; a deleted transfer is not
-		/// shared.
+		/// shared. The library's Shared and Not Shared nodes filter on it by this field name.
 		/// </summary>
+		[FieldApplicatorField("IsShared", false)]
 		public bool IsShared
 		{
 			get
@@ -560,7 +561,8 @@ namespace CalleLix.Swapper.P2PStack.TransferStuff
 		/// Stops research and the downloads, then marks the transfer Deleted. A partial file, or a
 		/// file marked DeleteAfterDownload, is deleted with its own state file; a library file stays
 		/// on disk. The shared state store (data.tdb) is left alone; it is rewritten on the next
-		/// save of all transfers.
+		/// save of all transfers. The transfer leaves the file system's list, so the library, its
+		/// playlists and the downloads no longer show it.
 		/// </summary>
 		public void Delete()
 		{
@@ -570,6 +572,18 @@ namespace CalleLix.Swapper.P2PStack.TransferStuff
 			CloseSpans();
 			CloseStream();
 			State = FileSourceState.Deleted;
+			if (fs != null)
+			{
+				mFinalize.WaitOne();
+				try
+				{
+					((FieldApplicatorListGetter)fs.FileSourceGetter).a.Remove(this);
+				}
+				finally
+				{
+					mFinalize.ReleaseMutex();
+				}
+			}
 			try
 			{
 				if ((FileSourceState.Incomplete == old || Stuff.FlagAny(DownloadAttributes_p, DownloadAttributes.DeleteAfterDownload)) && FullName != null)

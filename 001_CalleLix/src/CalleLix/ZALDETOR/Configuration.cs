@@ -587,7 +587,6 @@ namespace CalleLix.ZALDETOR {
         public void Save(Stream st)
         {
             if (null==st) throw new ArgumentNullException("st");
-            if (!InitCalled_p) Init();
             try
             {
                 XmlTextWriter xtw = new XmlTextWriter(st, Encoding.UTF8);

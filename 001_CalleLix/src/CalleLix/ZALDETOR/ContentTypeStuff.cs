@@ -46,7 +46,13 @@ namespace CalleLix.ZALDETOR {
                 ret = (ret == null) ? "" : ret;
                 ContentTypeByExtension[Extension] = ret;
             }
-            catch {}
+            catch
+            {
+                // Under Mono there is no Windows registry, so no key: .NET's own table of content
+                // types answers, its application/octet-stream default meaning none is known.
+                ret = System.Web.MimeMapping.GetMimeMapping(Extension);
+                if ("application/octet-stream" == (string) ret) ret = null;
+            }
             finally
             {
                 mContentType.ReleaseMutex();

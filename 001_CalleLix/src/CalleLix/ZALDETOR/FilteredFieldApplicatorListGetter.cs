@@ -173,7 +173,13 @@ namespace CalleLix.ZALDETOR {
 				if (Falg==null) return FieldApplicator.Vs.NoIfas;
 				if (Filters == null || Filters.Length==0 || !UseFilters) return Falg.Items;
 				this.KickStart();
-				return (IFieldApplicator[])this.ItemsCurrent.ToArray(typeof (IFieldApplicator));
+				// A batch may be added on a pool thread while the copy is taken (the lock is not
+				// taken here: the batch's events may wait on this caller); such a copy is taken again.
+				for (;;) {
+					try {
+						return (IFieldApplicator[])this.ItemsCurrent.ToArray(typeof (IFieldApplicator));
+					} catch (ArgumentException) {}
+				}
 			}
 		}
 		private void ItemsCurrent_Added(object sender, CalleLix.ZALDETOR.Stuff.CollectionEventArgs e) {

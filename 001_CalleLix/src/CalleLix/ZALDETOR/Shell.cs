@@ -34,12 +34,20 @@ namespace CalleLix.ZALDETOR
 
 		/// <summary>
 		/// Opens the file or folder with the program the desktop associates with it, as a double
-		/// click does. Throws if there is none or the path does not exist.
+		/// click does. Throws if there is none or the path does not exist. Outside Windows the
+		/// desktop's opener, xdg-open, is given the path (Mono's shell execute would run the file
+		/// itself).
 		/// </summary>
 		public static void Execute(string path)
 		{
 			ProcessStartInfo psi = new ProcessStartInfo(path);
 			psi.UseShellExecute = true;
+			if (Environment.OSVersion.Platform == PlatformID.Unix)
+			{
+				if (!File.Exists(path) && !Directory.Exists(path)) throw new FileNotFoundException("Nothing to open", path);
+				psi = new ProcessStartInfo("xdg-open", "\"" + path.Replace("\"", "\\\"") + "\"");
+				psi.UseShellExecute = false;
+			}
 			Process p = Process.Start(psi);
 			if (null != p) p.Dispose();
 		}

@@ -8,9 +8,13 @@ namespace CalleLix.ZALDETOR
 	/// </summary>
 	public static partial class Stuff
 	{
+		/// <summary>
+		/// The callers write the second part the Windows way, e.g. @"Transfers\Datafiles", so its
+		/// backslashes become this system's separator.
+		/// </summary>
 		public static string ConcatPaths(string path1, string path2)
 		{
-			return Path.Combine(path1, path2);
+			return Path.Combine(path1, path2.Replace('\\', Path.DirectorySeparatorChar));
 		}
 
 		public static string GetDirectoryName(string path)
