@@ -836,7 +836,9 @@ namespace CalleLix.Swapper.P2PStack
             item = FindByID(lfid.ID);
             if (null != item) break;
             Thread.Sleep(50);
-            if (System.Windows.Forms.Application.MessageLoop) System.Windows.Forms.Application.DoEvents();
+            // Mono answers MessageLoop false once a modal dialog has closed, so the thread owning
+            // the main window is asked for too: the walker may be waiting for it.
+            if (System.Windows.Forms.Application.MessageLoop || (0 < System.Windows.Forms.Application.OpenForms.Count && !System.Windows.Forms.Application.OpenForms[0].InvokeRequired)) System.Windows.Forms.Application.DoEvents();
           }
         }
         return item;

@@ -6,7 +6,9 @@ namespace CalleLix.ZALDETOR
 	/// <summary>
 	/// Watches a set of files, one FileSystemWatcher per folder, and raises Changed, Deleted and
 	/// Renamed only for files in the set. A deleted file, and the old name of a renamed one,
-	/// leave the set. Events come on the watchers' threads.
+	/// leave the set. Changed is raised only when the file's length or last write time differs
+	/// from when it was added, so a late notice of the writes that made the file as it was added
+	/// is no change. Events come on the watchers' threads.
 	/// </summary>
 	public class FileChangeTracker
 	{
@@ -26,7 +28,7 @@ namespace CalleLix.ZALDETOR
 			string folder = Path.GetDirectoryName(fullName);
 			lock (files)
 			{
-				files[fullName] = true;
+				files[fullName] = State(fullName);
 				if (null == folder || watchersByFolder.Contains(folder) || !Directory.Exists(folder)) return;
 				FileSystemWatcher w = new FileSystemWatcher(folder);
 				w.NotifyFilter = NotifyFilters.FileName | NotifyFilters.LastWrite | NotifyFilters.Size;
@@ -54,9 +56,20 @@ namespace CalleLix.ZALDETOR
 			}
 		}
 
+		private static string State(string fullName)
+		{
+			FileInfo fi = new FileInfo(fullName);
+			return fi.Exists ? fi.Length + "/" + fi.LastWriteTimeUtc.Ticks : "";
+		}
+
 		private void w_Changed(object sender, FileSystemEventArgs e)
 		{
-			if (Contains(e.FullPath) && null != Changed) Changed(this, e);
+			object added;
+			lock (files)
+			{
+				added = files[e.FullPath];
+			}
+			if (null != added && (string) added != State(e.FullPath) && null != Changed) Changed(this, e);
 		}
 
 		private void w_Deleted(object sender, FileSystemEventArgs e)
