@@ -334,6 +334,8 @@ namespace CalleLix.Swapper.P2PStack
       FileChangeTracker.Add(t.lfid.FullName);
       long sz = t.Size;
       sz *= t.NeedsToCreateLocalMetaData ? 1 : -1;
+      // A file of a size already queued takes the next free key instead of replacing that file.
+      while (null != OrderedTransfersToBeIndexedList[sz] && t != OrderedTransfersToBeIndexedList[sz]) sz += 0 < sz ? 1 : -1;
       OrderedTransfersToBeIndexedList[sz] = t;
       if (Signal) { WalkWakeup.Set(); }
     }

@@ -297,8 +297,8 @@ namespace Swapper.Tests
 
 	/// <summary>
 	/// J8 sharing files and J20 the file library and its playlists, on one started App whose shared
-	/// folder (the completed files folder) holds a few files and a playlist naming a file that does
-	/// not exist.
+	/// folder (the completed files folder) holds a few files, two of them of one size, and a playlist
+	/// naming a file that does not exist.
 	/// </summary>
 	[Collection("App current folder")]
 	public class LibraryTests : IClassFixture<LibraryTests.Started>
@@ -335,7 +335,7 @@ namespace Swapper.Tests
 					b.Save(Path.Combine(Shared, "pic.png"), ImageFormat.Png);
 				}
 				File.WriteAllText(Path.Combine(Shared, "notes.txt"), "things to share");
-				File.WriteAllText(Path.Combine(Shared, "gone.txt"), "soon deleted");
+				File.WriteAllText(Path.Combine(Shared, "gone.txt"), "to be deleted!!");
 				Directory.CreateDirectory(Path.Combine(Shared, "Playlists"));
 				File.WriteAllText(Path.Combine(Shared, "Playlists", "old.m3u"),
 					"#EXTM3U\n" + Path.Combine(Shared, "notes.txt") + "\n" + Path.Combine(Shared, "lost.mp3") + "\n");
