@@ -601,6 +601,8 @@ namespace CalleLix.Swapper.Swapper
 			ArrayList items = new ArrayList();
 			foreach (ILocalFileSource lfs in files)
 			{
+				// The library's Recent Opened node lists the files by this time.
+				lfs.FieldSet(CommonFieldNames.File.Usage.LastOpenTime, DateTime.Now);
 				string ct = ContentTypeStuff.ContentTypeFromFileName(lfs.FullName);
 				if (!PageTheater.MediaPlayerLoadError && MediaItem.IsMediaMime(ct))
 				{

@@ -183,7 +183,7 @@ namespace Swapper.Tests
 		{
 			TreeNode2 n = null;
 			Until(() => null != (n = Gui(() => Node(path))));
-			Act("selecting " + path, () => n.SelectNode());
+			if (!Gui(() => n.IsSelected)) Act("selecting " + path, () => n.SelectNode());
 			ListView lv = (ListView)typeof(TabPageListing).GetField("listView", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Page);
 			string[] rows = null;
 			if (!Until(() =>
@@ -215,18 +215,18 @@ namespace Swapper.Tests
 					d.textBox.Text = answer;
 					answer = "OK";
 				}
-				Buttons(f).First(b => answer == b.Text.Replace("&", "")).PerformClick();
+				All(f).OfType<Button>().First(b => answer == b.Text.Replace("&", "")).PerformClick();
 			};
 			t.Start();
 			return t;
 		}
 
-		private static IEnumerable<Button> Buttons(Control c)
+		private static IEnumerable<Control> All(Control c)
 		{
 			foreach (Control child in c.Controls)
 			{
-				if (child is Button) yield return (Button)child;
-				foreach (Button b in Buttons(child)) yield return b;
+				yield return child;
+				foreach (Control d in All(child)) yield return d;
 			}
 		}
 
@@ -257,6 +257,32 @@ namespace Swapper.Tests
 				{
 					mi.PerformClick();
 					t?.Stop();
+				}
+			});
+		}
+
+		/// <summary>
+		/// In the library root, clicks Filter... once it shows, checks the field in the filter bar's
+		/// list and selects the value in the field's pane.
+		/// </summary>
+		public void Filter(string field, string value)
+		{
+			Rows("", new string[0], new string[0]);
+			Button button = (Button)typeof(FilesTabPage).GetField("FilterButton", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Page);
+			if (!Until(() => Gui(() => button.Visible))) throw new InvalidOperationException("Filter... does not show");
+			Act("Filter...", () => button.PerformClick());
+			Control bar = (Control)typeof(FilesTabPage).GetField("filterbar1", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Page);
+			CheckedListBox fields = (CheckedListBox)typeof(Filterbar).GetField("checkedListBox1", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(bar);
+			Func<int> index = () => fields.Items.Cast<object>().Select(i => i.ToString()).ToList().IndexOf(field);
+			if (!Until(() => 0 <= Gui(index))) throw new InvalidOperationException(field + " is not in the filter bar");
+			Act("checking " + field, () => fields.SetItemChecked(index(), true));
+			ListView values = null;
+			if (!Until(() => null != (values = Gui(() => All(bar).OfType<ListView>().FirstOrDefault(l => l.Items.Cast<ListViewItem>().Any(i => value == i.Text)))))) throw new InvalidOperationException(value + " is not in the pane of " + field);
+			Act("selecting " + value, () =>
+			{
+				foreach (ListViewItem i in values.Items)
+				{
+					i.Selected = value == i.Text;
 				}
 			});
 		}
@@ -417,6 +443,11 @@ namespace Swapper.Tests
 			app.Rows("Music", new[] { "song.mp3", "tune.mp3" }, new[] { "pic.png", "clip.avi", "notes.txt" });
 			app.Rows("Pictures", new[] { "pic.png" }, new[] { "song.mp3", "clip.avi" });
 			app.Rows("Videos", new[] { "clip.avi" }, new[] { "song.mp3", "pic.png" });
+			app.Filter("FileInfo.Mime", "text/plain");
+			app.Rows("", new[] { "notes.txt", "gone.txt" }, new[] { "song.mp3", "pic.png" });
+			app.Rows("Recently Downloaded", new[] { "song.mp3", "pic.png", "clip.avi" }, None);
+			app.ListMenu(new[] { "clip.avi" }, "Open", null, null);
+			app.Rows("Recent Opened", new[] { "clip.avi" }, new[] { "song.mp3", "pic.png" });
 			app.ListMenu(new[] { "tune.mp3" }, "Sharing", "Do NOT Share Files", null);
 			app.Rows("Not Shared", new[] { "tune.mp3" }, new[] { "clip.avi" });
 			app.Rows("Shared", new[] { "clip.avi" }, new[] { "tune.mp3" });

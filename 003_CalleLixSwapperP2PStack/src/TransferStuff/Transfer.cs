@@ -531,7 +531,8 @@ namespace CalleLix.Swapper.P2PStack.TransferStuff
 
 		/// <summary>
 		/// Computes what a local file needs to be found: its sha1 urn (put first, so it is the
-		/// primary urn) when not yet known, and the extension, content type and hidden flag fields.
+		/// primary urn) when not yet known, and the extension, content type, hidden flag and last
+		/// write time fields.
 		/// </summary>
 		public void Map()
 		{
@@ -554,6 +555,7 @@ namespace CalleLix.Swapper.P2PStack.TransferStuff
 				fields["FileInfo.Extension"] = ext;
 				fields["FileInfo.Mime"] = mime == null ? "" : mime;
 				fields["FileInfo.Hidden"] = FileAttributes.Hidden == (File.GetAttributes(FullName) & FileAttributes.Hidden);
+				fields["FileInfo.Last Modified"] = File.GetLastWriteTime(FullName);
 			}
 		}
 
