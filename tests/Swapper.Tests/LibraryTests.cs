@@ -5,8 +5,6 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Threading;
@@ -32,29 +30,6 @@ namespace Swapper.Tests
 		private App app;
 		private Thread gui;
 		private readonly List<string> dialogs = new List<string>();
-
-		/// <summary>A domain whose entry assembly is Swapper.exe, as in the program.</summary>
-		public static LibraryApp Create()
-		{
-			AppDomainSetup setup = new AppDomainSetup();
-			setup.ApplicationBase = AppDomain.CurrentDomain.BaseDirectory;
-			setup.ConfigurationFile = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile;
-			AppDomain d = AppDomain.CreateDomain("Library " + Guid.NewGuid().ToString("N"), null, setup);
-			Thread t = new Thread(delegate()
-			{
-				try
-				{
-					d.ExecuteAssembly(Path.Combine(setup.ApplicationBase, "Swapper.exe"));
-				}
-				catch (InvalidOperationException)
-				{
-				}
-			});
-			t.Name = "named";
-			t.Start();
-			t.Join();
-			return (LibraryApp)d.CreateInstanceAndUnwrap(typeof(LibraryApp).Assembly.FullName, typeof(LibraryApp).FullName);
-		}
 
 		public void Start(string dataFolder)
 		{
@@ -338,17 +313,8 @@ namespace Swapper.Tests
 
 			public Started()
 			{
-				Data = Path.Combine(Path.GetTempPath(), "swapper-library-" + Guid.NewGuid().ToString("N"), "Swapper");
+				Data = StartQuitOptionsTests.NewDataFolder(StartQuitOptionsTests.NewDataHome(), StartQuitOptionsTests.FreePort());
 				Shared = Directory.CreateDirectory(Path.Combine(Data, "Transfers", "Datafiles")).FullName;
-				Directory.CreateDirectory(Path.Combine(Data, "Storage", "P2PStack"));
-				TcpListener l = new TcpListener(IPAddress.Loopback, 0);
-				l.Start();
-				int port = ((IPEndPoint)l.LocalEndpoint).Port;
-				l.Stop();
-				File.WriteAllText(Path.Combine(Data, "Storage", "P2PStack", "settings.xml"),
-					"<settings><var varname=\"core.PortDesired\">" + port + "</var></settings>");
-				File.WriteAllText(Path.Combine(Data, "settings.xml"),
-					"<settings><var varname=\"CalleLix.Swapper.Swapper.TipOfTheDay.ShowOnStartup\">False</var></settings>");
 				Random r = new Random(8);
 				foreach (string name in new[] { "song.mp3", "tune.mp3", "clip.avi" })
 				{
@@ -365,7 +331,7 @@ namespace Swapper.Tests
 				Directory.CreateDirectory(Path.Combine(Shared, "Playlists"));
 				File.WriteAllText(Path.Combine(Shared, "Playlists", "old.m3u"),
 					"#EXTM3U\n" + Path.Combine(Shared, "notes.txt") + "\n" + Path.Combine(Shared, "lost.mp3") + "\n");
-				App = LibraryApp.Create();
+				App = AppInDomain.Create<LibraryApp>();
 				App.Start(Data);
 			}
 

@@ -4,8 +4,6 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -24,32 +22,6 @@ namespace Swapper.Tests
 	public sealed class ScreensApp : MarshalByRefObject
 	{
 		private App app;
-
-		/// <summary>
-		/// A domain whose entry assembly is Swapper.exe, as in the program: its Main, run on a thread
-		/// that already has a name, stops at its first line.
-		/// </summary>
-		public static ScreensApp Create()
-		{
-			AppDomainSetup setup = new AppDomainSetup();
-			setup.ApplicationBase = AppDomain.CurrentDomain.BaseDirectory;
-			setup.ConfigurationFile = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile;
-			AppDomain d = AppDomain.CreateDomain("Screens " + Guid.NewGuid().ToString("N"), null, setup);
-			Thread t = new Thread(delegate()
-			{
-				try
-				{
-					d.ExecuteAssembly(Path.Combine(setup.ApplicationBase, "Swapper.exe"));
-				}
-				catch (InvalidOperationException)
-				{
-				}
-			});
-			t.Name = "named";
-			t.Start();
-			t.Join();
-			return (ScreensApp)d.CreateInstanceAndUnwrap(typeof(ScreensApp).Assembly.FullName, typeof(ScreensApp).FullName);
-		}
 
 		public void Start(string dataFolder)
 		{
@@ -186,17 +158,9 @@ namespace Swapper.Tests
 
 			public Started()
 			{
-				Data = Path.Combine(Path.GetTempPath(), "swapper-screens-" + Guid.NewGuid().ToString("N"), "Swapper");
+				Port = StartQuitOptionsTests.FreePort();
+				Data = StartQuitOptionsTests.NewDataFolder(StartQuitOptionsTests.NewDataHome(), Port);
 				string shared = Directory.CreateDirectory(Path.Combine(Data, "Transfers", "Datafiles")).FullName;
-				Directory.CreateDirectory(Path.Combine(Data, "Storage", "P2PStack"));
-				TcpListener l = new TcpListener(IPAddress.Loopback, 0);
-				l.Start();
-				Port = ((IPEndPoint)l.LocalEndpoint).Port;
-				l.Stop();
-				File.WriteAllText(Path.Combine(Data, "Storage", "P2PStack", "settings.xml"),
-					"<settings><var varname=\"core.PortDesired\">" + Port + "</var></settings>");
-				File.WriteAllText(Path.Combine(Data, "settings.xml"),
-					"<settings><var varname=\"CalleLix.Swapper.Swapper.TipOfTheDay.ShowOnStartup\">False</var></settings>");
 				using (Bitmap b = new Bitmap(40, 30))
 				{
 					b.Save(Path.Combine(shared, "sunset.png"), ImageFormat.Png);
@@ -208,7 +172,7 @@ namespace Swapper.Tests
 					w.Write(16); w.Write((short)1); w.Write((short)1); w.Write(8000); w.Write(8000); w.Write((short)1); w.Write((short)8);
 					w.Write("data".ToCharArray()); w.Write(8000); w.Write(Enumerable.Repeat((byte)128, 8000).ToArray());
 				}
-				App = ScreensApp.Create();
+				App = AppInDomain.Create<ScreensApp>();
 				App.Start(Data);
 			}
 

@@ -29,14 +29,15 @@ namespace Swapper.Tests
 		/// <summary>
 		/// A new domain whose entry assembly is Swapper.exe, as in the program (the starter's
 		/// fatal-error report names it): its Main is run on a thread that already has a name, so
-		/// it stops at its first line, naming the thread, before anything starts.
+		/// it stops at its first line, naming the thread, before anything starts. Answers a T made
+		/// in that domain.
 		/// </summary>
-		public static AppInDomain Create()
+		public static T Create<T>() where T : MarshalByRefObject
 		{
 			AppDomainSetup setup = new AppDomainSetup();
 			setup.ApplicationBase = AppDomain.CurrentDomain.BaseDirectory;
 			setup.ConfigurationFile = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile;
-			AppDomain d = AppDomain.CreateDomain("App " + Guid.NewGuid().ToString("N"), null, setup);
+			AppDomain d = AppDomain.CreateDomain(typeof(T).Name + " " + Guid.NewGuid().ToString("N"), null, setup);
 			Exception stop = null;
 			Thread t = new Thread(delegate()
 			{
@@ -53,7 +54,7 @@ namespace Swapper.Tests
 			t.Start();
 			t.Join();
 			Assert.IsType<InvalidOperationException>(stop);
-			return (AppInDomain)d.CreateInstanceAndUnwrap(typeof(AppInDomain).Assembly.FullName, typeof(AppInDomain).FullName);
+			return (T)d.CreateInstanceAndUnwrap(typeof(T).Assembly.FullName, typeof(T).FullName);
 		}
 
 		public void Start(string dataFolder)
@@ -84,6 +85,12 @@ namespace Swapper.Tests
 		public void Connect(int port)
 		{
 			app.serventGnutella.Connect("127.0.0.1", port);
+		}
+
+		/// <summary>Whether a connection has come through its handshake, so a Bye goes out on it.</summary>
+		public bool Active()
+		{
+			return app.serventManager.GetConnections(null).Cast<CalleLix.Swapper.P2PStack.Connection>().Any(c => c.ActiveConnection);
 		}
 
 		/// <summary>What Exit and closing the window run before the process ends.</summary>
@@ -161,12 +168,12 @@ namespace Swapper.Tests
 	[Collection("App current folder")]
 	public class StartQuitOptionsTests
 	{
-		private static string NewDataHome()
+		internal static string NewDataHome()
 		{
 			return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "swapper-home-" + Guid.NewGuid().ToString("N"))).FullName;
 		}
 
-		private static int FreePort()
+		internal static int FreePort()
 		{
 			TcpListener l = new TcpListener(IPAddress.Loopback, 0);
 			l.Start();
@@ -179,7 +186,7 @@ namespace Swapper.Tests
 		/// The data folder of a copy with the given port (0 leaves the core's settings unwritten)
 		/// and no tip of the day at start.
 		/// </summary>
-		private static string NewDataFolder(string home, int port)
+		internal static string NewDataFolder(string home, int port)
 		{
 			string data = Path.Combine(home, "Swapper");
 			Directory.CreateDirectory(Path.Combine(data, "Storage", "P2PStack"));
@@ -281,7 +288,7 @@ namespace Swapper.Tests
 			string data = NewDataFolder(NewDataHome(), FreePort());
 			TcpListener peer = new TcpListener(IPAddress.Loopback, 0);
 			peer.Start();
-			AppInDomain app = AppInDomain.Create();
+			AppInDomain app = AppInDomain.Create<AppInDomain>();
 			try
 			{
 				app.Start(data);
@@ -293,6 +300,7 @@ namespace Swapper.Tests
 					Assert.StartsWith("GNUTELLA CONNECT/0.6", ReadHead(s, app));
 					s.Send(Encoding.ASCII.GetBytes("GNUTELLA/0.6 200 OK\r\nUser-Agent: QuitTest/1.0\r\nX-Ultrapeer: True\r\n\r\n"));
 					Assert.StartsWith("GNUTELLA/0.6 200", ReadHead(s, app));
+					while (!app.Active() && sw.ElapsedMilliseconds < 40000) app.Pump();
 
 					app.Quit();
 
@@ -352,7 +360,7 @@ namespace Swapper.Tests
 			try
 			{
 				Environment.SetEnvironmentVariable("SWAPPER_CRASHREPORT_DIR", reports);
-				AppInDomain.Create().ReportFatalError(data, "crash for the report");
+				AppInDomain.Create<AppInDomain>().ReportFatalError(data, "crash for the report");
 
 				string report = Directory.GetDirectories(reports).Single();
 				string message = File.ReadAllText(Path.Combine(report, "message.txt"));
@@ -380,7 +388,7 @@ namespace Swapper.Tests
 			string data = NewDataFolder(home, 0);
 			string coreSettings = Path.Combine(data, "Storage", "P2PStack", "settings.xml");
 			int port = FreePort();
-			AppInDomain app = AppInDomain.Create();
+			AppInDomain app = AppInDomain.Create<AppInDomain>();
 			try
 			{
 				app.Start(data);

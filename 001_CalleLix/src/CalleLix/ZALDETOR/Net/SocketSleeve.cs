@@ -374,10 +374,12 @@ namespace CalleLix.ZALDETOR.Net
 		}
 
 		/// <summary>
-		/// Closes the socket. Pending and queued requests then fail; cached bytes are dropped.
+		/// Gives the writes already queued, such as a Bye, up to a second to go out, then closes
+		/// the socket. Requests still pending or queued then fail; cached bytes are dropped.
 		/// </summary>
 		public void Close()
 		{
+			for (int i = 0; i < 50 && !closed && writeEx == null && writeQ.Count > 0; i++) Thread.Sleep(20);
 			Socket s;
 			m.WaitOne();
 			try
