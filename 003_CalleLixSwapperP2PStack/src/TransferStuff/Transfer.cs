@@ -850,7 +850,7 @@ namespace CalleLix.Swapper.P2PStack.TransferStuff
 			get
 			{
 				int n = 0;
-				foreach (Span s in AllSpans) n += s.Active ? 1 : 0;
+				foreach (Hit h in Hits) n += h.ActiveSpans;
 				return n;
 			}
 		}
