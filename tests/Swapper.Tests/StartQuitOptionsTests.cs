@@ -183,7 +183,8 @@ namespace Swapper.Tests
 		}
 
 		/// <summary>
-		/// The data folder of a copy with the given port (0 leaves the core's settings unwritten)
+		/// The data folder of a copy with the given port (0 leaves the core's port unset), Connect
+		/// Automatically off, so the core sends nothing to the code's multicast group or caches,
 		/// and no tip of the day at start.
 		/// </summary>
 		internal static string NewDataFolder(string home, int port)
@@ -192,11 +193,9 @@ namespace Swapper.Tests
 			Directory.CreateDirectory(Path.Combine(data, "Storage", "P2PStack"));
 			File.WriteAllText(Path.Combine(data, "settings.xml"),
 				"<settings><var varname=\"CalleLix.Swapper.Swapper.TipOfTheDay.ShowOnStartup\">False</var></settings>");
-			if (0 != port)
-			{
-				File.WriteAllText(Path.Combine(data, "Storage", "P2PStack", "settings.xml"),
-					"<settings><var varname=\"core.PortDesired\">" + port + "</var></settings>");
-			}
+			File.WriteAllText(Path.Combine(data, "Storage", "P2PStack", "settings.xml"),
+				"<settings><var varname=\"core.AutoConnect\">False</var>"
+				+ (0 != port ? "<var varname=\"core.PortDesired\">" + port + "</var>" : "") + "</settings>");
 			return data;
 		}
 
@@ -384,7 +383,7 @@ namespace Swapper.Tests
 		{
 			string saved = Environment.CurrentDirectory;
 			string home = NewDataHome();
-			// No core settings yet: the first start's changes must be saved too.
+			// No port in the core settings yet: the first start's changes must be saved too.
 			string data = NewDataFolder(home, 0);
 			string coreSettings = Path.Combine(data, "Storage", "P2PStack", "settings.xml");
 			int port = FreePort();
