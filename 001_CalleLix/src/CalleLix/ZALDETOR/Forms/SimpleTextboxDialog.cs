@@ -247,7 +247,7 @@ namespace CalleLix.ZALDETOR.Forms {
 
 		private void labelMessage_TextChanged(object sender, System.EventArgs e)
 		{
-			using (System.Drawing.Graphics g = GUIStuff.g)
+			System.Drawing.Graphics g = GUIStuff.g;
 			{
 				// The message wraps at the panel width, and the form is resized to fit. For
 				// example, label 32 + text panel 40 + buttons 24 + padding 8 + 8 gives a client
