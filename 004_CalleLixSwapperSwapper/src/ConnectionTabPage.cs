@@ -104,6 +104,38 @@ namespace CalleLix.Swapper.Swapper
 			return cm;
 		}
 
+		/// <summary>
+		/// Rows for the manager's connections, all stamped with one tick, so rows left unstamped
+		/// belong to connections that are gone and are removed. Show Active Only keeps the
+		/// Requested and Open connections, as the status bar counts them. While paused the rows
+		/// stay as they are.
+		/// </summary>
+		protected override void PopulateAProc(GUIContainer gc, object UserData)
+		{
+			base.PopulateAProc(gc, UserData);
+			if (GUIPaused) return;
+			ArrayList colNew = null;
+			ArrayList colDirtyItems = null;
+			int tcTouch = Environment.TickCount;
+			foreach (Connection c in serventManager.GetConnections(null))
+			{
+				if (GUIShowActiveOnly && Connection.State.Requested != c.state && Connection.State.Open != c.state) continue;
+				ConnectionItem i = (ConnectionItem)Stuff.DictionaryFind(ItemUserDataMap, c, null);
+				if (null == i)
+				{
+					i = new ConnectionItem(lvc, (object[])lvc.NewRow(), c);
+					Stuff.ArrayListAdd(ref colNew, i);
+				}
+				i.SetRow(ListingItems);
+				i.tcTouch = tcTouch;
+				if (i.Dirty && i.ListView != null) Stuff.ArrayListAdd(ref colDirtyItems, i);
+			}
+			if (guicontainer.AddRemove(colNew, guicontainer.FindUntouchedItems(tcTouch), colDirtyItems))
+			{
+				ItemUserDataMap = null;
+			}
+		}
+
 		protected string GetTextFromSelectedItems(ICollection colSelected)
 		{
 			StringBuilder sb = new StringBuilder();
