@@ -672,6 +672,15 @@ namespace CalleLix.Swapper.P2PStack
       }
     }
 
+    /// <summary>
+    /// A peer is known by the port it listens on, so the host cache's entry for a peer that
+    /// connected to us matches its link and is not dialled again.
+    /// </summary>
+    public override int RemoteMachineServiceID
+    {
+      get { return MachineServiceID.IDFromAddrPort(RemoteHost.Address, RemoteConnectablePort); }
+    }
+
     public int MaxInitialQueryTTL = -1;
 
     protected RouteTable routeTableLocalLastSent = RouteTable.FullTableInstance;
@@ -681,6 +690,8 @@ namespace CalleLix.Swapper.P2PStack
     /// </summary>
     public void SendRouteTable(object sender, EventArgs e)
     {
+      // Route tables go to an ultrapeer only, from its leaves and from other ultrapeers.
+      if (Stature.UltraPeer != statureRemote) return;
       ++RouteTablesSent;
       var routes = serventGnutella.rtm.Diff(this.routeTableLocalLastSent, out this.routeTableLocalLastSent);
       foreach (Route r in routes)
