@@ -113,7 +113,7 @@ namespace CalleLix.Swapper.Swapper
 				{
 					try
 					{
-                        mimeType = ContentTypeStuff.ContentTypeFromFileName(info.Name);
+                        mimeType = info.Name.ContentTypeFromFileName();
                         // A non-breaking space keeps an empty type cell from collapsing.
                         if (mimeType == null || mimeType.Length == 0) mimeType = "&nbsp;";
 						sb.Append("<tr>");

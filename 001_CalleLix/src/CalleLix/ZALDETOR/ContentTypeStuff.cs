@@ -11,13 +11,12 @@ namespace CalleLix.ZALDETOR {
 	/// Static lookups between file extensions, MIME content types and icons, answered from the
 	/// Windows registry and cached in memory.
 	/// </summary>
-	public sealed class ContentTypeStuff {
-		private ContentTypeStuff() {}
+	public static class ContentTypeStuff {
 
 		/// <summary>
 		/// Returns "" on any failure, including a name with no extension.
 		/// </summary>
-		public static string ContentTypeFromFileName(string FileName) {
+		public static string ContentTypeFromFileName(this string FileName) {
 			try
 			{
 				return ContentTypeFromExtension(System.IO.Path.GetExtension(FileName));

@@ -16,8 +16,7 @@ namespace CalleLix.ZALDETOR
 {
 	/// <summary>
 	/// Grab-bag of small static helpers and the delegate and event types shared across the parts.
-	/// The string, collection and file helpers are in the other Stuff.*.cs parts. Some helpers are
-	/// also extension methods (x.StringHasData(), e.FlagAny(f), d.DictionaryFind(k, def)).
+	/// The string, collection and file helpers are in the other Stuff.*.cs parts.
 	/// </summary>
 	public static partial class Stuff
 	{
@@ -355,7 +354,7 @@ namespace CalleLix.ZALDETOR
 		/// <summary>
 		/// True when value has all of the bits of flags.
 		/// </summary>
-		public static bool FlagEq(this Enum value, Enum flags)
+		public static bool FlagEq(Enum value, Enum flags)
 		{
 			ulong f = FlagBits(flags);
 			return (FlagBits(value) & f) == f;
