@@ -251,7 +251,7 @@ namespace CalleLix.Swapper.Swapper
 				if(t.State == P2PStack.Interfaces.FileSourceState.Incomplete && !htAbortedTransferHashCodes.Contains(t.GetHashCode()))
 				{
 					cntActive++;
-					// Stops at the first operational transfer, because only zero versus nonzero
+					// Stops at the first incomplete transfer, because only zero versus nonzero
 					// matters here.
 					break;
 				}

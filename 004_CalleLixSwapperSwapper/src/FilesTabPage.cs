@@ -1155,8 +1155,8 @@ namespace CalleLix.Swapper.Swapper
       {
         browsableHostCount = -1;
         ppCount = -1;
-        // A file already marked for download is queued again whenever another source for it turns
-        // up. NoConcurrentDownloads is passed on these repeat requests.
+        // A file already marked for download gets each further source that turns up; HoleFill adds
+        // it only to a download still in progress.
         if (download) Download(fs, DownloadAttributes.HoleFill);
       }
 
