@@ -1,8 +1,8 @@
 // Stand-in for AxSHDocVw / SHDocVw, the Internet Explorer WebBrowser ActiveX control and its COM interop
 // types (outside code), as 004's CalleLix/ZALDETOR/Forms/Browser.cs hosts it. A renderer can't be rebuilt, so
-// AxWebBrowser is a plain control: it keeps the last address and page, shows the page as text in a read-only
-// TextBox, and raises what Browser listens to: BeforeNavigate and NavigateComplete on the DWebBrowserEvents
-// sinks advised on the connection point of GetOcx(), and NavigateError. Local files (Browser.NavigateHtml
+// AxWebBrowser is a plain control: it shows the last page as text in a read-only TextBox, and raises what
+// Browser listens to: BeforeNavigate and NavigateComplete on the DWebBrowserEvents sinks advised on the
+// connection point of GetOcx(), and NavigateError. Local files (Browser.NavigateHtml
 // writes its pages to temp files) are read at once; http:// pages (the program's own web server on
 // 127.0.0.1) are fetched with WebClient and shown when they arrive.
 using System;
@@ -68,8 +68,6 @@ namespace AxSHDocVw
 		private readonly TextBox view;
 		private readonly EventPoint events = new EventPoint();
 		private AxHost.State ocxState;
-		private string locationURL;
-		private string documentText;
 		// The http fetch in progress; a fetch that is no longer this one was stopped or overtaken.
 		private WebClient fetch;
 
@@ -89,18 +87,6 @@ namespace AxSHDocVw
 		{
 			get { return ocxState; }
 			set { ocxState = value; }
-		}
-
-		/// <summary>The address of the page shown last (also of one that failed).</summary>
-		public string LocationURL
-		{
-			get { return locationURL; }
-		}
-
-		/// <summary>The page shown last as it was read, null when it failed.</summary>
-		public string DocumentText
-		{
-			get { return documentText; }
 		}
 
 		public event DWebBrowserEvents2_NavigateErrorEventHandler NavigateError;
@@ -198,8 +184,6 @@ namespace AxSHDocVw
 
 		private void Show(string address, string page)
 		{
-			locationURL = address;
-			documentText = page;
 			view.Text = PageText(page);
 			foreach (SHDocVw.DWebBrowserEvents sink in events.Sinks)
 				sink.NavigateComplete(address);
@@ -208,8 +192,6 @@ namespace AxSHDocVw
 		// The error text is shown before the event, so a page the handlers navigate to replaces it.
 		private void Failed(string address, int status)
 		{
-			locationURL = address;
-			documentText = null;
 			view.Text = "The page " + address + " could not be shown" + (status == 0 ? "." : " (HTTP " + status + ").");
 			DWebBrowserEvents2_NavigateErrorEventHandler h = NavigateError;
 			if (h != null)

@@ -63,12 +63,17 @@ namespace Swapper.Tests
 			t.GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(o, new object[] { o, EventArgs.Empty });
 		}
 
-		/// <summary>The address and the text the home page's browser shows once it has shown a page.</summary>
+		/// <summary>
+		/// The address the home page gave its browser for the error page, and the text the browser
+		/// shows on screen once it shows a page other than its own could-not-be-shown note.
+		/// </summary>
 		public string[] HomePage()
 		{
-			Browser b = (Browser)Field(typeof(TabPageHtml), (TabPageHome)app.ActivePage.Page, "browser1");
-			Until(() => null != b.axWebBrowser.DocumentText && b.axWebBrowser.LocationURL.StartsWith("http:"), 20000);
-			return new string[] { b.axWebBrowser.LocationURL, b.axWebBrowser.DocumentText };
+			TabPageHome home = (TabPageHome)app.ActivePage.Page;
+			Control shown = ((Browser)Field(typeof(TabPageHtml), home, "browser1")).axWebBrowser.Controls.OfType<TextBox>().Single();
+			Func<string> url = () => (string)Field(typeof(TabPageHome), home, "NavigateErrorURL_p");
+			Until(() => null != url() && "" != shown.Text && !shown.Text.StartsWith("The page "), 20000);
+			return new string[] { url(), shown.Text };
 		}
 
 		/// <summary>
