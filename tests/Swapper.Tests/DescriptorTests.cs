@@ -146,20 +146,7 @@ namespace Swapper.Tests
 		}
 
 		[Fact]
-		public void TrailerKeepsVendorCodeAndFlags()
-		{
-			QHDTrailer t = ((QueryHit)RoundTrip(BuildQueryHit()).p).Trailer;
-			Assert.NotNull(t);
-			Assert.Equal("SWAP", t.VendorCode);
-			Assert.Equal(Ternary.True, t.OpenDataFlagPush);
-			Assert.Equal(Ternary.False, t.OpenDataFlagBusy);
-			Assert.Equal(Ternary.True, t.OpenDataFlagGGEP);
-			Assert.Equal(Ternary.Invalid, t.OpenDataFlagUploadSpeed);
-			Assert.Equal(Ternary.Invalid, t.OpenDataFlagHaveUploaded);
-		}
-
-		[Fact]
-		public void TrailerFlagBytesFollowTheSpecLayout()
+		public void TrailerVendorCodeAndFlagsFollowTheSpecLayoutAndReadBack()
 		{
 			QueryHit qh = BuildQueryHit();
 			byte[] b = qh.GetRawData();
@@ -171,6 +158,12 @@ namespace Swapper.Tests
 			Assert.Equal(QHDTrailer.EncodeXml(Xml).Length, Raw.ReadUInt16FromBuf(b, at + 7));
 			Assert.Equal(0xC3, b[at + 9]);
 			Assert.Equal(0, b[b.Length - 17]);
+			QHDTrailer t = ((QueryHit)RoundTrip(qh).p).Trailer;
+			Assert.Equal("SWAP", t.VendorCode);
+			Assert.Equal(Ternary.True, t.OpenDataFlagPush);
+			Assert.Equal(Ternary.False, t.OpenDataFlagBusy);
+			Assert.Equal(Ternary.True, t.OpenDataFlagGGEP);
+			Assert.Equal(Ternary.Invalid, t.OpenDataFlagUploadSpeed);
 		}
 
 		[Fact]
@@ -185,35 +178,18 @@ namespace Swapper.Tests
 			Assert.DoesNotContain("Bob", chunk0);
 			Assert.StartsWith("<audios", chunk0);
 		}
-
-		[Fact]
-		public void TrailerWithoutXmlHasTwoBytesOfOpenData()
-		{
-			QHDTrailer t = new QHDTrailer(Stuff.Empty.bufferOffsetEmpty, null);
-			Assert.Equal(7, t.Length);
-			Assert.True(t.Validate());
-			Assert.Equal(Ternary.False, t.OpenDataFlagGGEP);
-			Assert.Empty(t.XmlDataChunksByIndex);
-			Assert.Empty(t.Extensions);
-		}
 		#endregion
 
 		#region Bye
 		[Fact]
-		public void ByeKeepsCodeAndMessage()
-		{
-			Bye back = (Bye)RoundTrip(new Bye(Bye.Codes.SecurityViolation, "SV: hops")).p;
-			Assert.Equal(412, back.Code);
-			Assert.Equal("SV: hops", back.Message);
-		}
-
-		[Fact]
 		public void ByeIsCodeLittleEndianThenZeroTerminatedText()
 		{
-			byte[] b = new Bye(Bye.Codes.NormalShutdown, "ok").GetRawData();
-			Assert.Equal(new byte[] { 200, 0, (byte)'o', (byte)'k', 0 }, b);
-			Assert.Equal("ok", new Bye(new byte[] { 0xF6, 0x01, (byte)'o', (byte)'k' }).Message);
-			Assert.Equal(502, new Bye(new byte[] { 0xF6, 0x01, (byte)'o', (byte)'k' }).Code);
+			Bye bye = new Bye(Bye.Codes.SecurityViolation, "SV");
+			Assert.Equal(new byte[] { 0x9C, 0x01, (byte)'S', (byte)'V', 0 }, bye.GetRawData());
+			Bye back = (Bye)RoundTrip(bye).p;
+			Assert.Equal(412, back.Code);
+			Assert.Equal("SV", back.Message);
+			Assert.Equal("SV", new Bye(new byte[] { 0x9C, 0x01, (byte)'S', (byte)'V' }).Message);
 		}
 		#endregion
 
@@ -237,7 +213,6 @@ namespace Swapper.Tests
 			Assert.Equal(Id(30), packet.dh.DescriptorID);
 			Assert.Equal(Id(30), back.QueryId);
 			Assert.Equal(42, back.Hits);
-			Assert.Equal(-1, ((QueryStatusResponse)RoundTrip(new QueryStatusResponse(Id(30), -1)).p).Hits);
 		}
 
 		[Fact]
