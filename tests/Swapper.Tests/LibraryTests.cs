@@ -25,19 +25,16 @@ namespace Swapper.Tests
 	/// the playlist nodes' menus and the status bar's sharing icon are clicked; dialogs are answered
 	/// as they come up.
 	/// </summary>
-	public sealed class LibraryApp : MarshalByRefObject
+	public sealed class LibraryApp : AppInDomain
 	{
-		private App app;
 		private Thread gui;
 		private readonly List<string> dialogs = new List<string>();
 
-		public void Start(string dataFolder)
+		public override void Start(string dataFolder)
 		{
-			Environment.CurrentDirectory = dataFolder;
-			CalleLix.Swapper.Swapper.Starter.Instance.AppKey = "Swapper";
 			gui = new Thread(delegate()
 			{
-				app = App.Instance;
+				base.Start(dataFolder);
 				Application.Run(app);
 			});
 			gui.SetApartmentState(ApartmentState.STA);
@@ -46,7 +43,7 @@ namespace Swapper.Tests
 			if (!Until(() => null != app && app.IsHandleCreated && null != app.ActivePage)) throw new TimeoutException("the App did not start");
 		}
 
-		public void Quit()
+		public override void Quit()
 		{
 			app.BeginInvoke(new MethodInvoker(app.Quit));
 			gui.Join(10000);

@@ -18,7 +18,7 @@ namespace Swapper.Tests
 	public class QueryFilterTests
 	{
 		/// <summary>A QueryHit from 5.6.7.8:6346 holding the given results, with a plain trailer.</summary>
-		private static QueryHit Hit(params object[] nameSizePairs)
+		internal static QueryHit Hit(params object[] nameSizePairs)
 		{
 			MemoryStream results = new MemoryStream();
 			for (int i = 0; i < nameSizePairs.Length; i += 2)

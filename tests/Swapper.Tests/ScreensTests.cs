@@ -19,24 +19,8 @@ namespace Swapper.Tests
 	/// thread, which is the calling thread: every wait pumps it. Its data folder holds a free port in
 	/// the core settings, no tip of the day at start, and a picture and a sound in the shared folder.
 	/// </summary>
-	public sealed class ScreensApp : MarshalByRefObject
+	public sealed class ScreensApp : AppInDomain
 	{
-		private App app;
-
-		public void Start(string dataFolder)
-		{
-			Environment.CurrentDirectory = dataFolder;
-			CalleLix.Swapper.Swapper.Starter.Instance.AppKey = "Swapper";
-			app = App.Instance;
-			app.Show();
-			Until(() => null != app.ActivePage, 30000);
-		}
-
-		public void Quit()
-		{
-			app.Quit();
-		}
-
 		private static bool Until(Func<bool> done, int ms)
 		{
 			Stopwatch sw = Stopwatch.StartNew();

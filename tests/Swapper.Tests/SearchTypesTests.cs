@@ -3,8 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Text;
 using CalleLix.Swapper.P2PStack;
 using CalleLix.Swapper.P2PStack.Extensions;
 using CalleLix.Swapper.P2PStack.Interfaces;
@@ -34,31 +32,6 @@ namespace Swapper.Tests
 			{
 				get { return htCategoryMimeExpressions; }
 			}
-		}
-
-		/// <summary>A QueryHit from 5.6.7.8:6346 with one result of size 1000 per name.</summary>
-		private static QueryHit Hit(params string[] names)
-		{
-			MemoryStream results = new MemoryStream();
-			for (int i = 0; i < names.Length; i++)
-			{
-				byte[] r = new byte[8];
-				Raw.WriteInt32ToBuf(r, 0, i);
-				Raw.WriteInt32ToBuf(r, 4, 1000);
-				results.Write(r, 0, r.Length);
-				byte[] name = Encoding.ASCII.GetBytes(names[i]);
-				results.Write(name, 0, name.Length);
-				results.Write(new byte[2], 0, 2);
-			}
-			QHDTrailer t = new QHDTrailer(Stuff.Empty.bufferOffsetEmpty, null);
-			byte[] b = new byte[11 + results.Length + t.Length + 16];
-			b[0] = (byte)names.Length;
-			ServentGnutella.WriteGnutellaFormattedIPEndPoint(new IPEndPoint(IPAddress.Parse("5.6.7.8"), 6346), b, 3, 1);
-			results.ToArray().CopyTo(b, 11);
-			t.CopyTo(b, 11 + (int)results.Length);
-			QueryHit qh = new QueryHit(b);
-			qh.Trailer.VendorCode = "SWAP";
-			return qh;
 		}
 
 		private static Hashtable ShippedTypes()
@@ -113,7 +86,7 @@ namespace Swapper.Tests
 				List<string> kept = new List<string>();
 				qf.NewHit += delegate(object sender, QueryFilter.NewHitEventArgs e) { kept.AddRange(e.FileSources.Select(f => f.Name)); };
 				qf.Pause = false;
-				QueryHit qh = Hit(all);
+				QueryHit qh = QueryFilterTests.Hit(all.SelectMany(n => new object[] { n, 1000 }).ToArray());
 				qfl.FindMatches(SearchEngineHelpers.QuickFilter(qh.FileSourceGetter.Items, null, null), Guid.NewGuid());
 				Assert.True(type.Value.OrderBy(n => n).SequenceEqual(kept.OrderBy(n => n)), type.Key + " kept " + string.Join(", ", kept));
 			}

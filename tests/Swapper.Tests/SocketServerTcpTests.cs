@@ -15,15 +15,6 @@ namespace Swapper.Tests
 	/// </summary>
 	public class SocketServerTcpTests
 	{
-		private static int FreePort()
-		{
-			TcpListener l = new TcpListener(IPAddress.Loopback, 0);
-			l.Start();
-			int port = ((IPEndPoint)l.LocalEndpoint).Port;
-			l.Stop();
-			return port;
-		}
-
 		[Fact]
 		public void HandsAcceptedLoopbackConnectionToMatchingHandshake()
 		{
@@ -43,7 +34,7 @@ namespace Swapper.Tests
 				new SocketServerTcp.Handshake(cb, "other", true, "NOPE ", 1000, new Regex("\r\n\r\n")),
 				new SocketServerTcp.Handshake(cb, "hello", true, "HELLO ", 1000, new Regex("\r\n\r\n")),
 			};
-			using (SocketServerTcp server = new SocketServerTcp(FreePort(), handshakes, 3000, true))
+			using (SocketServerTcp server = new SocketServerTcp(StartQuitOptionsTests.FreePort(), handshakes, 3000, true))
 			using (TcpClient client = new TcpClient())
 			{
 				client.Connect(IPAddress.Loopback, server.PortActual);
@@ -83,7 +74,7 @@ namespace Swapper.Tests
 			{
 				new SocketServerTcp.Handshake(cb, null, true, "HELLO ", 1000, new Regex("\r\n\r\n")),
 			};
-			using (SocketServerTcp server = new SocketServerTcp(FreePort(), handshakes, 3000, true))
+			using (SocketServerTcp server = new SocketServerTcp(StartQuitOptionsTests.FreePort(), handshakes, 3000, true))
 			using (TcpClient client = new TcpClient())
 			{
 				client.Connect(IPAddress.Loopback, server.PortActual);

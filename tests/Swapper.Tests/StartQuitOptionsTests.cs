@@ -20,11 +20,12 @@ namespace Swapper.Tests
 	/// The program's App in an application domain of its own: App is a singleton holding its core,
 	/// so each test that starts and quits one gets a new domain. The App is started as Starter
 	/// leaves things (the data folder as current directory, AppKey set) and shown, which runs the
-	/// core; the calling thread is its GUI thread, so callers pump it while they wait.
+	/// core; the calling thread is its GUI thread, so callers pump it while they wait. The screen
+	/// and library tests' Apps are made and started through it too.
 	/// </summary>
-	public sealed class AppInDomain : MarshalByRefObject
+	public class AppInDomain : MarshalByRefObject
 	{
-		private App app;
+		protected App app;
 
 		/// <summary>
 		/// A new domain whose entry assembly is Swapper.exe, as in the program (the starter's
@@ -57,7 +58,7 @@ namespace Swapper.Tests
 			return (T)d.CreateInstanceAndUnwrap(typeof(T).Assembly.FullName, typeof(T).FullName);
 		}
 
-		public void Start(string dataFolder)
+		public virtual void Start(string dataFolder)
 		{
 			Environment.CurrentDirectory = dataFolder;
 			CalleLix.Swapper.Swapper.Starter.Instance.AppKey = "Swapper";
@@ -94,9 +95,19 @@ namespace Swapper.Tests
 		}
 
 		/// <summary>What Exit and closing the window run before the process ends.</summary>
-		public void Quit()
+		public virtual void Quit()
 		{
 			app.Quit();
+		}
+
+		/// <summary>The splash Starter shows once ProcessArgs has found these switches on the command line.</summary>
+		public string Splash(params string[] switches)
+		{
+			foreach (string key in switches)
+			{
+				CalleLix.Swapper.Swapper.Starter.Instance.ParsedCommandLineArgsValuesByKey[key] = "";
+			}
+			return CalleLix.Swapper.Swapper.Starter.Instance.SplashScreen.GetType().FullName;
 		}
 
 		/// <summary>
