@@ -19,7 +19,7 @@ namespace Swapper.Tests
 	/// thread, which is the calling thread: every wait pumps it. Its data folder holds a free port in
 	/// the core settings, no tip of the day at start, and a picture and a sound in the shared folder.
 	/// </summary>
-	public sealed class ScreensApp : MarshalByRefObject
+	public sealed partial class ScreensApp : MarshalByRefObject
 	{
 		private App app;
 

@@ -103,7 +103,8 @@ namespace CalleLix.ZALDETOR.Forms
 
 		/// <summary>
 		/// GDI text (TextRenderer) without the extra padding, so a measured size is exactly the
-		/// room that DrawText fills.
+		/// room that DrawText fills. As in DrawText, '&' marks the next letter as the mnemonic and
+		/// is not drawn; "&&" draws one '&'.
 		/// </summary>
 		public sealed class TextHelper
 		{
@@ -111,7 +112,7 @@ namespace CalleLix.ZALDETOR.Forms
 			{
 			}
 
-			private const TextFormatFlags Flags = TextFormatFlags.NoPadding | TextFormatFlags.NoPrefix;
+			private const TextFormatFlags Flags = TextFormatFlags.NoPadding;
 
 			public static Size GetTextSize(Graphics g, string text, Font font)
 			{

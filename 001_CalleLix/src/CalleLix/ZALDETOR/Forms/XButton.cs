@@ -144,6 +144,9 @@ namespace CalleLix.ZALDETOR.Forms
             // the idle look because the click ends the interaction.
             if (Style == ButtonStyle.StickyButton) Pressed = !Pressed;
             else { Pressing = Hovering = Pressed = false; }
+            // The mouse is let go before Click runs: Mono releases it only after Click returns, so
+            // an exception in Click would leave every later click going to this button.
+            Capture = false;
             PlaySound(MouseClickSound);
             base.OnClick(e);
         }
@@ -363,7 +366,7 @@ namespace CalleLix.ZALDETOR.Forms
             set { base.Text = value; Invalidate(); }
         }
 
-        bool AutoSize_p = false;
+        bool AutoSize_p = true;
         [CategoryAttribute("Layout")]
         [DefaultValue(true), BrowsableAttribute(true)]
         public bool AutoSize
