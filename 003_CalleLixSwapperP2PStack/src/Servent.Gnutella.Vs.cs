@@ -7,7 +7,7 @@ namespace CalleLix.Swapper.P2PStack {
             private Vs() {
             }
 
-            public static readonly System.Net.IPEndPoint []MulticastGnutellaEndPoints = new System.Net.IPEndPoint[] { new System.Net.IPEndPoint(System.Net.IPAddress.Parse("234.21.81.1"), 6347) };
+            public static System.Net.IPEndPoint []MulticastGnutellaEndPoints = new System.Net.IPEndPoint[] { new System.Net.IPEndPoint(System.Net.IPAddress.Parse("234.21.81.1"), 6347) };
             public static readonly System.Net.IPEndPoint BroadcastEndPoint = new System.Net.IPEndPoint(System.Net.IPAddress.Broadcast, 6347);
             /// <summary>
             /// Computed once when the class loads. Whitelisting through SendDataToAddress therefore

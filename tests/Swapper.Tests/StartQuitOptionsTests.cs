@@ -194,24 +194,26 @@ namespace Swapper.Tests
 		}
 
 		/// <summary>
-		/// The data folder of a copy with the given port (0 leaves the core's port unset), Connect
-		/// Automatically off, so the core sends nothing to the code's multicast group or caches,
-		/// and no tip of the day at start.
+		/// The data folder of a copy with the given port (0 leaves the core's port unset), no tip
+		/// of the day at start and appVars among the program's own settings. Connect Automatically
+		/// is off and the multicast group is a free port of this machine, so the core sends nothing
+		/// to the code's multicast group or caches.
 		/// </summary>
-		internal static string NewDataFolder(string home, int port)
+		internal static string NewDataFolder(string home, int port, string appVars = "")
 		{
 			string data = Path.Combine(home, "Swapper");
 			Directory.CreateDirectory(Path.Combine(data, "Storage", "P2PStack"));
 			File.WriteAllText(Path.Combine(data, "settings.xml"),
-				"<settings><var varname=\"CalleLix.Swapper.Swapper.TipOfTheDay.ShowOnStartup\">False</var></settings>");
+				"<settings><var varname=\"CalleLix.Swapper.Swapper.TipOfTheDay.ShowOnStartup\">False</var>" + appVars + "</settings>");
 			File.WriteAllText(Path.Combine(data, "Storage", "P2PStack", "settings.xml"),
 				"<settings><var varname=\"core.AutoConnect\">False</var>"
+				+ "<var varname=\"CalleLix.Swapper.P2PStack.ServentGnutella.Vs.MulticastGnutellaEndPoints\">127.0.0.1:" + FreePort() + "</var>"
 				+ (0 != port ? "<var varname=\"core.PortDesired\">" + port + "</var>" : "") + "</settings>");
 			return data;
 		}
 
 		/// <summary>Swapper.exe started under Mono as a user starts it, with its own data folder.</summary>
-		private static Process StartProgram(string home)
+		internal static Process StartProgram(string home)
 		{
 			ProcessStartInfo psi = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Swapper.exe") + "\" /m");
 			psi.UseShellExecute = false;
@@ -283,6 +285,9 @@ namespace Swapper.Tests
 						log = ReadShared(Path.Combine(data, "Logs", "Errors", "errors_0.txt"));
 					}
 					Assert.Contains("Currently accepting connections on port " + port, log);
+					// The multicast group of the settings is joined, not the code's own.
+					Assert.Contains("multicast group 127.0.0.1:", log);
+					Assert.DoesNotContain("234.21.81.1", log);
 				}
 				finally
 				{

@@ -1,4 +1,5 @@
 using System;
+using System.Net;
 using System.ComponentModel;
 using System.Globalization;
 using System.Reflection;
@@ -142,6 +143,8 @@ namespace CalleLix.ZALDETOR
 			if (null != s)
 			{
 				if (t.IsEnum) return Enum.Parse(t, s, true);
+				// Endpoints are written "host:port", a list of them comma-separated.
+				if (typeof(IPEndPoint[]) == t) return Array.ConvertAll(s.Split(','), delegate(string h) { IPEndPoint ep; WebHelpers.Host(h.Trim(), out ep); return ep; });
 				return TypeDescriptor.GetConverter(t).ConvertFromInvariantString(s);
 			}
 			return System.Convert.ChangeType(value, t, CultureInfo.InvariantCulture);
@@ -158,6 +161,7 @@ namespace CalleLix.ZALDETOR
 			if (o is string) return (string) o;
 			if (o is byte[]) return Base16.Encode((byte[]) o);
 			if (o is XmlElement) return ((XmlElement) o).OuterXml;
+			if (o is IPEndPoint[]) return string.Join(",", Array.ConvertAll((IPEndPoint[]) o, delegate(IPEndPoint ep) { return Format.Host(ep); }));
 			return TypeDescriptor.GetConverter(o.GetType()).ConvertToInvariantString(o);
 		}
 
