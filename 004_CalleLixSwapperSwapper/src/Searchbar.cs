@@ -346,7 +346,8 @@ namespace CalleLix.Swapper.Swapper {
 
       // Shadows the field on purpose so that the change test below compares old and new. With the
       // basic panel (24 high) alone this is 24; with the advanced panel (32) below it, it is 56.
-      int idealHeight = this.panelAdvanced.Visible ? panelAdvanced.Bottom : panelBasic.Bottom;
+      // Measured from the basic panel's top, so the centering offset below does not feed back.
+      int idealHeight = (this.panelAdvanced.Visible ? panelAdvanced.Bottom : panelBasic.Bottom) - panelBasic.Top;
 
       if ((Dock == DockStyle.Fill) || (Dock == DockStyle.Left) || (Dock == DockStyle.Right)) {
         panelBasic.Dock = panelAdvanced.Dock = DockStyle.None;

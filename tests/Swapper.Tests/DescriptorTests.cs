@@ -256,6 +256,16 @@ namespace Swapper.Tests
 			Assert.Equal(6348, back.Port);
 			Assert.Equal(8 + 6, back.GetRawData().Length);
 		}
+
+		[Fact]
+		public void ConnectbackRedirectUdpKeepsAddressAndTakesItsGuidFromTheHeadersId()
+		{
+			ConnectbackRedirectUdp redirect = new ConnectbackRedirectUdp(new ConnectbackUdp(6349), IPAddress.Parse("10.0.0.9"));
+			GnutellaPacketProcessor.Packet packet = RoundTrip(redirect);
+			ConnectbackRedirectUdp back = (ConnectbackRedirectUdp)packet.p;
+			Assert.Equal(new IPEndPoint(IPAddress.Parse("10.0.0.9"), 6349), back.IPEndPoint);
+			Assert.Equal(packet.dh.DescriptorID, back.Guid);
+		}
 		#endregion
 	}
 }

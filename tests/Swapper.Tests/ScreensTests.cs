@@ -132,6 +132,23 @@ namespace Swapper.Tests
 			return Columns(app.PageConnections);
 		}
 
+		/// <summary>
+		/// Clicks "Adv..." in the search bar that App puts in its title. Answers whether the advanced
+		/// fields show, how often the bar's ideal height changed, the ideal height and the title's height.
+		/// </summary>
+		public int[] OpenAdvancedSearch()
+		{
+			Searchbar bar = Page<SearchFrameTabPage>().SearchBar;
+			int changes = 0;
+			EventHandler count = delegate { changes++; };
+			bar.IdealHeightChanged += count;
+			((XButton)Field(typeof(Searchbar), bar, "buttonAdvanced")).PerformClick();
+			Until(() => false, 500);
+			bar.IdealHeightChanged -= count;
+			bool shown = ((Control)Field(typeof(Searchbar), bar, "panelAdvanced")).Visible;
+			return new int[] { shown ? 1 : 0, changes, bar.IdealHeight, app.titleControl.Height };
+		}
+
 		/// <summary>The columns of a Connections page built now, as at the next start.</summary>
 		public string[] NewConnectionsPageColumns()
 		{
@@ -143,8 +160,8 @@ namespace Swapper.Tests
 	}
 
 	/// <summary>
-	/// The screens J5 home page, J21 theater, J22 debug page and J25 column choice on one started
-	/// App; J6 tip of the day on its dialog alone.
+	/// The screens J5 home page, J12 advanced search, J21 theater, J22 debug page and J25 column choice
+	/// on one started App; J6 tip of the day on its dialog alone.
 	/// </summary>
 	[Collection("App current folder")]
 	public class ScreensTests : IClassFixture<ScreensTests.Started>
@@ -238,6 +255,15 @@ namespace Swapper.Tests
 			string decoded = started.App.DecodeInDebugPage("000102030405060708090A0B0C0D0E0F 80 07 00 0A000000\r\n0000 73776170706572 00");
 			Assert.Contains("Type=\"Query\"", decoded);
 			Assert.Contains("Criteria=\"swapper\"", decoded);
+		}
+
+		[Fact]
+		public void AdvancedSearchOpensAndTheTitleSettlesOnTheBarsHeight()
+		{
+			int[] shown = started.App.OpenAdvancedSearch();
+			Assert.Equal(1, shown[0]);
+			// Once, to the basic panel (24 high) and the advanced panel (32) below it; the title follows.
+			Assert.Equal(new int[] { 1, 56, 56 }, shown.Skip(1).ToArray());
 		}
 
 		[Fact]

@@ -407,7 +407,7 @@ namespace CalleLix.Swapper.P2PStack.VendorMessages
     private ConnectbackRedirectUdp(DescriptorHeader dh, byte[] bRaw)
       : base(bRaw)
     {
-      Guid=dh.GetRawData();
+      Guid=dh.DescriptorID;
     }
     public ConnectbackRedirectUdp(ConnectbackUdp cu, System.Net.IPAddress addr)
       : base(Id, 6)
