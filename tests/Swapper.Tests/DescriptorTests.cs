@@ -233,13 +233,14 @@ namespace Swapper.Tests
 		}
 
 		[Fact]
-		public void ConnectbackRedirectUdpKeepsAddressAndTakesItsGuidFromTheHeadersId()
+		public void ConnectbackRedirectUdpCarriesTheConnectbacksGuidInItsHeadersId()
 		{
-			ConnectbackRedirectUdp redirect = new ConnectbackRedirectUdp(new ConnectbackUdp(6349), IPAddress.Parse("10.0.0.9"));
-			GnutellaPacketProcessor.Packet packet = RoundTrip(redirect);
+			ConnectbackUdp connectback = new ConnectbackUdp(6349);
+			GnutellaPacketProcessor.Packet packet = RoundTrip(new ConnectbackRedirectUdp(connectback, IPAddress.Parse("10.0.0.9")));
 			ConnectbackRedirectUdp back = (ConnectbackRedirectUdp)packet.p;
 			Assert.Equal(new IPEndPoint(IPAddress.Parse("10.0.0.9"), 6349), back.IPEndPoint);
-			Assert.Equal(packet.dh.DescriptorID, back.Guid);
+			Assert.Equal(connectback.Guid, packet.dh.DescriptorID);
+			Assert.Equal(connectback.Guid, back.Guid);
 		}
 		#endregion
 	}

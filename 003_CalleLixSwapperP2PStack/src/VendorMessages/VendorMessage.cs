@@ -277,7 +277,7 @@ namespace CalleLix.Swapper.P2PStack.VendorMessages
     }
     public override DescriptorHeader GenerateHeader(byte[] descriptorID)
     {
-      if (descriptorID != null)
+      if (descriptorID == null)
         descriptorID = guid;
       return base.GenerateHeader(descriptorID);
     }
