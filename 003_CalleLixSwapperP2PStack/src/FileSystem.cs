@@ -678,9 +678,9 @@ namespace CalleLix.Swapper.P2PStack
     #region -= Match =-
 
     [ThreadStatic]
-    private TranslateQueryEventArgs TranslateArgs;
+    private static TranslateQueryEventArgs TranslateArgs;
     [ThreadStatic]
-    private ArrayList TempMatchCache;
+    private static ArrayList TempMatchCache;
     internal IItem[] Match(Query q)
     {
       var start = Environment.TickCount;
