@@ -489,6 +489,8 @@ namespace CalleLix.Swapper.P2PStack
             // keeping both on one port number.
             ServerTcp_p = new SocketServerTcp(PortDesired, Handshakes, 3000, true);
             ServerTcp.DOS = new SocketServerBase.DenialOfService();
+            // The loaded setting reached no server yet; it is handed on to the one just created.
+            AcceptIncomingAffinity = AcceptIncomingAffinity_p;
             // Falls back to the desired port when TCP got no port (PortActual 0).
             ServerUdp_p = new SocketServerUdp(ServerTcp.PortActual > 0 ? ServerTcp.PortActual : PortDesired, true);
             ServerUdp.DOS = new SocketServerBase.DenialOfService();

@@ -2,8 +2,10 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using CalleLix.Swapper.P2PStack;
@@ -142,6 +144,64 @@ namespace Swapper.Tests
 				{
 					if (!up.HasExited) up.Kill();
 					Environment.CurrentDirectory = saved;
+				}
+			}
+		}
+
+		/// <summary>
+		/// What a host at from gets from GET / on the port: the answer's first line, or "" when the
+		/// connection is closed unanswered.
+		/// </summary>
+		private static string FirstLineFrom(IPAddress from, int port)
+		{
+			using (TcpClient c = new TcpClient(new IPEndPoint(from, 0)))
+			{
+				c.Connect(IPAddress.Loopback, port);
+				c.ReceiveTimeout = 10000;
+				byte[] request = Encoding.ASCII.GetBytes("GET / HTTP/1.0\r\nAccept: text/html\r\n\r\n");
+				try
+				{
+					c.GetStream().Write(request, 0, request.Length);
+					return new StreamReader(c.GetStream()).ReadLine() ?? "";
+				}
+				catch (IOException)
+				{
+					return "";
+				}
+			}
+		}
+
+		[Fact]
+		public void AcceptIncomingNeverSavedInTheSettingsTurnsAwayOtherHostsFromTheStart()
+		{
+			string home = StartQuitOptionsTests.NewDataHome();
+			int port = StartQuitOptionsTests.FreePort();
+			string settings = Path.Combine(StartQuitOptionsTests.NewDataFolder(home, port), "Storage", "P2PStack", "settings.xml");
+			File.WriteAllText(settings, File.ReadAllText(settings).Replace("</settings>", "<var varname=\"core.AcceptIncomingAffinity\">Never</var></settings>"));
+			using (Process p = StartQuitOptionsTests.StartProgram(home))
+			{
+				try
+				{
+					string local = "";
+					Stopwatch sw = Stopwatch.StartNew();
+					while (!local.StartsWith("HTTP/1.1 200") && sw.ElapsedMilliseconds < 60000 && !p.HasExited)
+					{
+						Thread.Sleep(500);
+						try
+						{
+							local = FirstLineFrom(IPAddress.Loopback, port);
+						}
+						catch (SocketException)
+						{
+						}
+					}
+					Assert.StartsWith("HTTP/1.1 200", local);
+					// 127.0.0.2 is not this host's own address, so the server takes it for another host.
+					Assert.Equal("", FirstLineFrom(IPAddress.Parse("127.0.0.2"), port));
+				}
+				finally
+				{
+					if (!p.HasExited) p.Kill();
 				}
 			}
 		}
