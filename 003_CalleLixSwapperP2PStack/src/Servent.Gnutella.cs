@@ -1124,10 +1124,11 @@ namespace CalleLix.Swapper.P2PStack {
             }
             q.ReturnIncomingAddress = IsMulticast;
             if (ServentGnutella.Vs.ThrowAwayRepeatedQueries) {
-                // The dedup key is the URN, else the criteria text, else empty. All queries with
-                // neither share one key, so only the first per cycle passes.
+                // The dedup key is the URN of a URN query, else the criteria text, else empty; a
+                // URN filter such as "urn:sha1:", which keyword queries carry, is no key. All
+                // queries with neither share one key, so only the first per cycle passes.
                 string key = q.Urn;
-                if (key == null) {
+                if (key == null || q.URN.IsFilter) {
                     key = q.Criteria;
                 }
                 if (key == null) {

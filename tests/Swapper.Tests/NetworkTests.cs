@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -9,6 +10,7 @@ using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using CalleLix.Swapper.P2PStack;
+using CalleLix.Swapper.P2PStack.Extensions;
 using CalleLix.Swapper.Swapper;
 using CalleLix.ZALDETOR.Forms;
 using Xunit;
@@ -81,6 +83,38 @@ namespace Swapper.Tests
 			return !Listing().Items.Cast<ListViewItem>().Any(row);
 		}
 
+		/// <summary>
+		/// A search typed into the search bar, started as SearchFrameTabPage.Search starts it but
+		/// below its prompt to turn Connect Automatically on, which a leaf of one ultrapeer always
+		/// gets (an ultrapeer weighs 1.5 of the 2 that count as well connected). Its page opens.
+		/// </summary>
+		public void Search(string criteria)
+		{
+			ArrayList extensions = new ArrayList();
+			extensions.Add(ExtensionLegacy.Create(Query.Vs.urnFilterDefaultOut));
+			typeof(SearchFrameTabPage).GetMethod("Search2", BindingFlags.NonPublic | BindingFlags.Instance)
+				.Invoke(app.PageSearches, new object[] { null, extensions, criteria, true, 0L, long.MaxValue, null, null });
+			searches[criteria] = app.ActivePage;
+		}
+
+		private readonly Hashtable searches = new Hashtable();
+
+		private ListView SearchListing(string criteria)
+		{
+			app.ActivePage = (IGetPage)searches[criteria];
+			return (ListView)typeof(TabPageListing).GetField("listView", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(app.ActivePage.Page);
+		}
+
+		/// <summary>The names the search's page lists once name is among them (or ms have passed).</summary>
+		public string[] Hits(string criteria, string name, int ms)
+		{
+			ListView list = SearchListing(criteria);
+			Func<string[]> names = () => list.Items.Cast<ListViewItem>().Select(i => i.Text).ToArray();
+			Stopwatch sw = Stopwatch.StartNew();
+			while (!names().Contains(name) && sw.ElapsedMilliseconds < ms) Pump();
+			return names();
+		}
+
 		/// <summary>Pumps the App's GUI for the given time.</summary>
 		public void Wait(int ms)
 		{
@@ -89,55 +123,122 @@ namespace Swapper.Tests
 		}
 	}
 
-	/// <summary>J9 join the network and J11 be a Gnutella node, between two copies on 127.0.0.1.</summary>
+	/// <summary>
+	/// J9 join the network, J11 be a Gnutella node and J12/J13 search, between copies on 127.0.0.1.
+	/// </summary>
 	[Collection("App current folder")]
 	public class NetworkTests
 	{
+		/// <summary>
+		/// An ultrapeer copy started from its settings (coreVars among its core settings) that
+		/// shares the named files; answers once it listens on its port.
+		/// </summary>
+		private static Process StartUltrapeer(int port, string coreVars, params string[] shared)
+		{
+			string home = StartQuitOptionsTests.NewDataHome();
+			string data = StartQuitOptionsTests.NewDataFolder(home, port, "<var varname=\"app.serventGnutella.UltraPeerAffinity\">Always</var>", coreVars);
+			Directory.CreateDirectory(Path.Combine(data, "Transfers", "Datafiles"));
+			foreach (string name in shared) File.WriteAllText(Path.Combine(data, "Transfers", "Datafiles", name), name);
+			Process up = StartQuitOptionsTests.StartProgram(home);
+			Stopwatch sw = Stopwatch.StartNew();
+			bool listening = false;
+			while (!listening && sw.ElapsedMilliseconds < 60000 && !up.HasExited)
+			{
+				Thread.Sleep(500);
+				try
+				{
+					using (TcpClient c = new TcpClient("127.0.0.1", port)) listening = true;
+				}
+				catch (SocketException)
+				{
+				}
+			}
+			if (!listening) up.Kill();
+			Assert.True(listening, "the ultrapeer does not listen");
+			return up;
+		}
+
+		/// <summary>The row the Connections page shows for an active link to the port.</summary>
+		private static string Link(int port)
+		{
+			return ":" + port + " " + Connection.Type.Gnutella + "/" + Connection.Origin.Out + " " + Connection.State.Active;
+		}
+
+		/// <summary>Connect to host... to the ultrapeer on the port, until the link is active.</summary>
+		private static void Join(NetworkApp leaf, int upPort)
+		{
+			Assert.True(leaf.ConnectToHost("127.0.0.1:" + upPort));
+			Assert.Contains(leaf.RowsOnceListed(Link(upPort), 30000), r => r.Contains(Link(upPort)));
+		}
+
+		/// <summary>
+		/// Two hosts of the internet reach the copy on the port, which makes it IncomingTcpVerified
+		/// (not firewalled): 127.0.0.2 is not this host's own address, so the server counts it as
+		/// the internet.
+		/// </summary>
+		private static void ReachFromTheInternet(int port)
+		{
+			FirstLineFrom(IPAddress.Parse("127.0.0.2"), port);
+			FirstLineFrom(IPAddress.Parse("127.0.0.2"), port);
+		}
+
 		[Fact]
 		public void ALeafJoinsAnUltrapeerByConnectToHostAndStaysListedUntilDisconnected()
 		{
 			string saved = Environment.CurrentDirectory;
-			string upHome = StartQuitOptionsTests.NewDataHome();
 			int upPort = StartQuitOptionsTests.FreePort();
-			string upData = StartQuitOptionsTests.NewDataFolder(upHome, upPort, "<var varname=\"app.serventGnutella.UltraPeerAffinity\">Always</var>");
-			// A shared file gives the ultrapeer a route table.
-			Directory.CreateDirectory(Path.Combine(upData, "Transfers", "Datafiles"));
-			File.WriteAllText(Path.Combine(upData, "Transfers", "Datafiles", "shared.txt"), "shared by the ultrapeer");
 			string data = StartQuitOptionsTests.NewDataFolder(StartQuitOptionsTests.NewDataHome(), StartQuitOptionsTests.FreePort());
-			string host = "127.0.0.1:" + upPort;
-			// The connection's port, type and state as the page shows them.
-			string link = ":" + upPort + " " + Connection.Type.Gnutella + "/" + Connection.Origin.Out + " " + Connection.State.Active;
-			using (Process up = StartQuitOptionsTests.StartProgram(upHome))
+			// A shared file gives the ultrapeer a route table.
+			using (Process up = StartUltrapeer(upPort, "", "shared.txt"))
 			{
 				try
 				{
-					Stopwatch sw = Stopwatch.StartNew();
-					bool listening = false;
-					while (!listening && sw.ElapsedMilliseconds < 60000 && !up.HasExited)
-					{
-						Thread.Sleep(500);
-						try
-						{
-							using (TcpClient c = new TcpClient("127.0.0.1", upPort)) listening = true;
-						}
-						catch (SocketException)
-						{
-						}
-					}
-					Assert.True(listening, "the ultrapeer does not listen");
-
 					NetworkApp leaf = AppInDomain.Create<NetworkApp>();
 					leaf.Start(data);
-					Assert.True(leaf.ConnectToHost(host));
-					Assert.Contains(leaf.RowsOnceListed(link, 30000), r => r.Contains(link));
+					Join(leaf, upPort);
 					// The ultrapeer's route table goes out about 16 s after the handshake at the
 					// latest; a leaf that is sent one says Bye.
 					leaf.Wait(25000);
-					Assert.Contains(leaf.RowsOnceListed(link, 0), r => r.Contains(link));
+					Assert.Contains(leaf.RowsOnceListed(Link(upPort), 0), r => r.Contains(Link(upPort)));
 					// The dialog opens again; the host already connected is not dialled twice.
-					Assert.True(leaf.ConnectToHost(host));
-					Assert.Single(leaf.RowsOnceListed(link, 2000), r => r.Contains(":" + upPort + " "));
+					Assert.True(leaf.ConnectToHost("127.0.0.1:" + upPort));
+					Assert.Single(leaf.RowsOnceListed(Link(upPort), 2000), r => r.Contains(":" + upPort + " "));
 					Assert.True(leaf.Disconnect(upPort, 10000), "the link is still listed after Disconnect");
+					leaf.Quit();
+				}
+				finally
+				{
+					if (!up.HasExited) up.Kill();
+					Environment.CurrentDirectory = saved;
+				}
+			}
+		}
+
+		[Fact]
+		public void TwoSearchesOfALeafInARowEachListTheUltrapeersHit()
+		{
+			string saved = Environment.CurrentDirectory;
+			int upPort = StartQuitOptionsTests.FreePort();
+			int port = StartQuitOptionsTests.FreePort();
+			string data = StartQuitOptionsTests.NewDataFolder(StartQuitOptionsTests.NewDataHome(), port);
+			// An ultrapeer that only takes connections never learns its address from its peers; its
+			// hits would say 0.0.0.0, which the leaf drops as banned.
+			using (Process up = StartUltrapeer(upPort, "<var varname=\"core.AddressSetting\">Manual</var><var varname=\"core.AddressByManualConfigurationString\">127.0.0.1</var>", "apple pie.txt", "banana bread.txt"))
+			{
+				try
+				{
+					NetworkApp leaf = AppInDomain.Create<NetworkApp>();
+					leaf.Start(data);
+					Join(leaf, upPort);
+					// A firewalled leaf's queries go unanswered by a firewalled ultrapeer, and its
+					// searches drop hits from non-routeable addresses.
+					ReachFromTheInternet(port);
+					// Both queries reach the ultrapeer well within one of its cycles of repeated
+					// query checks.
+					leaf.Search("apple");
+					leaf.Search("banana");
+					Assert.Contains("apple pie.txt", leaf.Hits("apple", "apple pie.txt", 20000));
+					Assert.Contains("banana bread.txt", leaf.Hits("banana", "banana bread.txt", 20000));
 					leaf.Quit();
 				}
 				finally
@@ -176,8 +277,7 @@ namespace Swapper.Tests
 		{
 			string home = StartQuitOptionsTests.NewDataHome();
 			int port = StartQuitOptionsTests.FreePort();
-			string settings = Path.Combine(StartQuitOptionsTests.NewDataFolder(home, port), "Storage", "P2PStack", "settings.xml");
-			File.WriteAllText(settings, File.ReadAllText(settings).Replace("</settings>", "<var varname=\"core.AcceptIncomingAffinity\">Never</var></settings>"));
+			StartQuitOptionsTests.NewDataFolder(home, port, "", "<var varname=\"core.AcceptIncomingAffinity\">Never</var>");
 			using (Process p = StartQuitOptionsTests.StartProgram(home))
 			{
 				try

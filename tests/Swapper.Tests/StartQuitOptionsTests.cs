@@ -195,11 +195,11 @@ namespace Swapper.Tests
 
 		/// <summary>
 		/// The data folder of a copy with the given port (0 leaves the core's port unset), no tip
-		/// of the day at start and appVars among the program's own settings. Connect Automatically
-		/// is off and the multicast group is a free port of this machine, so the core sends nothing
-		/// to the code's multicast group or caches.
+		/// of the day at start, appVars among the program's own settings and coreVars among the
+		/// core's. Connect Automatically is off and the multicast group is a free port of this
+		/// machine, so the core sends nothing to the code's multicast group or caches.
 		/// </summary>
-		internal static string NewDataFolder(string home, int port, string appVars = "")
+		internal static string NewDataFolder(string home, int port, string appVars = "", string coreVars = "")
 		{
 			string data = Path.Combine(home, "Swapper");
 			Directory.CreateDirectory(Path.Combine(data, "Storage", "P2PStack"));
@@ -208,7 +208,7 @@ namespace Swapper.Tests
 			File.WriteAllText(Path.Combine(data, "Storage", "P2PStack", "settings.xml"),
 				"<settings><var varname=\"core.AutoConnect\">False</var>"
 				+ "<var varname=\"CalleLix.Swapper.P2PStack.ServentGnutella.Vs.MulticastGnutellaEndPoints\">127.0.0.1:" + FreePort() + "</var>"
-				+ (0 != port ? "<var varname=\"core.PortDesired\">" + port + "</var>" : "") + "</settings>");
+				+ (0 != port ? "<var varname=\"core.PortDesired\">" + port + "</var>" : "") + coreVars + "</settings>");
 			return data;
 		}
 
