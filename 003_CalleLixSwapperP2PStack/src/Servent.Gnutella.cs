@@ -988,7 +988,9 @@ namespace CalleLix.Swapper.P2PStack {
 
         /// <summary>
         /// With FixupAddr set and no verified incoming TCP, the hit asks for push and gives the
-        /// zero address instead of our unreachable one.
+        /// zero address instead of our unreachable one. Without it, a copy that accepts no incoming
+        /// connections asks for push but keeps its address, as a hit from 0.0.0.0 is dropped as
+        /// banned.
         /// </summary>
         public void InitTrailer(QueryHit qh, bool FixupAddr) {
             QHDTrailer t = qh.Trailer;
@@ -1001,6 +1003,8 @@ namespace CalleLix.Swapper.P2PStack {
                     t.OpenDataFlagPush = Ternary.True;
                     qh.IPEndPoint = Stuff.Empty.ipEndPointZero;
                 }
+            } else if (AlwaysNever.Always != serventManager.AcceptIncomingAffinity) {
+                t.OpenDataFlagPush = Ternary.True;
             }
             qh.Speed = serventManager.SpeedUpload;
             // Flags upload speed as measured only after more than 128 KB have been transferred.

@@ -11,6 +11,7 @@ using System.Threading;
 using System.Windows.Forms;
 using CalleLix.Swapper.P2PStack;
 using CalleLix.Swapper.P2PStack.Extensions;
+using CalleLix.Swapper.P2PStack.Interfaces;
 using CalleLix.Swapper.Swapper;
 using CalleLix.ZALDETOR.Forms;
 using Xunit;
@@ -115,6 +116,23 @@ namespace Swapper.Tests
 			return names();
 		}
 
+		/// <summary>The addresses the search's hit of that name is fetched from, as its row's source gives them.</summary>
+		public string[] UrlsOfHit(string criteria, string name)
+		{
+			ListViewContainer.Item row = (ListViewContainer.Item)SearchListing(criteria).Items.Cast<ListViewItem>().Single(i => name == i.Text);
+			return ((IFileSource)row.UserData).Urls;
+		}
+
+		/// <summary>
+		/// Hits keep the push flag their sender gave them: the search filter's rewrite of hits from
+		/// non-routeable addresses (all of 127/8) into push hits is off, as hits between hosts on
+		/// routeable addresses never meet it.
+		/// </summary>
+		public void KeepPushFlagAsSent()
+		{
+			SearchTabPage2.Vs.RewriteNonRouteableNonPushHits = false;
+		}
+
 		/// <summary>Pumps the App's GUI for the given time.</summary>
 		public void Wait(int ms)
 		{
@@ -124,7 +142,8 @@ namespace Swapper.Tests
 	}
 
 	/// <summary>
-	/// J9 join the network, J11 be a Gnutella node and J12/J13 search, between copies on 127.0.0.1.
+	/// J9 join the network, J11 be a Gnutella node, J12/J13 search and J19 push, between copies on
+	/// 127.0.0.1.
 	/// </summary>
 	[Collection("App current folder")]
 	public class NetworkTests
@@ -240,6 +259,48 @@ namespace Swapper.Tests
 					Assert.Contains("apple pie.txt", leaf.Hits("apple", "apple pie.txt", 20000));
 					Assert.Contains("banana bread.txt", leaf.Hits("banana", "banana bread.txt", 20000));
 					leaf.Quit();
+				}
+				finally
+				{
+					if (!up.HasExited) up.Kill();
+					Environment.CurrentDirectory = saved;
+				}
+			}
+		}
+
+		[Fact]
+		public void AHitOfACopyThatAcceptsNoIncomingConnectionsSaysPushThroughItsUltrapeer()
+		{
+			string saved = Environment.CurrentDirectory;
+			int upPort = StartQuitOptionsTests.FreePort();
+			string neverData = StartQuitOptionsTests.NewDataFolder(StartQuitOptionsTests.NewDataHome(), StartQuitOptionsTests.FreePort(), "", "<var varname=\"core.AcceptIncomingAffinity\">Never</var>");
+			Directory.CreateDirectory(Path.Combine(neverData, "Transfers", "Datafiles"));
+			File.WriteAllText(Path.Combine(neverData, "Transfers", "Datafiles", "pushed song.mp3"), "pushed song");
+			int port = StartQuitOptionsTests.FreePort();
+			string data = StartQuitOptionsTests.NewDataFolder(StartQuitOptionsTests.NewDataHome(), port);
+			using (Process up = StartUltrapeer(upPort, ""))
+			{
+				try
+				{
+					// Only an ultrapeer that is not firewalled acts as push proxy for its leaves.
+					ReachFromTheInternet(upPort);
+					NetworkApp never = AppInDomain.Create<NetworkApp>();
+					never.Start(neverData);
+					Join(never, upPort);
+					NetworkApp leaf = AppInDomain.Create<NetworkApp>();
+					leaf.Start(data);
+					Join(leaf, upPort);
+					// A firewalled searcher gets no answer from a firewalled copy.
+					ReachFromTheInternet(port);
+					leaf.KeepPushFlagAsSent();
+					leaf.Search("pushed");
+					Assert.Contains("pushed song.mp3", leaf.Hits("pushed", "pushed song.mp3", 20000));
+					// The hit says push, so it is fetched through the ultrapeer's push proxy and a GIV.
+					// (Two Apps in one process run too many threads for the download throttle, so the
+					// route is checked, not the download.)
+					Assert.Contains(leaf.UrlsOfHit("pushed", "pushed song.mp3"), u => u.Contains("127.0.0.1:" + upPort));
+					leaf.Quit();
+					never.Quit();
 				}
 				finally
 				{
