@@ -200,10 +200,11 @@ namespace CalleLix.Swapper.Swapper
 						}
 						else
 						{
-							CalleLix.ZALDETOR.Feedback.MessageBeep(CalleLix.ZALDETOR.Feedback.MessageBeepType.Default);
+							System.Media.SystemSounds.Beep.Play();
 						}
 					}
-					if(Vs.FlashOnDownloadComplete)
+					// FlashWindow is a Windows call; elsewhere the window is not flashed.
+					if(Vs.FlashOnDownloadComplete && Environment.OSVersion.Platform != PlatformID.Unix)
 					{
 						CalleLix.ZALDETOR.Feedback.FlashWindow(App.Instance, false);
 					}

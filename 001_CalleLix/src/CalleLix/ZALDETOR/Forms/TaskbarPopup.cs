@@ -13,9 +13,9 @@ namespace CalleLix.ZALDETOR.Forms
         /// </summary>
         public class Vs
         {
-            public static TimeSpan DefaultTimeToShow;
-            public static TimeSpan DefaultTimeToStay;
-            public static TimeSpan DefaultTimeToHide;
+            public static TimeSpan DefaultTimeToShow = TimeSpan.FromMilliseconds(500);
+            public static TimeSpan DefaultTimeToStay = TimeSpan.FromSeconds(5);
+            public static TimeSpan DefaultTimeToHide = TimeSpan.FromMilliseconds(500);
         }
 
         public enum States

@@ -1,0 +1,220 @@
+using System;
+using System.Collections;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Windows.Forms;
+using CalleLix.Swapper.P2PStack;
+using CalleLix.Swapper.Swapper;
+using CalleLix.ZALDETOR.Forms;
+using Xunit;
+
+namespace Swapper.Tests
+{
+	/// <summary>
+	/// A started App whose user works the Downloads page: "Download URL..." from its context menu,
+	/// and the popup a finished download brings.
+	/// </summary>
+	public sealed class DownloadsApp : AppInDomain
+	{
+		/// <summary>"Download URL..." from the Downloads page: the user types the url and presses OK.</summary>
+		public void DownloadUrl(string url)
+		{
+			app.ActivePage = app.igpDownloads;
+			using (System.Windows.Forms.Timer user = new System.Windows.Forms.Timer())
+			{
+				user.Interval = 100;
+				user.Tick += delegate
+				{
+					SimpleTextboxDialog ask = Application.OpenForms.OfType<SimpleTextboxDialog>().FirstOrDefault();
+					if (null == ask) return;
+					user.Stop();
+					ask.textBox.Text = url;
+					((Button)ask.Controls.Find("buttonOk", true).Single()).PerformClick();
+				};
+				user.Start();
+				ContextMenu cm = (ContextMenu)typeof(DownloadsTabPage).GetMethod("CreateContextMenu", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(app.PageDownloads, null);
+				cm.MenuItems.Cast<MenuItem>().Single(m => "Download URL..." == m.Text).PerformClick();
+			}
+		}
+
+		/// <summary>
+		/// The bytes of the named file in the completed files folder once it is there (or null
+		/// after ms). Meanwhile the downloads watermark's pass runs each second as its thread runs
+		/// it, less its count of the process's threads: the test process still holds the threads
+		/// of the Apps started before this one, past the 56 at which the pass starts no download.
+		/// </summary>
+		public byte[] Arrived(string name, int ms)
+		{
+			string path = Path.Combine(app.serventManager.fs.PathComplete, name);
+			MethodInfo todos = typeof(ServentDownloads).GetMethod("FindBestTodos", BindingFlags.NonPublic | BindingFlags.Instance);
+			MethodInfo connect = typeof(ServentDownloads).GetMethod("ConnectToDownload", BindingFlags.NonPublic | BindingFlags.Instance);
+			Stopwatch sw = Stopwatch.StartNew();
+			for (long pass = 0; !File.Exists(path) && sw.ElapsedMilliseconds < ms; Pump())
+			{
+				if (sw.ElapsedMilliseconds < pass) continue;
+				pass = sw.ElapsedMilliseconds + 1000;
+				foreach (object todo in (IList)todos.Invoke(app.serventDownloads, new object[] { null }))
+				{
+					connect.Invoke(app.serventDownloads, new object[] { Field(todo, "t"), Field(todo, "hit"), null });
+				}
+			}
+			return File.Exists(path) ? File.ReadAllBytes(path) : null;
+		}
+
+		private static object Field(object o, string name)
+		{
+			return o.GetType().GetField(name).GetValue(o);
+		}
+
+		/// <summary>
+		/// Waits up to ms for the "Download Complete" popup that names the file; answers whether it
+		/// showed and whether it was still shown two seconds later, while the user reads it.
+		/// </summary>
+		public bool[] CompletionPopup(string name, int ms)
+		{
+			Func<Form> popup = () => Application.OpenForms.OfType<MsnStyleWindow>().FirstOrDefault(f => f.Visible && ContainsText(f, name));
+			Stopwatch sw = Stopwatch.StartNew();
+			while (null == popup() && sw.ElapsedMilliseconds < ms) Pump();
+			bool shown = null != popup();
+			sw.Restart();
+			while (sw.ElapsedMilliseconds < 2000) Pump();
+			return new bool[] { shown, null != popup() };
+		}
+
+		private static bool ContainsText(Control c, string text)
+		{
+			return c.Text.Contains(text) || c.Controls.Cast<Control>().Any(s => ContainsText(s, text));
+		}
+	}
+
+	/// <summary>
+	/// An HTTP source on 127.0.0.1 that serves one file for any path, with ranges; given a user and
+	/// password it answers 401 with a Basic challenge to requests without them.
+	/// </summary>
+	internal sealed class HttpSource : IDisposable
+	{
+		private readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+		private readonly byte[] file;
+		private readonly string token;
+		public int Unauthorized;
+
+		public HttpSource(byte[] file, string user, string pass)
+		{
+			this.file = file;
+			token = null == user ? null : Convert.ToBase64String(Encoding.ASCII.GetBytes(user + ":" + pass));
+			listener.Start();
+			Thread t = new Thread(Serve);
+			t.IsBackground = true;
+			t.Start();
+		}
+
+		public int Port
+		{
+			get { return ((IPEndPoint)listener.LocalEndpoint).Port; }
+		}
+
+		private void Serve()
+		{
+			try
+			{
+				while (true)
+				{
+					using (TcpClient c = listener.AcceptTcpClient())
+					{
+						NetworkStream s = c.GetStream();
+						StringBuilder head = new StringBuilder();
+						while (!head.ToString().EndsWith("\r\n\r\n"))
+						{
+							int b = s.ReadByte();
+							if (b < 0) break;
+							head.Append((char)b);
+						}
+						Match auth = Regex.Match(head.ToString(), @"\r\nAuthorization: *\w+ +(\S+)", RegexOptions.IgnoreCase);
+						Match range = Regex.Match(head.ToString(), @"\r\nRange: *bytes=(\d+)-(\d*)", RegexOptions.IgnoreCase);
+						byte[] answer;
+						if (null != token && (!auth.Success || token != auth.Groups[1].Value))
+						{
+							Unauthorized++;
+							answer = Encoding.ASCII.GetBytes("HTTP/1.1 401 Unauthorized\r\nWWW-Authenticate: Basic realm=\"files\"\r\nContent-Length: 0\r\nConnection: close\r\n\r\n");
+						}
+						else
+						{
+							int from = range.Success ? int.Parse(range.Groups[1].Value) : 0;
+							int to = range.Success && "" != range.Groups[2].Value ? int.Parse(range.Groups[2].Value) : file.Length - 1;
+							string h = (range.Success ? "HTTP/1.1 206 Partial Content\r\nContent-Range: bytes " + from + "-" + to + "/" + file.Length + "\r\n" : "HTTP/1.1 200 OK\r\n")
+								+ "Content-Type: application/octet-stream\r\nContent-Length: " + (to - from + 1) + "\r\nConnection: close\r\n\r\n";
+							answer = Encoding.ASCII.GetBytes(h).Concat(file.Skip(from).Take(to - from + 1)).ToArray();
+						}
+						s.Write(answer, 0, answer.Length);
+					}
+				}
+			}
+			catch (Exception)
+			{
+			}
+		}
+
+		public void Dispose()
+		{
+			listener.Stop();
+		}
+	}
+
+	/// <summary>J14 downloads on the Downloads page, each from an HTTP source on 127.0.0.1.</summary>
+	[Collection("App current folder")]
+	public class DownloadsTests : IClassFixture<DownloadsTests.Started>
+	{
+		public sealed class Started : IDisposable
+		{
+			public readonly DownloadsApp App;
+			private readonly string saved = Environment.CurrentDirectory;
+
+			public Started()
+			{
+				App = AppInDomain.Create<DownloadsApp>();
+				App.Start(StartQuitOptionsTests.NewDataFolder(StartQuitOptionsTests.NewDataHome(), StartQuitOptionsTests.FreePort()));
+			}
+
+			public void Dispose()
+			{
+				App.Quit();
+				Environment.CurrentDirectory = saved;
+			}
+		}
+
+		private readonly Started started;
+
+		public DownloadsTests(Started started)
+		{
+			this.started = started;
+		}
+
+		private static byte[] Bytes(int seed, int length)
+		{
+			byte[] b = new byte[length];
+			new Random(seed).NextBytes(b);
+			return b;
+		}
+
+		[Fact]
+		public void AFinishedDownloadURLArrivesAndItsPopupStaysForTheUserToRead()
+		{
+			byte[] file = Bytes(1, 50000);
+			using (HttpSource source = new HttpSource(file, null, null))
+			{
+				started.App.DownloadUrl("http://127.0.0.1:" + source.Port + "/popup.bin");
+				Assert.Equal(file, started.App.Arrived("popup.bin", 30000));
+				bool[] popup = started.App.CompletionPopup("popup.bin", 5000);
+				Assert.True(popup[0], "no Download Complete popup");
+				Assert.True(popup[1], "the popup was gone within two seconds");
+			}
+		}
+	}
+}
