@@ -532,7 +532,12 @@ namespace CalleLix.Swapper.P2PStack
           InitiateRequest();
         }
         else
+        {
           Close("Will retry, now that we have gotten credentials");
+          // The 401 already closed it with the normal retry delay, which RetryTimeout cannot
+          // lower, so the source is made due now.
+          hit.tcEarliestPossibleRetryAttempt = Environment.TickCount;
+        }
       }
     }
     #endregion

@@ -19,7 +19,7 @@ namespace Swapper.Tests
 {
 	/// <summary>
 	/// A started App whose user works the Downloads page: "Download URL..." from its context menu,
-	/// and the popup a finished download brings.
+	/// the popup a finished download brings, and the dialog a source that wants a password brings.
 	/// </summary>
 	public sealed class DownloadsApp : AppInDomain
 	{
@@ -91,6 +91,38 @@ namespace Swapper.Tests
 		private static bool ContainsText(Control c, string text)
 		{
 			return c.Text.Contains(text) || c.Controls.Cast<Control>().Any(s => ContainsText(s, text));
+		}
+
+		/// <summary>
+		/// From now on answers the first password dialog, on the thread that shows it, with the user
+		/// and password and OK; Asked tells whether it came.
+		/// </summary>
+		public void AnswerPasswordDialog(string user, string pass)
+		{
+			System.Windows.Forms.Timer t = new System.Windows.Forms.Timer();
+			t.Interval = 100;
+			t.Tick += delegate
+			{
+				UserPass ask = Application.OpenForms.OfType<UserPass>().FirstOrDefault(f => f.Visible);
+				if (null == ask) return;
+				t.Stop();
+				asked = true;
+				ask.BeginInvoke((MethodInvoker)delegate
+				{
+					FieldInfo[] fields = typeof(UserPass).GetFields(BindingFlags.NonPublic | BindingFlags.Instance);
+					((Control)fields.Single(f => "comboBoxUser" == f.Name).GetValue(ask)).Text = user;
+					((Control)fields.Single(f => "textBoxPass" == f.Name).GetValue(ask)).Text = pass;
+					((Button)fields.Single(f => "buttonOK" == f.Name).GetValue(ask)).PerformClick();
+				});
+			};
+			t.Start();
+		}
+
+		private bool asked;
+
+		public bool Asked
+		{
+			get { return asked; }
 		}
 	}
 
@@ -214,6 +246,20 @@ namespace Swapper.Tests
 				bool[] popup = started.App.CompletionPopup("popup.bin", 5000);
 				Assert.True(popup[0], "no Download Complete popup");
 				Assert.True(popup[1], "the popup was gone within two seconds");
+			}
+		}
+
+		[Fact]
+		public void ASourceThatAnswers401AsksForAPasswordAndTheDownloadGoesOnWithIt()
+		{
+			byte[] file = Bytes(2, 40000);
+			using (HttpSource source = new HttpSource(file, "alice", "wonder"))
+			{
+				started.App.AnswerPasswordDialog("alice", "wonder");
+				started.App.DownloadUrl("http://127.0.0.1:" + source.Port + "/locked.bin");
+				Assert.Equal(file, started.App.Arrived("locked.bin", 30000));
+				Assert.True(started.App.Asked);
+				Assert.Equal(1, source.Unauthorized);
 			}
 		}
 	}
