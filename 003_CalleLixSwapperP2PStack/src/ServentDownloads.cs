@@ -523,7 +523,8 @@ namespace CalleLix.Swapper.P2PStack
             {
                 int cActiveAttempts;
                 int cActiveConnectionsToAddress;
-                connections.CountType(Connection.Type.Download, Connection.State.Any & ~Connection.State.Closed, hit.RemoteMachineID, out cActiveAttempts, out cActiveConnectionsToAddress);
+                // Any state: a connection leaves the list when it closes (State values are no flags).
+                connections.CountType(Connection.Type.Download, Connection.State.Any, hit.RemoteMachineID, out cActiveAttempts, out cActiveConnectionsToAddress);
                 if (hit.tcEarliestPossibleRetryAttempt > Environment.TickCount
                     || cActiveConnectionsToAddress >= Limits.DownloadSingleAddress
                     || cActiveAttempts >= Limits.DownloadHighWaterSimultaneousAttempts)
@@ -578,6 +579,9 @@ namespace CalleLix.Swapper.P2PStack
                 // connection took it.
                 if (null == c2D.span) // Someone else beat us to the punch and started a DL.  Just punt for now
                 {
+                    // The connection never started, so it leaves the list rather than count
+                    // against the address for good.
+                    connections.Remove(c2D);
                     return false;
                 }
                 // While credentials for this URI are being obtained, retry is postponed by the
@@ -587,6 +591,8 @@ namespace CalleLix.Swapper.P2PStack
                     hit.tcEarliestPossibleRetryAttempt = Environment.TickCount + ConnectionDownload.Vs.TimeoutRetryAuthenticationWait;
                     var l = new Connection.CLog(c2D, "Credentials not available yet.  Connect not attempted.");
                     serventManager.FireNewLog(l);
+                    c2D.span.Close();
+                    connections.Remove(c2D);
                     return false;
                 }
                 if (null == ss)

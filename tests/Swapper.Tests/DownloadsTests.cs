@@ -56,8 +56,10 @@ namespace Swapper.Tests
 			MethodInfo todos = typeof(ServentDownloads).GetMethod("FindBestTodos", BindingFlags.NonPublic | BindingFlags.Instance);
 			MethodInfo connect = typeof(ServentDownloads).GetMethod("ConnectToDownload", BindingFlags.NonPublic | BindingFlags.Instance);
 			Stopwatch sw = Stopwatch.StartNew();
+			MostDownloadConnections = 0;
 			for (long pass = 0; !File.Exists(path) && sw.ElapsedMilliseconds < ms; Pump())
 			{
+				MostDownloadConnections = Math.Max(MostDownloadConnections, DownloadConnections());
 				if (sw.ElapsedMilliseconds < pass) continue;
 				pass = sw.ElapsedMilliseconds + 1000;
 				foreach (object todo in (IList)todos.Invoke(app.serventDownloads, new object[] { null }))
@@ -66,6 +68,23 @@ namespace Swapper.Tests
 				}
 			}
 			return File.Exists(path) ? File.ReadAllBytes(path) : null;
+		}
+
+		/// <summary>The most download connections the App held at once while Arrived waited.</summary>
+		public int MostDownloadConnections;
+
+		/// <summary>The download connections the App holds, as the Connections page lists them.</summary>
+		public int DownloadConnections()
+		{
+			return app.serventManager.GetConnections(typeof(ConnectionDownload)).Count;
+		}
+
+		/// <summary>The download connections the App still holds once ms have passed or none is left.</summary>
+		public int DownloadConnectionsLeft(int ms)
+		{
+			Stopwatch sw = Stopwatch.StartNew();
+			while (0 < DownloadConnections() && sw.ElapsedMilliseconds < ms) Pump();
+			return DownloadConnections();
 		}
 
 		private static object Field(object o, string name)
@@ -127,8 +146,9 @@ namespace Swapper.Tests
 	}
 
 	/// <summary>
-	/// An HTTP source on 127.0.0.1 that serves one file for any path, with ranges; given a user and
-	/// password it answers 401 with a Basic challenge to requests without them.
+	/// An HTTP source on 127.0.0.1 that serves one file for any path, with ranges, each request on a
+	/// thread of its own and, given a rate, in 8 KB pieces at about that many bytes a second; given
+	/// a user and password it answers 401 with a Basic challenge to requests without them.
 	/// </summary>
 	internal sealed class HttpSource : IDisposable
 	{
@@ -137,9 +157,12 @@ namespace Swapper.Tests
 		private readonly string token;
 		public int Unauthorized;
 
-		public HttpSource(byte[] file, string user, string pass)
+		private readonly int rate;
+
+		public HttpSource(byte[] file, string user, string pass, int rate = 0)
 		{
 			this.file = file;
+			this.rate = rate;
 			token = null == user ? null : Convert.ToBase64String(Encoding.ASCII.GetBytes(user + ":" + pass));
 			listener.Start();
 			Thread t = new Thread(Serve);
@@ -158,33 +181,49 @@ namespace Swapper.Tests
 			{
 				while (true)
 				{
-					using (TcpClient c = listener.AcceptTcpClient())
+					TcpClient client = listener.AcceptTcpClient();
+					new Thread(delegate() { Answer(client); }) { IsBackground = true }.Start();
+				}
+			}
+			catch (Exception)
+			{
+			}
+		}
+
+		private void Answer(TcpClient client)
+		{
+			try
+			{
+				using (TcpClient c = client)
+				{
+					NetworkStream s = c.GetStream();
+					StringBuilder head = new StringBuilder();
+					while (!head.ToString().EndsWith("\r\n\r\n"))
 					{
-						NetworkStream s = c.GetStream();
-						StringBuilder head = new StringBuilder();
-						while (!head.ToString().EndsWith("\r\n\r\n"))
-						{
-							int b = s.ReadByte();
-							if (b < 0) break;
-							head.Append((char)b);
-						}
-						Match auth = Regex.Match(head.ToString(), @"\r\nAuthorization: *\w+ +(\S+)", RegexOptions.IgnoreCase);
-						Match range = Regex.Match(head.ToString(), @"\r\nRange: *bytes=(\d+)-(\d*)", RegexOptions.IgnoreCase);
-						byte[] answer;
-						if (null != token && (!auth.Success || token != auth.Groups[1].Value))
-						{
-							Unauthorized++;
-							answer = Encoding.ASCII.GetBytes("HTTP/1.1 401 Unauthorized\r\nWWW-Authenticate: Basic realm=\"files\"\r\nContent-Length: 0\r\nConnection: close\r\n\r\n");
-						}
-						else
-						{
-							int from = range.Success ? int.Parse(range.Groups[1].Value) : 0;
-							int to = range.Success && "" != range.Groups[2].Value ? int.Parse(range.Groups[2].Value) : file.Length - 1;
-							string h = (range.Success ? "HTTP/1.1 206 Partial Content\r\nContent-Range: bytes " + from + "-" + to + "/" + file.Length + "\r\n" : "HTTP/1.1 200 OK\r\n")
-								+ "Content-Type: application/octet-stream\r\nContent-Length: " + (to - from + 1) + "\r\nConnection: close\r\n\r\n";
-							answer = Encoding.ASCII.GetBytes(h).Concat(file.Skip(from).Take(to - from + 1)).ToArray();
-						}
-						s.Write(answer, 0, answer.Length);
+						int b = s.ReadByte();
+						if (b < 0) break;
+						head.Append((char)b);
+					}
+					Match auth = Regex.Match(head.ToString(), @"\r\nAuthorization: *\w+ +(\S+)", RegexOptions.IgnoreCase);
+					Match range = Regex.Match(head.ToString(), @"\r\nRange: *bytes=(\d+)-(\d*)", RegexOptions.IgnoreCase);
+					byte[] answer;
+					if (null != token && (!auth.Success || token != auth.Groups[1].Value))
+					{
+						Unauthorized++;
+						answer = Encoding.ASCII.GetBytes("HTTP/1.1 401 Unauthorized\r\nWWW-Authenticate: Basic realm=\"files\"\r\nContent-Length: 0\r\nConnection: close\r\n\r\n");
+					}
+					else
+					{
+						int from = range.Success ? int.Parse(range.Groups[1].Value) : 0;
+						int to = range.Success && "" != range.Groups[2].Value ? int.Parse(range.Groups[2].Value) : file.Length - 1;
+						string h = (range.Success ? "HTTP/1.1 206 Partial Content\r\nContent-Range: bytes " + from + "-" + to + "/" + file.Length + "\r\n" : "HTTP/1.1 200 OK\r\n")
+							+ "Content-Type: application/octet-stream\r\nContent-Length: " + (to - from + 1) + "\r\nConnection: close\r\n\r\n";
+						answer = Encoding.ASCII.GetBytes(h).Concat(file.Skip(from).Take(to - from + 1)).ToArray();
+					}
+					for (int at = 0; at < answer.Length; at += 8192)
+					{
+						s.Write(answer, at, Math.Min(8192, answer.Length - at));
+						if (0 < rate) Thread.Sleep(8192 * 1000 / rate);
 					}
 				}
 			}
@@ -247,6 +286,31 @@ namespace Swapper.Tests
 				Assert.True(popup[0], "no Download Complete popup");
 				Assert.True(popup[1], "the popup was gone within two seconds");
 			}
+		}
+
+		[Fact]
+		public void DownloadsFromOneSourceHoldNoMoreConnectionsToItThanAllowedAndLeaveNoneBehind()
+		{
+			byte[] byUrl = Bytes(3, 300000);
+			byte[] byMagnet = Bytes(4, 600000);
+			string copy = Path.Combine(Path.GetTempPath(), "limit-" + Guid.NewGuid().ToString("N"));
+			File.WriteAllBytes(copy, byMagnet);
+			using (HttpSource url = new HttpSource(byUrl, null, null, 100000))
+			using (HttpSource magnet = new HttpSource(byMagnet, null, null, 100000))
+			{
+				// By its url the size is unknown, so one range at a time; by a magnet as the program
+				// writes one the size is known, so ranges are cut from the start.
+				started.App.DownloadUrl("http://127.0.0.1:" + url.Port + "/limit1.bin");
+				Assert.Equal(byUrl, started.App.Arrived("limit1.bin", 30000));
+				Assert.Equal(0, started.App.DownloadConnectionsLeft(3000));
+				started.App.DownloadUrl("magnet:?xt=limit2.bin&urn=" + LibraryTests.Sha1Urn(copy) + "&size=" + byMagnet.Length
+					+ "&url=" + Uri.EscapeDataString("http://127.0.0.1:" + magnet.Port + "/limit2.bin"));
+				Assert.Equal(byMagnet, started.App.Arrived("limit2.bin", 30000));
+				// Options: Maximum Downloads From One Address.
+				Assert.InRange(started.App.MostDownloadConnections, 1, ServentDownloads.Limits.DownloadSingleAddress);
+				Assert.Equal(0, started.App.DownloadConnectionsLeft(3000));
+			}
+			File.Delete(copy);
 		}
 
 		[Fact]

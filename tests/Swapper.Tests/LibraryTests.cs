@@ -356,7 +356,7 @@ namespace Swapper.Tests
 		private static readonly string[] None = new string[0];
 
 		/// <summary>The sha1 urn of a file: "urn:sha1:" and the base 32 of its SHA-1.</summary>
-		private static string Sha1Urn(string path)
+		internal static string Sha1Urn(string path)
 		{
 			byte[] h;
 			using (SHA1 sha1 = SHA1.Create())
