@@ -105,7 +105,8 @@ namespace Swapper.Tests
 		{
 			FileSystem fs = Session();
 			Transfer a = Download(fs, "song.mp3", 5000, Sha1, "Ann");
-			Transfer b = Download(fs, "talk.ogg", 7000, null, "Bob");
+			// A size not known yet, as a download from a url has.
+			Transfer b = Download(fs, "talk.ogg", FileSourceHelpers.UnknownSize, null, "Bob");
 			fs.Save();
 			Assert.Equal(new string[] { "data.tdb" }, Directory.GetFiles(Tinfos).Select(Path.GetFileName).ToArray());
 

@@ -302,8 +302,9 @@ namespace CalleLix.Swapper.P2PStack.TransferStuff
                             case "Path":
                                 t.lfid = new LocalFileID(x.ReadString());
                                 // Size is replaced by the length of the local file, overriding a
-                                // Size element read earlier.
-                                t.Size = t.lfid.Length;
+                                // Size element read earlier, unless that size is unknown (-1): the
+                                // partial file then holds only what arrived so far.
+                                if (-1 != t.Size) t.Size = t.lfid.Length;
                                 break;
                             case "LFID_ID":
                                 long lngLfid_ID = Stuff.ParseInt64(x.ReadString(),0);
