@@ -198,9 +198,10 @@ namespace CalleLix.Swapper.Swapper
 						{
 							CalleLix.ZALDETOR.Feedback.PlaySound(fn, CalleLix.ZALDETOR.Feedback.PlaySoundOptions.SND_FILENAME | CalleLix.ZALDETOR.Feedback.PlaySoundOptions.SND_ASYNC);
 						}
-						else
+						// MessageBeep is a Windows call; elsewhere there is no beep.
+						else if (Environment.OSVersion.Platform != PlatformID.Unix)
 						{
-							System.Media.SystemSounds.Beep.Play();
+							CalleLix.ZALDETOR.Feedback.MessageBeep(CalleLix.ZALDETOR.Feedback.MessageBeepType.Default);
 						}
 					}
 					// FlashWindow is a Windows call; elsewhere the window is not flashed.
