@@ -23,27 +23,6 @@ namespace Swapper.Tests
 	/// </summary>
 	public sealed class DownloadsApp : AppInDomain
 	{
-		/// <summary>"Download URL..." from the Downloads page: the user types the url and presses OK.</summary>
-		public void DownloadUrl(string url)
-		{
-			app.ActivePage = app.igpDownloads;
-			using (System.Windows.Forms.Timer user = new System.Windows.Forms.Timer())
-			{
-				user.Interval = 100;
-				user.Tick += delegate
-				{
-					SimpleTextboxDialog ask = Application.OpenForms.OfType<SimpleTextboxDialog>().FirstOrDefault();
-					if (null == ask) return;
-					user.Stop();
-					ask.textBox.Text = url;
-					((Button)ask.Controls.Find("buttonOk", true).Single()).PerformClick();
-				};
-				user.Start();
-				ContextMenu cm = (ContextMenu)typeof(DownloadsTabPage).GetMethod("CreateContextMenu", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(app.PageDownloads, null);
-				cm.MenuItems.Cast<MenuItem>().Single(m => "Download URL..." == m.Text).PerformClick();
-			}
-		}
-
 		/// <summary>
 		/// The bytes of the named file in the completed files folder once it is there (or null
 		/// after ms). Meanwhile the downloads watermark's pass runs each second as its thread runs

@@ -12,6 +12,7 @@ using System.Windows.Forms;
 using CalleLix.Swapper.P2PStack;
 using CalleLix.Swapper.P2PStack.Extensions;
 using CalleLix.Swapper.P2PStack.Interfaces;
+using CalleLix.Swapper.P2PStack.TransferStuff;
 using CalleLix.Swapper.Swapper;
 using CalleLix.ZALDETOR.Forms;
 using Xunit;
@@ -131,6 +132,21 @@ namespace Swapper.Tests
 		public void KeepPushFlagAsSent()
 		{
 			SearchTabPage2.Vs.RewriteNonRouteableNonPushHits = false;
+		}
+
+		/// <summary>
+		/// The research manager's sweep over the pending downloads, as its timer runs it; answers
+		/// the sources research has added to the named download once there are some (or ms have
+		/// passed).
+		/// </summary>
+		public int ResearchSources(string name, int ms)
+		{
+			typeof(ResearchManager).GetMethod("FindMoreSources", BindingFlags.NonPublic | BindingFlags.Instance, null, new Type[] { typeof(object) }, null)
+				.Invoke(app.serventManager.ResearchManager, new object[] { null });
+			Transfer t = app.serventManager.fs.PendingItems.Cast<Transfer>().Single(p => name == p.Name);
+			Stopwatch sw = Stopwatch.StartNew();
+			while (0 == t.ResearchHits && sw.ElapsedMilliseconds < ms) Pump();
+			return t.ResearchHits;
 		}
 
 		/// <summary>Pumps the App's GUI for the given time.</summary>
@@ -258,6 +274,40 @@ namespace Swapper.Tests
 					leaf.Search("banana");
 					Assert.Contains("apple pie.txt", leaf.Hits("apple", "apple pie.txt", 20000));
 					Assert.Contains("banana bread.txt", leaf.Hits("banana", "banana bread.txt", 20000));
+					leaf.Quit();
+				}
+				finally
+				{
+					if (!up.HasExited) up.Kill();
+					Environment.CurrentDirectory = saved;
+				}
+			}
+		}
+
+		[Fact]
+		public void ResearchFindsASourceForADownloadThatHasNone()
+		{
+			string saved = Environment.CurrentDirectory;
+			int upPort = StartQuitOptionsTests.FreePort();
+			int port = StartQuitOptionsTests.FreePort();
+			string data = StartQuitOptionsTests.NewDataFolder(StartQuitOptionsTests.NewDataHome(), port);
+			// The ultrapeer shares the file (its name is its content); a magnet of the file names only
+			// a source that is gone.
+			string copy = Path.Combine(data, "cherry tart.txt");
+			File.WriteAllText(copy, "cherry tart.txt");
+			string magnet = "magnet:?xt=cherry%20tart.txt&urn=" + LibraryTests.Sha1Urn(copy) + "&size=" + new FileInfo(copy).Length
+				+ "&url=" + Uri.EscapeDataString("http://127.0.0.1:" + StartQuitOptionsTests.FreePort() + "/cherry%20tart.txt");
+			File.Delete(copy);
+			using (Process up = StartUltrapeer(upPort, "<var varname=\"core.AddressSetting\">Manual</var><var varname=\"core.AddressByManualConfigurationString\">127.0.0.1</var>", "cherry tart.txt"))
+			{
+				try
+				{
+					NetworkApp leaf = AppInDomain.Create<NetworkApp>();
+					leaf.Start(data);
+					Join(leaf, upPort);
+					ReachFromTheInternet(port);
+					leaf.DownloadUrl(magnet);
+					Assert.Equal(1, leaf.ResearchSources("cherry tart.txt", 20000));
 					leaf.Quit();
 				}
 				finally

@@ -94,6 +94,27 @@ namespace Swapper.Tests
 			return app.serventManager.GetConnections(null).Cast<CalleLix.Swapper.P2PStack.Connection>().Any(c => c.ActiveConnection);
 		}
 
+		/// <summary>"Download URL..." from the Downloads page: the user types the url and presses OK.</summary>
+		public void DownloadUrl(string url)
+		{
+			app.ActivePage = app.igpDownloads;
+			using (System.Windows.Forms.Timer user = new System.Windows.Forms.Timer())
+			{
+				user.Interval = 100;
+				user.Tick += delegate
+				{
+					SimpleTextboxDialog ask = Application.OpenForms.OfType<SimpleTextboxDialog>().FirstOrDefault();
+					if (null == ask) return;
+					user.Stop();
+					ask.textBox.Text = url;
+					((Button)ask.Controls.Find("buttonOk", true).Single()).PerformClick();
+				};
+				user.Start();
+				ContextMenu cm = (ContextMenu)typeof(DownloadsTabPage).GetMethod("CreateContextMenu", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(app.PageDownloads, null);
+				cm.MenuItems.Cast<MenuItem>().Single(m => "Download URL..." == m.Text).PerformClick();
+			}
+		}
+
 		/// <summary>What Exit and closing the window run before the process ends.</summary>
 		public virtual void Quit()
 		{

@@ -1210,6 +1210,8 @@ namespace CalleLix.Swapper.P2PStack.TransferStuff
 				{
 					researchFilter = new QueryFilter(sm.queryFilters, new Query(criteria, extensions));
 					researchFilter.NewHit += new QueryFilter.NewHitEventHandler(ResearchFilter_NewHit);
+					// A filter starts paused, and only active filters are given the hits that arrive.
+					researchFilter.Pause = false;
 				}
 				qf = researchFilter;
 			}
