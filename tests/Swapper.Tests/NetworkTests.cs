@@ -35,29 +35,10 @@ namespace Swapper.Tests
 			return (ListView)typeof(TabPageListing).GetField("listView", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(app.PageConnections);
 		}
 
-		/// <summary>
-		/// "Connect to host..." from the Connections page: the user types the address into the
-		/// dialog and presses OK. Answers whether the dialog opened.
-		/// </summary>
+		/// <summary>"Connect to host..." from the Connections page; answers whether its dialog opened.</summary>
 		public bool ConnectToHost(string host)
 		{
-			bool opened = false;
-			using (System.Windows.Forms.Timer user = new System.Windows.Forms.Timer())
-			{
-				user.Interval = 100;
-				user.Tick += delegate
-				{
-					SimpleTextboxDialog ask = Application.OpenForms.OfType<SimpleTextboxDialog>().FirstOrDefault();
-					if (null == ask) return;
-					user.Stop();
-					opened = true;
-					ask.textBox.Text = host;
-					((Button)ask.Controls.Find("buttonOk", true).Single()).PerformClick();
-				};
-				user.Start();
-				ConnectionsMenuItem("Connect to host...").PerformClick();
-			}
-			return opened;
+			return TypeIntoDialogOf(app.PageConnections, "Connect to host...", host);
 		}
 
 		/// <summary>

@@ -94,10 +94,13 @@ namespace Swapper.Tests
 			return app.serventManager.GetConnections(null).Cast<CalleLix.Swapper.P2PStack.Connection>().Any(c => c.ActiveConnection);
 		}
 
-		/// <summary>"Download URL..." from the Downloads page: the user types the url and presses OK.</summary>
-		public void DownloadUrl(string url)
+		/// <summary>
+		/// The item of a page's context menu that opens a text dialog: the user types the text and
+		/// presses OK. Answers whether the dialog opened.
+		/// </summary>
+		protected static bool TypeIntoDialogOf(Control page, string item, string text)
 		{
-			app.ActivePage = app.igpDownloads;
+			bool opened = false;
 			using (System.Windows.Forms.Timer user = new System.Windows.Forms.Timer())
 			{
 				user.Interval = 100;
@@ -106,13 +109,22 @@ namespace Swapper.Tests
 					SimpleTextboxDialog ask = Application.OpenForms.OfType<SimpleTextboxDialog>().FirstOrDefault();
 					if (null == ask) return;
 					user.Stop();
-					ask.textBox.Text = url;
+					opened = true;
+					ask.textBox.Text = text;
 					((Button)ask.Controls.Find("buttonOk", true).Single()).PerformClick();
 				};
 				user.Start();
-				ContextMenu cm = (ContextMenu)typeof(DownloadsTabPage).GetMethod("CreateContextMenu", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(app.PageDownloads, null);
-				cm.MenuItems.Cast<MenuItem>().Single(m => "Download URL..." == m.Text).PerformClick();
+				ContextMenu cm = (ContextMenu)page.GetType().GetMethod("CreateContextMenu", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(page, null);
+				cm.MenuItems.Cast<MenuItem>().Single(m => item == m.Text).PerformClick();
 			}
+			return opened;
+		}
+
+		/// <summary>"Download URL..." from the Downloads page.</summary>
+		public void DownloadUrl(string url)
+		{
+			app.ActivePage = app.igpDownloads;
+			TypeIntoDialogOf(app.PageDownloads, "Download URL...", url);
 		}
 
 		/// <summary>What Exit and closing the window run before the process ends.</summary>
