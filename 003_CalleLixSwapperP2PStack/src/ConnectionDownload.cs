@@ -913,6 +913,9 @@ namespace CalleLix.Swapper.P2PStack
               ServicePoint sp = hreq.ServicePoint;
               WriteLine(string.Format("{0} -- {1}; sp.CurrentConnections={2}, sp.IdleSince={3}, sp.ConnectionLimit={4}",
                 req.ConnectionGroupName, sp.GetHashCode(), sp.CurrentConnections, sp.IdleSince, sp.ConnectionLimit));
+              // The response is read to its end (a read of 0 bytes), so the connection goes back to
+              // the service point for the next request instead of being closed with the response.
+              st.Read(bufRead, 0, bufRead.Length);
               CloseResources();
               this.InitiateRequest();
               #endregion

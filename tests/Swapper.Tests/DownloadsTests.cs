@@ -217,7 +217,65 @@ namespace Swapper.Tests
 		}
 	}
 
-	/// <summary>J14 downloads on the Downloads page, each from an HTTP source on 127.0.0.1.</summary>
+	/// <summary>
+	/// Forwards each connection made to its port on 127.0.0.1 to another port there, and counts
+	/// the connections.
+	/// </summary>
+	internal sealed class Relay : IDisposable
+	{
+		private readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+		public int Connections;
+
+		public Relay(int to)
+		{
+			listener.Start();
+			new Thread(delegate()
+			{
+				try
+				{
+					while (true)
+					{
+						TcpClient a = listener.AcceptTcpClient();
+						Connections++;
+						TcpClient b = new TcpClient("127.0.0.1", to);
+						Pipe(a, b);
+						Pipe(b, a);
+					}
+				}
+				catch (Exception)
+				{
+				}
+			}) { IsBackground = true }.Start();
+		}
+
+		private static void Pipe(TcpClient from, TcpClient to)
+		{
+			new Thread(delegate()
+			{
+				try
+				{
+					from.GetStream().CopyTo(to.GetStream());
+				}
+				catch (Exception)
+				{
+				}
+				from.Close();
+				to.Close();
+			}) { IsBackground = true }.Start();
+		}
+
+		public int Port
+		{
+			get { return ((IPEndPoint)listener.LocalEndpoint).Port; }
+		}
+
+		public void Dispose()
+		{
+			listener.Stop();
+		}
+	}
+
+	/// <summary>J14 downloads on the Downloads page, each from an HTTP source on 127.0.0.1 or a started copy.</summary>
 	[Collection("App current folder")]
 	public class DownloadsTests : IClassFixture<DownloadsTests.Started>
 	{
@@ -303,6 +361,38 @@ namespace Swapper.Tests
 				Assert.Equal(file, started.App.Arrived("locked.bin", 30000));
 				Assert.True(started.App.Asked);
 				Assert.Equal(1, source.Unauthorized);
+			}
+		}
+
+		[Fact]
+		public void ADownloadOfManyRangesFromACopyGoesOnOverOneOrTwoKeptAliveConnections()
+		{
+			int port = StartQuitOptionsTests.FreePort();
+			string home = StartQuitOptionsTests.NewDataHome();
+			string shared = Path.Combine(StartQuitOptionsTests.NewDataFolder(home, port), "Transfers", "Datafiles");
+			Directory.CreateDirectory(shared);
+			// 3 MB go in blocks of 256 KB: a dozen ranges.
+			byte[] file = Bytes(5, 3000000);
+			File.WriteAllBytes(Path.Combine(shared, "ranges.bin"), file);
+			string urn = LibraryTests.Sha1Urn(Path.Combine(shared, "ranges.bin"));
+			string n2r = "/uri-res/N2R?" + urn;
+			using (Process copy = NetworkTests.StartListening(home, port))
+			using (Relay relay = new Relay(port))
+			{
+				try
+				{
+					// The copy serves the file once it has hashed it.
+					Stopwatch sw = Stopwatch.StartNew();
+					while (!StartQuitOptionsTests.Http(port, n2r).StartsWith("HTTP/1.1 200") && sw.ElapsedMilliseconds < 30000) Thread.Sleep(500);
+					started.App.DownloadUrl("magnet:?xt=ranges.bin&urn=" + urn + "&size=" + file.Length
+						+ "&url=" + Uri.EscapeDataString("http://127.0.0.1:" + relay.Port + n2r));
+					Assert.Equal(file, started.App.Arrived("ranges.bin", 60000));
+					Assert.InRange(relay.Connections, 1, ServentDownloads.Limits.DownloadSingleAddress);
+				}
+				finally
+				{
+					if (!copy.HasExited) copy.Kill();
+				}
 			}
 		}
 	}

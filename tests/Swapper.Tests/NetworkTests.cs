@@ -155,6 +155,12 @@ namespace Swapper.Tests
 			string data = StartQuitOptionsTests.NewDataFolder(home, port, "<var varname=\"app.serventGnutella.UltraPeerAffinity\">Always</var>", coreVars);
 			Directory.CreateDirectory(Path.Combine(data, "Transfers", "Datafiles"));
 			foreach (string name in shared) File.WriteAllText(Path.Combine(data, "Transfers", "Datafiles", name), name);
+			return StartListening(home, port);
+		}
+
+		/// <summary>The copy of the data home started; answers once it listens on its port.</summary>
+		internal static Process StartListening(string home, int port)
+		{
 			Process up = StartQuitOptionsTests.StartProgram(home);
 			Stopwatch sw = Stopwatch.StartNew();
 			bool listening = false;
@@ -170,7 +176,7 @@ namespace Swapper.Tests
 				}
 			}
 			if (!listening) up.Kill();
-			Assert.True(listening, "the ultrapeer does not listen");
+			Assert.True(listening, "the copy does not listen");
 			return up;
 		}
 

@@ -254,7 +254,7 @@ namespace Swapper.Tests
 			return Process.Start(psi);
 		}
 
-		private static string Http(int port, string path)
+		internal static string Http(int port, string path)
 		{
 			using (TcpClient c = new TcpClient())
 			{
