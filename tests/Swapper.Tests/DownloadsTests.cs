@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Diagnostics;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -73,22 +74,24 @@ namespace Swapper.Tests
 
 		/// <summary>
 		/// Waits up to ms for the "Download Complete" popup that names the file; answers whether it
-		/// showed and whether it was still shown two seconds later, while the user reads it.
+		/// showed, whether it was still shown two seconds later, while the user reads it, and
+		/// whether its body's whole text then fitted in the label that shows it.
 		/// </summary>
 		public bool[] CompletionPopup(string name, int ms)
 		{
-			Func<Form> popup = () => Application.OpenForms.OfType<MsnStyleWindow>().FirstOrDefault(f => f.Visible && ContainsText(f, name));
+			Func<Label> body = () => Application.OpenForms.OfType<MsnStyleWindow>().Where(f => f.Visible).Select(f => LabelWith(f, name)).FirstOrDefault(l => null != l);
 			Stopwatch sw = Stopwatch.StartNew();
-			while (null == popup() && sw.ElapsedMilliseconds < ms) Pump();
-			bool shown = null != popup();
+			while (null == body() && sw.ElapsedMilliseconds < ms) Pump();
+			bool shown = null != body();
 			sw.Restart();
 			while (sw.ElapsedMilliseconds < 2000) Pump();
-			return new bool[] { shown, null != popup() };
+			Label l = body();
+			return new bool[] { shown, null != l, null != l && l.GetPreferredSize(new Size(l.Width, 0)).Height <= l.Height };
 		}
 
-		private static bool ContainsText(Control c, string text)
+		private static Label LabelWith(Control c, string text)
 		{
-			return c.Text.Contains(text) || c.Controls.Cast<Control>().Any(s => ContainsText(s, text));
+			return c is Label && c.Text.Contains(text) ? (Label)c : c.Controls.Cast<Control>().Select(s => LabelWith(s, text)).FirstOrDefault(l => null != l);
 		}
 
 		/// <summary>
@@ -322,6 +325,7 @@ namespace Swapper.Tests
 				bool[] popup = started.App.CompletionPopup("popup.bin", 5000);
 				Assert.True(popup[0], "no Download Complete popup");
 				Assert.True(popup[1], "the popup was gone within two seconds");
+				Assert.True(popup[2], "the popup's body does not show its whole text");
 			}
 		}
 

@@ -25,21 +25,25 @@ namespace CalleLix.ZALDETOR.Forms
 		public MenuItem2()
 		{
 			OwnerDraw = true;
+			MeasureItem += Measured;
 		}
 
 		public MenuItem2(string text) : base(text)
 		{
 			OwnerDraw = true;
+			MeasureItem += Measured;
 		}
 
 		public MenuItem2(string text, EventHandler onClick) : base(text, onClick)
 		{
 			OwnerDraw = true;
+			MeasureItem += Measured;
 		}
 
 		public MenuItem2(string text, EventHandler onClick, Image image, bool enabled) : base(text, onClick)
 		{
 			OwnerDraw = true;
+			MeasureItem += Measured;
 			Image_p = image;
 			Enabled = enabled;
 		}
@@ -107,6 +111,14 @@ namespace CalleLix.ZALDETOR.Forms
 			sf.LineAlignment = StringAlignment.Center;
 			sf.FormatFlags |= StringFormatFlags.NoWrap;
 			return sf;
+		}
+
+		/// <summary>
+		/// Mono measures an owner-drawn item, and so runs OnMeasureItem, only when its MeasureItem
+		/// event has a handler; without one it sizes the item for its bare text.
+		/// </summary>
+		private static void Measured(object sender, MeasureItemEventArgs e)
+		{
 		}
 
 		protected override void OnMeasureItem(MeasureItemEventArgs e)

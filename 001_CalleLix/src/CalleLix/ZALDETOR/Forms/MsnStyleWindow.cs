@@ -57,13 +57,14 @@ namespace CalleLix.ZALDETOR.Forms
 
     protected void AdjustSizes()
     {
-      Size titleSize = CalleLix.ZALDETOR.Forms.Win32.TextHelper.GetTextSize(GUIStuff.g, linkLabelTitle.Text, linkLabelTitle.Font);
+      // Each label is measured as it draws its text, so the text shows whole on one line.
+      Size titleSize = linkLabelTitle.PreferredSize;
       // The panel needs room for its padding as well as the text. With DockPadding.All = 4, a
       // 100x13 title needs a 108x21 panel.
       titleSize.Width += panelTitle.DockPadding.Left + panelTitle.DockPadding.Right;
       titleSize.Height += panelTitle.DockPadding.Top + panelTitle.DockPadding.Bottom;
       
-      Size bodySize = CalleLix.ZALDETOR.Forms.Win32.TextHelper.GetTextSize(GUIStuff.g, linkLabelBody.Text, linkLabelBody.Font);
+      Size bodySize = linkLabelBody.PreferredSize;
 			bodySize.Width += panelBody.DockPadding.Left + panelBody.DockPadding.Right;
 			bodySize.Height += panelBody.DockPadding.Top + panelBody.DockPadding.Bottom;
 
