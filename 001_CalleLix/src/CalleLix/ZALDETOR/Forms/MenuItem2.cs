@@ -28,22 +28,18 @@ namespace CalleLix.ZALDETOR.Forms
 			MeasureItem += Measured;
 		}
 
-		public MenuItem2(string text) : base(text)
+		public MenuItem2(string text) : this()
 		{
-			OwnerDraw = true;
-			MeasureItem += Measured;
+			Text = text;
 		}
 
-		public MenuItem2(string text, EventHandler onClick) : base(text, onClick)
+		public MenuItem2(string text, EventHandler onClick) : this(text)
 		{
-			OwnerDraw = true;
-			MeasureItem += Measured;
+			Click += onClick;
 		}
 
-		public MenuItem2(string text, EventHandler onClick, Image image, bool enabled) : base(text, onClick)
+		public MenuItem2(string text, EventHandler onClick, Image image, bool enabled) : this(text, onClick)
 		{
-			OwnerDraw = true;
-			MeasureItem += Measured;
 			Image_p = image;
 			Enabled = enabled;
 		}
