@@ -145,7 +145,7 @@ namespace CalleLix.ZALDETOR
         Port = Stuff.ParseInt32 (PortValue, 0);
         // Only text that starts and ends with a digit is tried as an address; host names keep
         // SortableAddress at uint.MaxValue and so sort after every parsed address.
-        if (char.IsDigit(HostValue[0]) && char.IsDigit(HostValue[HostValue.Length-1]))
+        if (!string.IsNullOrEmpty(HostValue) && char.IsDigit(HostValue[0]) && char.IsDigit(HostValue[HostValue.Length-1]))
         {
           try
           {
