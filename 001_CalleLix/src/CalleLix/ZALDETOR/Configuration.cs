@@ -477,11 +477,11 @@ namespace CalleLix.ZALDETOR {
             {
                 foreach (string a in SearchableAssembliesByName.Keys)
                 {
-                    // The recursive call passes a non-null assembly name, so it does not come back
-                    // into this loop for the same name.
+                    // The matching assembly is searched directly, so this loop is never entered
+                    // again for the same name.
                     if (propname.StartsWith(a))
                     {
-                        ret = VarInfoFromProperName(propname, a);
+                        ret = VarInfo.Create(propname, (Assembly)SearchableAssembliesByName[a]);
                         break;
                     }
                 }
