@@ -69,7 +69,7 @@ namespace CalleLix.ZALDETOR
 		{
 			// The bin index comes from the tick count, so bins are reused in a ring as time
 			// passes.
-			int iBin= (int) ((tc/ tcPerBin) % bins.Length);
+			int iBin= (int) (((uint)tc/ tcPerBin) % (uint)bins.Length);
 			return bins[iBin];
 		}
 
@@ -100,7 +100,7 @@ namespace CalleLix.ZALDETOR
 		{
 			get
 			{
-				return Amt/tcTimeSpan;
+				return (double)Amt/tcTimeSpan;
 			}
 		}
 
