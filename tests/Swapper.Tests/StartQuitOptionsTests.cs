@@ -309,6 +309,13 @@ namespace Swapper.Tests
 						}
 					}
 					Assert.Contains(">shared at start.txt</a>", listing);
+					// One copy runs per data folder: a second start on it ends.
+					using (Process second = StartProgram(home))
+					{
+						bool ended = second.WaitForExit(30000);
+						if (!ended) second.Kill();
+						Assert.True(ended, "a second start on the same data folder does not end");
+					}
 					// The log is written by a background tracer, a little behind.
 					string log = "";
 					sw.Restart();

@@ -77,7 +77,7 @@ namespace CalleLix.ZALDETOR
 					// Going back is refused because the tracer thread never stops and would keep
 					// draining the queue.
 					if (!value && TraceOnBackgroundThread) throw new NotNowException("Cannot go from tracing on background thread to tracing immediatly");
-					if (value) new Thread(new ThreadStart(BackgroundTracer)).Start();
+					if (value) new Thread(new ThreadStart(BackgroundTracer)) { IsBackground = true }.Start();
 					TraceOnBackgroundThread_p=value;
 				}
 			}
