@@ -159,6 +159,7 @@ namespace CalleLix.ZALDETOR
       }
       internal void Complete(Exception ex)
       {
+        this.ex = ex;
         tcStop = Environment.TickCount;
         zar.Complete(ex);
       }
@@ -394,8 +395,16 @@ namespace CalleLix.ZALDETOR
       Result res = (Result)o;
       // Writes at most 4096 bytes per step. The count travels in the callback state so the
       // callback knows how far to advance. For example, 10000 bytes go out as 4096, 4096 and 1808.
-      int bytesToWrite = Math.Min(4096, res.PostData.size);
-      res.stWrite.BeginWrite(res.PostData.buffer, res.PostData.offset, bytesToWrite, cbWritePostData, new Stuff.Pair(res, bytesToWrite));
+      try
+      {
+        int bytesToWrite = Math.Min(4096, res.PostData.size);
+        res.stWrite.BeginWrite(res.PostData.buffer, res.PostData.offset, bytesToWrite, cbWritePostData, new Stuff.Pair(res, bytesToWrite));
+      }
+      catch (Exception ex)
+      {
+        ExceptionManager.Publish(ex);
+        res.Complete(ex);
+      }
     }
 
     private static void WritePostDataCallback(IAsyncResult ar)
@@ -479,6 +488,7 @@ namespace CalleLix.ZALDETOR
         // A zero-byte read marks the end of the stream and completes the request.
         if (bytesRead == 0)
         {
+          res.stResponse.Close();
           res.Complete();
         }
         else
