@@ -72,7 +72,9 @@ namespace CalleLix.ZALDETOR {
 		/// pass moves them.
 		/// </summary>
 		public void AddItems(ICollection col) {
-			ItemsToAdd.AddRange(col);
+			lock (this) {
+				ItemsToAdd.AddRange(col);
+			}
 			KickStart();
 		}
 		private void ItemsAddedStarter(object sender, CalleLix.ZALDETOR.Stuff.CollectionEventArgs e) {
