@@ -73,7 +73,7 @@ namespace CalleLix.ZALDETOR.Forms
       NORESET = 268435456,
     }
 
-    public enum ChangeDisplaySettingsResult : long
+    public enum ChangeDisplaySettingsResult : int
     {
       SUCCESSFUL = 0,
       RESTART = 1,
