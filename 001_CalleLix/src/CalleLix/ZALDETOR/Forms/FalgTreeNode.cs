@@ -34,10 +34,25 @@ namespace CalleLix.ZALDETOR.Forms {
 		public override void AfterInsert() {
 			base.AfterInsert ();
 			// The node must already be in a tree. The handlers fire for expansions anywhere in
-			// that tree, and each call adds them again.
+			// that tree, and are attached at most once.
+			TreeView.AfterExpand -= new TreeViewEventHandler(AfterExpand);
+			TreeView.VisibleChanged -= new EventHandler(UpdateEvent);
 			TreeView.AfterExpand += new TreeViewEventHandler(AfterExpand);
 			TreeView.VisibleChanged += new EventHandler(UpdateEvent);
 		}
+
+		private static void Detach(TreeNode tn) {
+			FalgTreeNode f = tn as FalgTreeNode;
+			if (f != null && f.TreeView != null) {
+				f.TreeView.AfterExpand -= new TreeViewEventHandler(f.AfterExpand);
+				f.TreeView.VisibleChanged -= new EventHandler(f.UpdateEvent);
+			}
+			foreach (TreeNode c in tn.Nodes) {
+				Detach(c);
+			}
+		}
+
+		private static int passCounter = 0;
 
 		public override void Select() {
 			base.Select ();
@@ -57,8 +72,8 @@ namespace CalleLix.ZALDETOR.Forms {
 			}
 			// Cleared before the work starts, so a change arriving during the pass sets it again.
 			Dirty = false;
-			// The tick count marks which children were matched during this pass.
-			int touched = Environment.TickCount;
+			// The pass number marks which children were matched during this pass.
+			int touched = System.Threading.Interlocked.Increment(ref passCounter);
 			Hashtable ht = new Hashtable();
 			ArrayList Added = new ArrayList();
 			ArrayList Removed = new ArrayList();
@@ -124,6 +139,10 @@ namespace CalleLix.ZALDETOR.Forms {
 			TreeView.BeginUpdate();
 			try
 			{
+				foreach (TreeNode tn in Removed)
+				{
+					Detach(tn);
+				}
 				Stuff.RemoveItems(Nodes, Removed);
 				Nodes.AddRange((TreeNode[]) Added.ToArray(typeof(TreeNode)));
 				foreach (TreeNode2 tn in Added)
