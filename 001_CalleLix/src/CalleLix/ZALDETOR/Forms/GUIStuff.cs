@@ -174,10 +174,11 @@ namespace CalleLix.ZALDETOR.Forms
                 foreach (TreeNode tn2 in al)
                 {
                     // Inserting each child at the node's own index pushes the node down, so
-                    // children keep their order ahead of it; the emptied node itself stays in the
-                    // parent.
+                    // children keep their order ahead of it; the emptied node is then removed from
+                    // the parent.
                     tn.Parent.Nodes.Insert(tn.Index, tn2);
                 }
+                tn.Remove();
             }
             else
             {
@@ -399,8 +400,8 @@ namespace CalleLix.ZALDETOR.Forms
                                 {
                                     // Both lists are always appended together so one index
                                     // addresses the same icon in each.
-                                    MimeImageListSmall.Images.Add(iconSmall);
-                                    MimeImageListLarge.Images.Add(iconLarge);
+                                    MimeImageListSmall.Images.Add(iconSmall != null ? iconSmall : iconLarge);
+                                    MimeImageListLarge.Images.Add(iconLarge != null ? iconLarge : iconSmall);
                                     res = MimeImageListSmall.Images.Count - 1;
                                     htMimeImageIndex[iconPath] = res;
                                     htMimeImageIndex[MimeType] = res;
