@@ -38,6 +38,7 @@ namespace CalleLix.ZALDETOR.Forms
       { 
         // The field is set before AdjustSizes so the new banner's size is counted. Setting null
         // just shrinks the window back to title plus body.
+        if (null != banner) Controls.Remove(banner);
         banner = value; 
         AdjustSizes();
         if (null == value) return;
