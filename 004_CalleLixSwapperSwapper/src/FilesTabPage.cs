@@ -985,7 +985,7 @@ namespace CalleLix.Swapper.Swapper
     private void filterbar1_IsFilterableChanged(object sender, EventArgs e)
     {
       // Ignores the event until a window handle exists, e.g. while the form is still being built.
-      if (base.Handle.ToInt32() == 0) return;
+      if (!base.IsHandleCreated) return;
       // The event comes on the filter bar's worker thread. Under Mono a control without a handle
       // of its own (the button, hidden so far) does not report InvokeRequired, so the page
       // hands the event to its own thread.

@@ -214,7 +214,7 @@ namespace CalleLix.ZALDETOR.Forms
           {
             if (p.PeriodicUpdateMustBeCalledFromGuiThread)
             {
-              if (p.Handle.ToInt32()!=0)
+              if (p.IsHandleCreated)
               {
                 // Invoke waits for the GUI thread, so a busy GUI thread holds up the whole pass.
                 p.Invoke(new Stuff.DelegateParams0(p.PeriodicUpdate));
