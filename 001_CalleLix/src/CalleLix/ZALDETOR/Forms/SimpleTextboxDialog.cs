@@ -232,7 +232,7 @@ namespace CalleLix.ZALDETOR.Forms {
 			try
 			{
 				// Any failure while wiring or focusing is swallowed so the dialog still loads.
-				Control c = panel2.Controls[0];
+				Control c = panel2.Controls[panel2.Controls.Count - 1];
 				if (OnEnterSubmit)
 				{
 					c.KeyPress += new KeyPressEventHandler(textBox_KeyPress);
