@@ -79,8 +79,8 @@ namespace CalleLix.ZALDETOR.Forms
         int n = e.X - r.left;
         var p = ((double)n / (double)(r.right - r.left));
         var v = ((Maximum - Minimum) * p) + Minimum;
-        // Only the upper bound is capped; a click left of the channel gives a value below Minimum.
-        n = Math.Min(Convert.ToInt32(v), Maximum);
+        // Both bounds are capped; a click outside the channel gives Minimum or Maximum.
+        n = Math.Max(Minimum, Math.Min(Convert.ToInt32(v), Maximum));
         Value = n;
         // Raises Scroll, so handlers see the click as if the user had dragged the thumb.
         OnScroll(EventArgs.Empty);
