@@ -45,33 +45,35 @@ namespace CalleLix.ZALDETOR.Forms
         }
 
         /// <summary>
-        /// Runs on a thread-pool thread and calls Refresh and the state setters from there.
+        /// Runs on a thread-pool thread and calls Refresh and the state setters on the UI thread
+        /// through Invoke.
         /// </summary>
         private void Flash(object state)
         {
             int times = (int) state;
             // Saves the state before the loop so it can be put back afterwards; Pressed and
             // Pressing are cleared so the hover toggle is what shows while flashing.
-            bool hovering = this.Hovering, pressing = this.Pressing, pressed = this.Pressed;
-            Pressed = Pressing = false;
+            bool hovering = false, pressing = false, pressed = false;
+            this.Invoke(new MethodInvoker(delegate { hovering = this.Hovering; pressing = this.Pressing; pressed = this.Pressed; Pressed = Pressing = false; }));
             while (times > 0)
             {
                 // Shows the hover look when the button was idle and the plain look otherwise, so
                 // each flash differs visibly from the resting look.
-                Hovering = !hovering && !pressing && !pressed;
-                this.Refresh();
+                this.Invoke(new MethodInvoker(delegate { Hovering = !hovering && !pressing && !pressed; this.Refresh(); }));
                 Thread.Sleep(300);
-                Hovering = !Hovering;
-                this.Refresh();
+                this.Invoke(new MethodInvoker(delegate { Hovering = !Hovering; this.Refresh(); }));
                 // No pause after the last toggle, so Flash(2) takes about 900 ms: 300 on, 300 off,
                 // 300 on, then the final off with no wait.
                 if (times > 1) Thread.Sleep(300);
                 --times;
             }
-            Hovering = hovering;
-            Pressing = pressing;
-            Pressed = pressed;
-            this.Refresh();
+            this.Invoke(new MethodInvoker(delegate
+            {
+                Hovering = hovering;
+                Pressing = pressing;
+                Pressed = pressed;
+                this.Refresh();
+            }));
         }
 
         [DefaultValue(false)]
@@ -237,9 +239,9 @@ namespace CalleLix.ZALDETOR.Forms
         static private Size sZero = new Size();
         protected static Size GetTextSize(Graphics g, Font f, string Text, bool UseTextHelper)
         {
-            // The cache key is a sum of hash codes, so two different font and text combinations
-            // can share a key and get each other's size.
-            int i = f.FontFamily.GetHashCode() + f.Size.GetHashCode() + Text.GetHashCode() + UseTextHelper.GetHashCode();
+            // The cache key is built from the font family, size, unit, style, drawing mode and
+            // text, so each font and text combination gets its own size.
+            string i = f.FontFamily.Name + "|" + f.Size + "|" + f.Unit + "|" + f.Style + "|" + UseTextHelper + "|" + Text;
             Size s = (Size) Stuff.DictionaryFind(htTextSizeCache, i, sZero);
             // An empty size is read as "not cached", so text that measures 0x0 is measured again
             // on every call.
