@@ -78,7 +78,7 @@ namespace CalleLix.ZALDETOR.Forms
                     PaintResults pr = OnPaintInternal(pe, false);
                     if (pr.VisibleIndexes.Count == 0) { break; }
                     if (pr.VisibleIndexes.Contains(iSelected)) { break; }
-                    int iNewTop = iTop + (Delta > 0 ? pr.ItemsPerRow : -pr.ItemsPerRow);
+                    int iNewTop = iTop + (iSelected >= iTop ? pr.ItemsPerRow : -pr.ItemsPerRow);
                     iTop = iNewTop;
                 }
             }
