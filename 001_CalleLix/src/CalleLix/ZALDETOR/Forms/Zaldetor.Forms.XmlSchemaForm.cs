@@ -83,8 +83,10 @@ public class XmlSchemaForm
     x+=20;
 
 
-    foreach(XmlSchemaAttribute at in t.Attributes)
+    foreach(XmlSchemaObject ao in t.Attributes)
     {
+      XmlSchemaAttribute at = ao as XmlSchemaAttribute;
+      if (at == null) continue;
       string ty = at.SchemaTypeName.Name;
       // An msdata:DataType attribute on the schema attribute overrides the declared type name and
       // selects the control type.
@@ -137,8 +139,10 @@ public class XmlSchemaForm
     else if( (p != null) && (p is XmlSchemaSequence) )
     {
       XmlSchemaSequence seq = (XmlSchemaSequence)p;
-      foreach(XmlSchemaElement o in seq.Items)
+      foreach(XmlSchemaObject so in seq.Items)
       {
+        XmlSchemaElement o = so as XmlSchemaElement;
+        if (o == null) continue;
         CreateForm(o, cParent, x, ref y);
       }
     }
