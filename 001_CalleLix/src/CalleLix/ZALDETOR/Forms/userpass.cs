@@ -37,8 +37,9 @@ namespace CalleLix.ZALDETOR.Forms
 			public static byte[] Key;
 			public static byte[] IV;
 			/// <summary>
-			/// Loads the table once under the lock and shares it after that. Any exception from
-			/// Load, such as a missing file or a failed decrypt, leaves a new empty table. If the
+			/// Loads the table once under the lock and shares it after that. A missing or unnamed
+			/// file leaves a new empty table; any other exception from Load, such as a failed decrypt, is
+			/// published and null is returned so the next call tries again. If the
 			/// file has no Authentication table, Load returns null and the next call tries to load
 			/// again.
 			/// </summary>
@@ -53,11 +54,24 @@ namespace CalleLix.ZALDETOR.Forms
 						{
 							PasswordTable = Load(PasswordDatabaseFilename, Key, IV);
 						}
-						catch (Exception)
+						catch (System.IO.FileNotFoundException)
 						{
-							// The next Save writes this empty table over the file that could not
-							// be read.
+							// No file yet, so the next Save creates it from this empty table.
 							PasswordTable = CreateAuthenticationTable(null);
+						}
+						catch (System.IO.DirectoryNotFoundException)
+						{
+							PasswordTable = CreateAuthenticationTable(null);
+						}
+						catch (System.ArgumentNullException)
+						{
+							// No file is named, so the table is kept in memory only.
+							PasswordTable = CreateAuthenticationTable(null);
+						}
+						catch (Exception e)
+						{
+							// The file exists but could not be read, so it is left untouched.
+							ExceptionManager.Publish(e);
 						}
 					}
 					dt = PasswordTable;
