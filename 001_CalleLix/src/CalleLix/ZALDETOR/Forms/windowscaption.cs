@@ -89,8 +89,10 @@ namespace CalleLix.ZALDETOR.Forms
 								regTotal.Exclude(iLogoRect);
 							}
 							IntPtr origClipping = m.WParam;
-							m.WParam = regTotal.GetHrgn(g);
+							IntPtr hrgn = regTotal.GetHrgn(g);
+							m.WParam = hrgn;
 							base.WndProc(ref m);
+							regTotal.ReleaseHrgn(hrgn);
 							// Puts back the message's own WParam after default processing.
 							m.WParam = origClipping;
 							Paint(g, iBlank);
@@ -115,7 +117,7 @@ namespace CalleLix.ZALDETOR.Forms
 							// LParam holds screen x in the low 16 bits and y in the high 16 bits.
 							// The window origin is subtracted to match XButtonLocations, e.g. a
 							// click at (500,120) on a window at (400,100) gives (100,20).
-							Point pt = new Point(((IntPtr)m.LParam).ToInt32() & 0xffff, ((IntPtr)m.LParam).ToInt32() >> 16);
+							Point pt = new Point((short)(((IntPtr)m.LParam).ToInt32() & 0xffff), (short)(((IntPtr)m.LParam).ToInt32() >> 16));
 							Rectangle wr = GetWindowRect(false);
 							pt.Offset(-wr.X, -wr.Y);
 							if (Click(pt))
@@ -140,8 +142,7 @@ namespace CalleLix.ZALDETOR.Forms
 
 		Ternary Active_p=Ternary.Invalid;
 		/// <summary>
-		/// While XButtons is null the setter stores nothing, so Active stays Invalid and the blank
-		/// cache uses that key.
+		/// While XButtons is null the setter stores the value but updates no button colors.
 		/// </summary>
 		protected Ternary Active
 		{
@@ -153,9 +154,9 @@ namespace CalleLix.ZALDETOR.Forms
 			{
 				if (value==this.Active)
 					return;
+				Active_p = value;
 				if (null==XButtons)
 					return;
-				Active_p = value;
 				Color fc = this.Active==Ternary.True?SystemColors.ActiveCaptionText:SystemColors.InactiveCaptionText;
 				foreach (XButton x in XButtons)
 				{
