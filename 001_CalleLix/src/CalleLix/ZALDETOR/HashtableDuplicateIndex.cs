@@ -180,7 +180,7 @@ namespace CalleLix.ZALDETOR
 		/// <summary>
 		/// Group 1 is the name with no space, tab or colon; group 2 is the rest after the colon.
 		/// </summary>
-		static System.Text.RegularExpressions.Regex NameValueLine = new System.Text.RegularExpressions.Regex(@"([^ \t:]+)\s*:\s*(.+)[ \t]*", System.Text.RegularExpressions.RegexOptions.Compiled);
+		static System.Text.RegularExpressions.Regex NameValueLine = new System.Text.RegularExpressions.Regex(@"^([^ \t:]+)\s*:\s*(.+)[ \t]*", System.Text.RegularExpressions.RegexOptions.Compiled);
 		/// <summary>
 		/// A line starting with a space or tab continues the value of the header before it.
 		/// </summary>
