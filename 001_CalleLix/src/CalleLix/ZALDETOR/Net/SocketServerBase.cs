@@ -86,7 +86,7 @@ namespace CalleLix.ZALDETOR.Net
 					Blacklist.Remove(ID);
 				}
 
-				if (now > LastReset+Period)
+				if (unchecked((uint)(now - LastReset)) > Period)
 				{
 					stats.Clear();
 					LastReset = now;
@@ -199,7 +199,8 @@ namespace CalleLix.ZALDETOR.Net
 					if (this.ClosingResources) throw new System.ObjectDisposedException("SocketServer");
 					s = null;
 					// Reopening tries the port bound before, so it is reused if free. Otherwise it
-					// moves up one port per failure until one succeeds. Error 10048, address in
+					// moves up one port per failure until one succeeds or the valid port range runs
+					// out, which rethrows the last error. Error 10048, address in
 					// use, is skipped without logging.
 					int Port = (0!=PortActual ? (PortActual) : PortDesired);
 					for ( ; ; Port++)
@@ -211,11 +212,13 @@ namespace CalleLix.ZALDETOR.Net
 						catch (System.Net.Sockets.SocketException ex)
 						{
 							if (10048 != ex.ErrorCode) WriteException(ex);
+							if (Port >= System.Net.IPEndPoint.MaxPort) throw;
 							continue;
 						}
 						catch (System.Exception ex)
 						{
 							WriteException(ex);
+							if (Port >= System.Net.IPEndPoint.MaxPort) throw;
 							continue;
 						}
 						break;
