@@ -18,7 +18,7 @@ namespace CalleLix.ZALDETOR.Net
     /// Holds every SocketSleeve that is still mid-handshake, so each one stays referenced until
     /// ShakeHands2 or Close removes it.
     /// </summary>
-    protected readonly ArrayList GCPrevention = new ArrayList();
+    protected readonly ArrayList GCPrevention = ArrayList.Synchronized(new ArrayList());
     /// <summary>
     /// Shared by all instances; it runs the callbacks for handshakes that do not ask for their own
     /// thread.
