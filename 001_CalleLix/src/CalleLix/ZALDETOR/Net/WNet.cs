@@ -181,9 +181,9 @@ namespace CalleLix.ZALDETOR.Net {
             // the order the buffer holds them. The string fields point into the same buffer, so
             // they must be marshalled before the next WNetEnumResource call overwrites it.
             while (qty-- > 0) {
-              // ToInt32 truncates a 64-bit address, so this arithmetic holds only in a 32-bit
-              // process. Example: with a 32-byte struct, qty 2 reads the entry at offset 64.
-              IntPtr rpPassed = (IntPtr)(rp.ToInt32() + (qty * structSize));
+              // ToInt64 keeps the whole address, so this arithmetic holds in 32-bit and 64-bit
+              // processes. Example: with a 32-byte struct, qty 2 reads the entry at offset 64.
+              IntPtr rpPassed = new IntPtr(rp.ToInt64() + (qty * structSize));
               Current_p = (NETRESOURCE)Marshal.PtrToStructure(rpPassed, typeof(NETRESOURCE));
               NetResourceCache.Enqueue(Current_p);
             }
