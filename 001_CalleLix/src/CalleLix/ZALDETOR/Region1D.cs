@@ -203,12 +203,12 @@ namespace CalleLix.ZALDETOR
             for (int i = 0; i < filled.Count; i++)
             {
                 Region1D r = (Region1D)filled[i];
-                int firsti = Math.Max(0, (int)Math.Floor((r.start + bounds.start) * scalefactor));
-                int lasti = Math.Min(width - 1, (int)Math.Ceiling((r.stop + bounds.start) * scalefactor));
+                int firsti = Math.Max(0, (int)Math.Floor((r.start - bounds.start) * scalefactor));
+                int lasti = Math.Min(width - 1, (int)Math.Ceiling((r.stop - bounds.start) * scalefactor));
                 for (int k = firsti; k < lasti; k++)
                 {
-                    float s = Math.Max(r.start + bounds.start, k * invscale);
-                    float e = Math.Min(r.stop + bounds.start, (k + 1) * invscale);
+                    float s = Math.Max(r.start - bounds.start, k * invscale);
+                    float e = Math.Min(r.stop - bounds.start, (k + 1) * invscale);
                     float pct = (e - s) / invscale;
                     // Slivers covering under 1% of a column are ignored.
                     if (pct < 0.01) continue;
