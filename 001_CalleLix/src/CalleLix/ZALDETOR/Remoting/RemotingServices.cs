@@ -49,7 +49,7 @@ namespace CalleLix.ZALDETOR.Remoting {
 					IDictionary props = new System.Collections.Hashtable();
 					props["port"] = PortActual;
 					IDictionary provProps = new System.Collections.Hashtable();
-					props["typeFilterLevel"] = "Full";
+					provProps["typeFilterLevel"] = "Full";
 					IDictionary clientprovProps = new System.Collections.Hashtable();
 
 					switch (ChanName)
