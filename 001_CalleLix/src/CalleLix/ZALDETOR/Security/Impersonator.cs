@@ -83,6 +83,7 @@ public class Impersonator : IDisposable
             // Read before CloseHandle so the reported code is DuplicateToken's.
             int nErrorCode = Marshal.GetLastWin32Error();
             CloseHandle(pExistingTokenHandle);
+            pExistingTokenHandle = IntPtr.Zero;
             sErrorMsg = sErrorMsg + "DuplicateToken() failed with error code: " + nErrorCode + "\r\n";
             throw new ZaldetorException("Error:" + sErrorMsg);
         }
