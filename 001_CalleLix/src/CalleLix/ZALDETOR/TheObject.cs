@@ -56,7 +56,8 @@ namespace CalleLix.ZALDETOR
 			{
 				Type t;
 				Assembly ass = Assembly.GetEntryAssembly();
-				// Searches the entry assembly first, then each assembly it references, stopping at
+				if (ass==null) ass = Assembly.GetCallingAssembly();
+				// Searches the entry assembly (or the calling assembly when there is none) first, then each assembly it references, stopping at
 				// the first one that has the type.
 				t = ass.GetType(name);
 				if (t==null)
