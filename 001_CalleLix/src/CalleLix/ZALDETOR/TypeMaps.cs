@@ -4,7 +4,7 @@ namespace CalleLix.ZALDETOR
 {
   public sealed class TypeMaps
   {
-    const string XsdNamespace = "http://www.w3.org/2001/XMLSchema";
+    const string XsdNamespace = "http://www.w3.org/2001/XMLSchema#";
     public static readonly System.Collections.IDictionary XmlTypeByCliType;
     public static readonly System.Collections.IDictionary CliTypeByXmlType;
     public static readonly System.Collections.IDictionary CliTypeByCliTypeName;
@@ -22,14 +22,14 @@ namespace CalleLix.ZALDETOR
       XmlTypeByCliType[typeof(DateTime)] = XsdNamespace + "dateTime";
       XmlTypeByCliType[typeof(int)] = XsdNamespace + "int";
       XmlTypeByCliType[typeof(long)] = XsdNamespace + "long";
-      XmlTypeByCliType[typeof(bool)] = XsdNamespace + "Boolean";
+      XmlTypeByCliType[typeof(bool)] = XsdNamespace + "boolean";
       // The reverse tables are derived from the forward table, so a type must be added above this
       // loop to appear in all three.
       foreach (System.Collections.DictionaryEntry de in XmlTypeByCliType)
       {
         CliTypeByXmlType[de.Value] = de.Key;
-        // Keyed by the Type itself, e.g. typeof(int) gives "System.Int32".
-        CliTypeByCliTypeName[de.Key] = ((Type)de.Key).FullName;
+        // Keyed by the type's full name, e.g. "System.Int32" gives typeof(int).
+        CliTypeByCliTypeName[((Type)de.Key).FullName] = de.Key;
       }
     }
 
