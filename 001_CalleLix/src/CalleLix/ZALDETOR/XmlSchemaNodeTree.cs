@@ -37,7 +37,7 @@ namespace CalleLix.ZALDETOR
         case "System.Int64":
           return "long";
         case "System.Boolean":
-          return "Boolean";
+          return "boolean";
       }
       DebugMessages.WriteLine("UNTRANSLATED TYPE: FullName={0} Name={1}", t.FullName, t.Name);
       return t.Name;
@@ -63,9 +63,9 @@ namespace CalleLix.ZALDETOR
           { XsdNamespace + ":" + "anyURI",            11},
           { XsdNamespace + ":" + "base64Binary",      12},
           { XsdNamespace + ":" + "hexBinary",         13},
-          { XsdNamespace + ":" + "Boolean",           14},
-          { XsdNamespace + ":" + "Byte",              15},
-          { XsdNamespace + ":" + "Date",              16},
+          { XsdNamespace + ":" + "boolean",           14},
+          { XsdNamespace + ":" + "byte",              15},
+          { XsdNamespace + ":" + "date",              16},
           { XsdNamespace + ":" + "dateTime",          17},
           { XsdNamespace + ":" + "gDay",              18},
           { XsdNamespace + ":" + "gMonthDay",         19},
@@ -81,8 +81,8 @@ namespace CalleLix.ZALDETOR
           { XsdNamespace + ":" + "nonPositiveInteger",29},
           { XsdNamespace + ":" + "positiveInteger",   30},
           { XsdNamespace + ":" + "int",               31},
-          { XsdNamespace + ":" + "Double",            32},
-          { XsdNamespace + ":" + "Float",             33},
+          { XsdNamespace + ":" + "double",            32},
+          { XsdNamespace + ":" + "float",             33},
           { XsdNamespace + ":" + "duration",          34},
           { XsdNamespace + ":" + "ENTITIES",          35},
           { XsdNamespace + ":" + "IDREFS",            36},
@@ -756,7 +756,7 @@ namespace CalleLix.ZALDETOR
             {
               // Tokens are read in groups of three, using the first as the attribute name and the
               // second as the value. Tokens without '@' impose no condition.
-              for (int l = 0; (l < constrain.Length) && matches; l += 3)
+              for (int l = 0; (l + 1 < constrain.Length) && matches; l += 3)
               {
                 var qn = constrain[l];
                 var qv = constrain[l + 1];
@@ -793,7 +793,7 @@ namespace CalleLix.ZALDETOR
             found = d.CreateElement(e.QName.Name, e.QName.Namespace);
             if (constrain != null)
             {
-              for (int l = 0; l < constrain.Length; l += 3)
+              for (int l = 0; l + 1 < constrain.Length; l += 3)
               {
                 var qn = constrain[l];
                 var qv = constrain[l + 1];
