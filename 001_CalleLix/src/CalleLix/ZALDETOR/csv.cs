@@ -10,11 +10,11 @@ namespace CalleLix.ZALDETOR
 	{
 		private CSV() {}
 
-		static Regex rEscapeChars=new Regex("[,\"]",RegexOptions.Compiled);
+		static Regex rEscapeChars=new Regex("[,\"\r\n]",RegexOptions.Compiled);
 		public static string Format(string s)
 		{
-			// Quotes only when the text holds a comma or a double quote, doubling inner quotes:
-			// a"b,c becomes "a""b,c". Newlines alone do not trigger quoting.
+			// Quotes only when the text holds a comma, a double quote or a line break, doubling
+			// inner quotes: a"b,c becomes "a""b,c".
 			return rEscapeChars.IsMatch(s)
 				?'"'+s.Replace("\"","\"\"")+'"'
 				:s;
@@ -102,9 +102,9 @@ namespace CalleLix.ZALDETOR
 							case '"':
 								if (bInQuotes)
 								{
-									// Inside quotes, a quote right after another quote is kept as
-									// a literal quote; otherwise it closes the quoted part.
-									if (cLast==c) sField+=c;
+									// Inside quotes, a quote directly followed by another quote is
+									// kept as a literal quote; otherwise it closes the quoted part.
+									if (i<l-1 && sText[i+1]=='"') { sField+=c; ++i; }
 									else bInQuotes=false;
 								}
 								else bInQuotes=true;
