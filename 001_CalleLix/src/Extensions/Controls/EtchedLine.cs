@@ -47,6 +47,8 @@ namespace Extensions.Controls
 				penDark,
 				new System.Drawing.Point(0,0),
 				new System.Drawing.Point(this.Width-2,0));
+			penDark.Dispose();
+			g.Dispose();
 
 
 			// Create a second graphics object
@@ -63,6 +65,8 @@ namespace Extensions.Controls
 				penLight,
 				new System.Drawing.Point(0,1),
 				new System.Drawing.Point(this.Width-2,1));
+			penLight.Dispose();
+			gLight.Dispose();
 
 		}
 
