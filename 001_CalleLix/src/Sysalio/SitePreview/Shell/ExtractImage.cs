@@ -212,6 +212,16 @@ namespace Sysalio.SitePreview.Shell {
           Marshal.ReleaseComObject(ExtractImage);
           ExtractImage = null;
         }
+
+        if (PidlFile != IntPtr.Zero) {
+          Marshal.FreeCoTaskMem(PidlFile);
+          PidlFile = IntPtr.Zero;
+        }
+
+        if (PidlFolder != IntPtr.Zero) {
+          Marshal.FreeCoTaskMem(PidlFolder);
+          PidlFolder = IntPtr.Zero;
+        }
       }
     }
 
