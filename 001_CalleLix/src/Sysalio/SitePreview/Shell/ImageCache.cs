@@ -130,7 +130,9 @@ namespace Sysalio.SitePreview.Shell {
         // Make sure we allow another application to access the file while we're using it
         FileStream fs = new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
 
-        bmp = new Bitmap(fs);
+        using (Bitmap src = new Bitmap(fs)) {
+          bmp = new Bitmap(src);
+        }
         fs.Close();
         MarkFileInUse(fileName);
       }
