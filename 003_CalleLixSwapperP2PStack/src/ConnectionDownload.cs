@@ -685,6 +685,7 @@ namespace CalleLix.Swapper.P2PStack
           {
             new CLog(this, string.Format("Will retry with their advertised ranges of {0}", resp.Headers["X-Available-Ranges"]));
             CloseResources();
+            state = State.Active_Wait;
             InitiateRequest();
             return;
           }
@@ -693,6 +694,8 @@ namespace CalleLix.Swapper.P2PStack
             if (InternetConnectionManager.Instance.IsConnected != Ternary.True)
               hit.ErrorMessage = connectionStatusDescr;
             serventManager.FireNewLog(new CLog(this, connectionStatusDescr));
+            CloseResources();
+            state = State.Active_Wait;
             InitiateADifferentRequest();
             return;
           }
@@ -849,8 +852,9 @@ namespace CalleLix.Swapper.P2PStack
     {
       IAsyncResult ar = (IAsyncResult)state;
       // Fires once after TimeoutReadNoData. The connection closes only if the same read is still
-      // pending, since iaRead is cleared when a read completes.
-      if (iaRead == ar) Close(Strings.NoDataInPeriod);
+      // pending: iaRead is cleared when a read completes, but a read that completed within
+      // BeginRead is stored after its callback ran.
+      if (iaRead == ar && !ar.IsCompleted) Close(Strings.NoDataInPeriod);
     }
 
     private int ReadLastStart = 0;
@@ -972,9 +976,9 @@ namespace CalleLix.Swapper.P2PStack
             if (0 == tcReadFirstThisKeepAliveSession)
               tcReadFirstThisKeepAliveSession = Environment.TickCount;
             iaRead = st.BeginRead(bufRead, 0, (int)want, readCB, wrThis);
-            // The no-data timer is armed only on the first read of the connection, because
-            // ReadLastStart stays nonzero afterwards.
-            if (ReadLastStart == 0)
+            // The no-data timer is armed for every read. It closes the connection only if that
+            // read is still pending.
+            if (iaRead != null)
               ServentBase.TimerThread.Add(new TimerCallback(ReadCBT), iaRead, Vs.TimeoutReadNoData);
             this.ReadLastStart = System.Environment.TickCount;
             Stats.Vs.statsDebug.Increment("ReadCB2 3 ticks", System.Environment.TickCount - t1);

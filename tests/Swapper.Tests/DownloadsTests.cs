@@ -130,7 +130,8 @@ namespace Swapper.Tests
 	/// <summary>
 	/// An HTTP source on 127.0.0.1 that serves one file for any path, with ranges, each request on a
 	/// thread of its own and, given a rate, in 8 KB pieces at about that many bytes a second; given
-	/// a user and password it answers 401 with a Basic challenge to requests without them.
+	/// a user and password it answers 401 with a Basic challenge to requests without them. Told to
+	/// stall, it sends the first piece of its first answer and then nothing more on that connection.
 	/// </summary>
 	internal sealed class HttpSource : IDisposable
 	{
@@ -138,8 +139,10 @@ namespace Swapper.Tests
 		private readonly byte[] file;
 		private readonly string token;
 		public int Unauthorized;
+		public bool Stall;
 
 		private readonly int rate;
+		private int stalled;
 
 		public HttpSource(byte[] file, string user, string pass, int rate = 0)
 		{
@@ -205,6 +208,7 @@ namespace Swapper.Tests
 					for (int at = 0; at < answer.Length; at += 8192)
 					{
 						s.Write(answer, at, Math.Min(8192, answer.Length - at));
+						if (Stall && 0 == Interlocked.Exchange(ref stalled, 1)) Thread.Sleep(60000);
 						if (0 < rate) Thread.Sleep(8192 * 1000 / rate);
 					}
 				}
@@ -365,6 +369,17 @@ namespace Swapper.Tests
 				Assert.Equal(file, started.App.Arrived("locked.bin", 30000));
 				Assert.True(started.App.Asked);
 				Assert.Equal(1, source.Unauthorized);
+			}
+		}
+
+		[Fact]
+		public void ASourceThatStopsSendingIsLeftAndTheDownloadGoesOnToArrive()
+		{
+			byte[] file = Bytes(6, 100000);
+			using (HttpSource source = new HttpSource(file, null, null) { Stall = true })
+			{
+				started.App.DownloadUrl("http://127.0.0.1:" + source.Port + "/stalled.bin");
+				Assert.Equal(file, started.App.Arrived("stalled.bin", 40000));
 			}
 		}
 
