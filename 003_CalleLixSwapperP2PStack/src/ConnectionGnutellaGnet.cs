@@ -288,7 +288,7 @@ namespace CalleLix.Swapper.P2PStack
         else tcOverloaded = 0;
 
         Ping p;
-        if (tc - System.Math.Max(tcAnyIn, tcAnybodyThere) > Timeouts.NoResponse * 2 / 3)
+        if (tc - tcAnyIn > Timeouts.NoResponse * 2 / 3 && tcAnybodyThere <= tcAnyIn)
         {
           p = Ping.InstanceNoExtensions();
           this.SendData(p.GenerateHeader(null, 1), p);
@@ -1140,17 +1140,18 @@ namespace CalleLix.Swapper.P2PStack
       string smack = nvHeadersRemote.Get("X-Ultrapeer");
       if (smack != null)
       {
-        statureRemote = (origin == Connection.Origin.Out) ? Stature.NormalNode : Stature.ShieldedNode;
+        Stature statureParsed = (origin == Connection.Origin.Out) ? Stature.NormalNode : Stature.ShieldedNode;
         try
         {
           if (bool.Parse(smack))
           {
-            statureRemote = Stature.UltraPeer;
+            statureParsed = Stature.UltraPeer;
           }
         }
         catch (Exception)
         {
         }
+        statureRemote = statureParsed;
 
         if (Stature.ShieldedNode == statureRemote)
         {
