@@ -65,6 +65,7 @@ namespace CalleLix.Swapper.P2PStack
 		{
 			IList o = null;
 			rwl.AcquireReaderLock(-1);
+			int seq = rwl.WriterSeqNum;
 			try
 			{
 				if (null==type || KeyTypeNull==type)
@@ -90,9 +91,11 @@ namespace CalleLix.Swapper.P2PStack
 					}
 				}
 				// The reader lock is upgraded only to store the result; UpgradeToWriterLock may
-				// let other writers run first, so the list stored can already be out of date.
+				// let other writers run first, so the list is stored only if no writer ran since it was built:
+				// the upgrade itself is the only write counted since (Mono's AnyWritersSince counts it too).
 				LockCookie lc = rwl.UpgradeToWriterLock(-1);
-				Stuff.HashTableAdd(ToListCache, type, o);
+				if (rwl.WriterSeqNum == seq + 1)
+					Stuff.HashTableAdd(ToListCache, type, o);
 				rwl.DowngradeFromWriterLock(ref lc);
 			}
 			finally
