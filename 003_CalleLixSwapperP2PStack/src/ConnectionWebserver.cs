@@ -451,7 +451,7 @@ namespace CalleLix.Swapper.P2PStack
 						case "mozilla":
 							if (rangeStart == useable.start)
 							{
-								maxLen = useable.len;
+								maxLen = Math.Min(useable.len, length);
 								nvResponse.Add("X-DisconnectAfter-Bytes", maxLen.ToString());
 								KeepAlive = false;
 								disconnectAfterBytes = true;
