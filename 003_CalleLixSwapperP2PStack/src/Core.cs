@@ -48,14 +48,15 @@ namespace CalleLix.Swapper.P2PStack
     /// </summary>
     static Core()
     {
-      // Runs before the Instance field initializer, so AppSettingsDefault is already set when the
-      // private constructor copies it into MostRecentAppSettings.
+      // Instance is made here, after AppSettingsDefault is set, so the private constructor copies
+      // the defaults into MostRecentAppSettings.
       var AppSettingsDefault = new P2PStack.Interfaces.AppSettingsBase(Guid.Empty);
       AppSettingsDefault.Name = RM.GetString("CoreAgent");
       AppSettingsDefault.UserAgent = RM.GetString("CoreAgent");
       AppSettingsDefault.VendorCode = RM.GetString("CoreVendorCode");
       AppSettingsDefault.Version = Reflection.Assembly.GetExecutingAssembly().GetName().Version;
       Core.AppSettingsDefault = AppSettingsDefault;
+      Core.Instance = new Core();
 
       // Cache extensions
       CalleLix.ZALDETOR.ContentTypeStuff.RegisterExtension(".gp", "application/x-gnutella-packets");
@@ -94,7 +95,7 @@ namespace CalleLix.Swapper.P2PStack
     private readonly Guid sessionId = Guid.NewGuid();
     private static readonly Interfaces.IAppSettings AppSettingsDefault;
 
-    public static readonly Core Instance = new Core();
+    public static readonly Core Instance;
 
     // Mark as private to ensure singleton
     private Core()
