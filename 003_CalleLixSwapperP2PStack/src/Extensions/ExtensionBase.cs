@@ -149,8 +149,8 @@ namespace CalleLix.Swapper.P2PStack.Extensions
             }
 
             // Retries with a larger buffer when a write overruns. It grows by twice the bytes
-            // written before the failure and gives up at 16 KiB (16 << 10 = 16384), returning the
-            // empty buffer.
+            // written before the failure, or by its current size if that is larger, and gives up
+            // at 16 KiB (16 << 10 = 16384), returning the empty buffer.
             for (;;)
             {
                 int x = 0;
@@ -196,7 +196,7 @@ namespace CalleLix.Swapper.P2PStack.Extensions
                     ExceptionManager.Publish(ex);
                     if (bufSz < 16 << 10)
                     {
-                        bufSz += x*2;
+                        bufSz += Math.Max(x*2, bufSz);
                         continue;
                     }
                     return Stuff.Empty.bufferOffsetEmpty;
