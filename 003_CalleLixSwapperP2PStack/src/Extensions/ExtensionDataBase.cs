@@ -221,17 +221,19 @@ namespace CalleLix.Swapper.P2PStack.Extensions
                 nvc.Add((string)e.Key, e.Value.ToString());
             }
             Construct(nvc);
+            htParams = WebHelpers.ParseGetParams(Raw.Buf2String(bo.buffer, bo.offset, bo.size));
         }
 
         protected ExtensionDataParamsBase(NameValueCollection nvc) : base(true)
         {
             Construct(nvc);
+            htParams = WebHelpers.ParseGetParams(Raw.Buf2String(bo.buffer, bo.offset, bo.size));
         }
 
         protected void Construct(NameValueCollection nvc)
         {
-            // Builds the raw bytes from the URL-encoded pairs. htParams is not filled on this
-            // path.
+            // Builds the raw bytes from the URL-encoded pairs. htParams is filled by the calling
+            // constructor.
             string tmp = Format.DictionaryURLEncode(nvc);
             bo = new BufferOffset(Raw.String2Buf(tmp));
         }
