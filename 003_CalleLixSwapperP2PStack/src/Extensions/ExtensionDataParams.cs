@@ -42,11 +42,13 @@ namespace CalleLix.Swapper.P2PStack.Extensions
 			nvc.Add(Prefixes.HostName,HostName);
 			nvc.Add(Prefixes.MachineFriendly,MachineFriendly);
 			Construct(nvc);
+			htParams = WebHelpers.ParseGetParams(Raw.Buf2String(bo.buffer,bo.offset,bo.size));
 		}
 
 		public ExtensionDataParams(NameValueCollection nvc) : base(true)
 		{
 			Construct(nvc);
+			htParams = WebHelpers.ParseGetParams(Raw.Buf2String(bo.buffer,bo.offset,bo.size));
 		}
 
 		protected void Construct(NameValueCollection nvc)
