@@ -154,6 +154,8 @@ namespace CalleLix.Swapper.P2PStack.Extensions
                 {
                     ServentGnutella.WriteGnutellaFormattedIPEndPoint(value[i], bo.buffer, bo.offset + (i * 6), bo.offset + (i * 6) + 4);
                 }
+
+                alternateLocations = null;
             }
         }
 

@@ -225,6 +225,8 @@ namespace CalleLix.Swapper.P2PStack.Extensions
             {
                ServentGnutella.WriteGnutellaFormattedIPEndPoint(value[i], bo.buffer, bo.offset + i * 6, bo.offset + i * 6 + 4);
             }
+
+            Proxies_p = null;
          }
       }
 
