@@ -106,8 +106,8 @@ namespace CalleLix.Swapper.P2PStack.Extensions
          // Rejects a zero version or a block shorter than three bytes. Extra trailing bytes are
          // allowed.
          return base.Validate2()
-                && this.VersionNum > 0
-                && !(bo.size < SpecLengthMin);
+                && !(bo.size < SpecLengthMin)
+                && this.VersionNum > 0;
       }
 
       public override string Persist()
