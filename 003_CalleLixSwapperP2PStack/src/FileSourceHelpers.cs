@@ -71,8 +71,8 @@ namespace CalleLix.Swapper.P2PStack
 				string u = (string)Stuff.DictionaryFind(values, "url", "");
 				string urn;
 				// The magnet's url parameter replaces the input URI, so the stored URL and
-				// fallback name come from it; a missing url makes this throw on an empty string.
-				uri = new Uri(u);
+				// fallback name come from it; a missing url keeps the magnet URI.
+				if (Stuff.StringHasData(u)) uri = new Uri(u);
 				urn = (string)Stuff.DictionaryFind(values, "urn", "");
 				if (Stuff.StringHasData(urn))
 				{

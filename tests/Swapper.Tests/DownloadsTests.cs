@@ -12,6 +12,7 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
 using CalleLix.Swapper.P2PStack;
+using CalleLix.Swapper.P2PStack.Interfaces;
 using CalleLix.Swapper.Swapper;
 using CalleLix.ZALDETOR.Forms;
 using Xunit;
@@ -381,6 +382,16 @@ namespace Swapper.Tests
 				started.App.DownloadUrl("http://127.0.0.1:" + source.Port + "/stalled.bin");
 				Assert.Equal(file, started.App.Arrived("stalled.bin", 40000));
 			}
+		}
+
+		[Fact]
+		public void AMagnetWithNoUrlGivesASourceOfItsNameUrnAndSize()
+		{
+			string urn = "urn:sha1:PLAINMAGNETWITHNOURLAAAAAAAAAAAA";
+			IFileSource source = FileSourceHelpers.Create(new Uri("magnet:?xt=plain.bin&urn=" + urn + "&size=3"));
+			Assert.Equal("plain.bin", source.Name);
+			Assert.Equal(new[] { urn }, source.Urns);
+			Assert.Equal(3, source.Size);
 		}
 
 		[Fact]
