@@ -67,10 +67,16 @@ namespace CalleLix.Swapper.P2PStack
                     {
                         // A zero-byte read at a header boundary is the only clean end of stream; a
                         // short read is an error.
-                        int cnt = st.Read(dh_bytes, 0, dh_bytes.Length);
+                        int cnt = 0;
+                        while (cnt < dh_bytes.Length)
+                        {
+                            int n = st.Read(dh_bytes, cnt, dh_bytes.Length - cnt);
+                            if (n <= 0) break;
+                            cnt += n;
+                        }
                         if (cnt == 0) return packet_list; // EOS
-                        // A single Read is expected to fill the whole buffer, so a stream
-                        // returning partial reads is reported as incomplete.
+                        // Reads go on until the header is whole, so only an end of stream inside
+                        // it is reported as incomplete.
                         if (dh_bytes.Length != cnt) throw new P2PStackException("Incomplete Descriptor Header");
                     }
                     var dh = new DescriptorHeader(dh_bytes, false);
@@ -79,7 +85,13 @@ namespace CalleLix.Swapper.P2PStack
                     if (pll < 0 || pll > ConnectionGnutellaGnet.Vs.PayloadLengthMax) throw new P2PStackException(string.Format("Invalid payload length = {0}", pll));
                     byte[] p_bytes = new byte[pll];
                     {
-                        int cnt = st.Read(p_bytes, 0, p_bytes.Length);
+                        int cnt = 0;
+                        while (cnt < p_bytes.Length)
+                        {
+                            int n = st.Read(p_bytes, cnt, p_bytes.Length - cnt);
+                            if (n <= 0) break;
+                            cnt += n;
+                        }
                         if (p_bytes.Length != cnt) throw new P2PStackException("Incomplete Packet");
                     }
                     Payload p = null;
