@@ -236,13 +236,13 @@ namespace CalleLix.Swapper.P2PStack {
                 if (sfs == null) { return false; }
                 Test = sfs.Name;
                 MediaTypes MTs = Types;
-                if (Stuff.FlagAny(MTs, MediaTypes.Audio) && !((IFilter)FilterByMediaType[MediaTypes.Audio]).IsMatch(Test)) { return false; }
-                if (Stuff.FlagAny(MTs, MediaTypes.Documents) && !((IFilter)FilterByMediaType[MediaTypes.Documents]).IsMatch(Test)) { return false; }
-                if (Stuff.FlagAny(MTs, MediaTypes.Images) && !((IFilter)FilterByMediaType[MediaTypes.Images]).IsMatch(Test)) { return false; }
-                if (Stuff.FlagAny(MTs, MediaTypes.LinuxUnixMacPrograms) && !((IFilter)FilterByMediaType[MediaTypes.LinuxUnixMacPrograms]).IsMatch(Test)) { return false; }
-                if (Stuff.FlagAny(MTs, MediaTypes.Video) && !((IFilter)FilterByMediaType[MediaTypes.Video]).IsMatch(Test)) { return false; }
-                if (Stuff.FlagAny(MTs, MediaTypes.WindowsPrograms) && !((IFilter)FilterByMediaType[MediaTypes.WindowsPrograms]).IsMatch(Test)) { return false; }
-                return true;
+                if (Stuff.FlagAny(MTs, MediaTypes.Audio) && ((IFilter)FilterByMediaType[MediaTypes.Audio]).IsMatch(Test)) { return true; }
+                if (Stuff.FlagAny(MTs, MediaTypes.Documents) && ((IFilter)FilterByMediaType[MediaTypes.Documents]).IsMatch(Test)) { return true; }
+                if (Stuff.FlagAny(MTs, MediaTypes.Images) && ((IFilter)FilterByMediaType[MediaTypes.Images]).IsMatch(Test)) { return true; }
+                if (Stuff.FlagAny(MTs, MediaTypes.LinuxUnixMacPrograms) && ((IFilter)FilterByMediaType[MediaTypes.LinuxUnixMacPrograms]).IsMatch(Test)) { return true; }
+                if (Stuff.FlagAny(MTs, MediaTypes.Video) && ((IFilter)FilterByMediaType[MediaTypes.Video]).IsMatch(Test)) { return true; }
+                if (Stuff.FlagAny(MTs, MediaTypes.WindowsPrograms) && ((IFilter)FilterByMediaType[MediaTypes.WindowsPrograms]).IsMatch(Test)) { return true; }
+                return !IsMediaTypeGood(MTs);
             }
 		}
 

@@ -104,5 +104,17 @@ namespace Swapper.Tests
 			Assert.Equal(ExtensionDataMediaType.MediaTypes.Documents, media["Documents"]);
 			Assert.Equal(ExtensionDataMediaType.MediaTypes.WindowsPrograms, media["Programs"]);
 		}
+
+		[Fact]
+		public void AQueryForAudioOrVideoFindsAnAudioFileAndNoDocument()
+		{
+			// The media types block of another client's query may name several types; a file of any
+			// of them answers it.
+			ContentTypeStuff.RegisterExtension(".mp3", "audio/mpeg");
+			ContentTypeStuff.RegisterExtension(".pdf", "application/pdf");
+			CalleLix.ZALDETOR.Filters.IFilter audioOrVideo = new ExtensionDataMediaType(ExtensionDataMediaType.MediaTypes.Audio | ExtensionDataMediaType.MediaTypes.Video);
+			Assert.True(audioOrVideo.IsMatch(new SerializableFileSource { Name = "trip.mp3" }));
+			Assert.False(audioOrVideo.IsMatch(new SerializableFileSource { Name = "trip.pdf" }));
+		}
 	}
 }
