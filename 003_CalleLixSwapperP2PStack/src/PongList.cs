@@ -202,7 +202,7 @@ namespace CalleLix.Swapper.P2PStack
 
                 // This is ascending by points, so the highest-ranked Pongs end up at the tail of
                 // Items.
-                return i2 - i1;
+                return i1 - i2;
             }
 
             private static int Distance(IPAddress a1, IPAddress a2)
