@@ -45,6 +45,8 @@ namespace CalleLix.Swapper.P2PStack
 			int Key = HashCodes.GetHashCode(ServentId.buffer, ServentId.offset, ServentId.size, true);
             // When the write table exceeds MaxTableLength (4096), writing moves to the next table,
             // which is cleared first; this drops the oldest routes.
+            lock (this)
+            {
             Hashtable wt = GetTable(WriteTable % Tables.Length);
 			wt[Key]=c.ID;
 			if(wt.Count>Vs.MaxTableLength)
@@ -59,6 +61,7 @@ namespace CalleLix.Swapper.P2PStack
 				{
 				}
 			}
+            }
 		}
 
 		public Connection FindRoute(BufferOffset ServentId)
