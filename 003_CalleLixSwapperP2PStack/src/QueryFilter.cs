@@ -430,8 +430,8 @@ namespace CalleLix.Swapper.P2PStack
 				if (null!=descriptorIDBasePtr)
 				{
 					// Hits that answer one of our own search ids may skip the keyword test, but
-					// only when that is enabled or the query is XPath.
-					if (this.SearchIdSet.Contains(descriptorIDBasePtr))
+					// only when that is enabled or the query is XPath. The header starts with the id.
+					if (DescriptorId.SpecLength<=descriptorIDBasePtr.Length && this.SearchIdSet.Contains(new Guid(Raw.Xerox(descriptorIDBasePtr, 0, DescriptorId.SpecLength))))
 					{
 						if (this.AcceptAllHitsWithOurDescriptorID || this.q.IsXPathQuery)
 						{
@@ -503,7 +503,7 @@ namespace CalleLix.Swapper.P2PStack
 						return false;
 					}
 				}
-				if (qh!=null)
+				if (qh!=null && qhdt!=null)
 				{
 					ExtensionDataMcast edm = ((ExtensionDataMcast) ExtensionBase.FindData(qhdt.Extensions,ExtensionDataMcast.ID));
 					// A non-bogus multicast extension exempts the hit from the non-routeable
