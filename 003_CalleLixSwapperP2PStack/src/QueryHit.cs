@@ -1069,7 +1069,8 @@ namespace CalleLix.Swapper.P2PStack
         // Built once from the vendor code and host. A later set replaces it.
         if (null == this.name)
         {
-          this.name = string.Format("{0}@{1}", Trailer.VendorCode, Format.Host(this.EndPoint), Base16.Encode(this.ID));
+          QHDTrailer t = this.Trailer;
+          this.name = string.Format("{0}@{1}", null != t ? (object)t.VendorCode : null, Format.Host(this.EndPoint), Base16.Encode(this.ID));
         }
         return this.name;
       }
