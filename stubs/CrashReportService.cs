@@ -27,6 +27,9 @@ namespace QUANEVIK.ZALDETOR.com.callelix.www
 
 	public class Smtp
 	{
+		/// <summary>The service's address, as a generated proxy has it; the stand-in has no service and writes to Folder.</summary>
+		public string Url;
+
 		private static string Folder
 		{
 			get

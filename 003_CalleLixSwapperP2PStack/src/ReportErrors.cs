@@ -100,6 +100,10 @@ namespace CalleLix.Swapper.P2PStack
 			{
 				m=Stuff.MailMessage2Message(mm);
 			}
+			if (Url.StringHasData())
+			{
+				s.Url=Url;
+			}
 			return s.BeginSendMessage(m, null, 0);
 		}
 
