@@ -108,16 +108,19 @@ namespace CalleLix.Swapper.P2PStack
                 return true;
             bool yes = true;
             rwl.AcquireReaderLock(-1);
-            foreach (uint word in XORWords)
+            try
             {
-                uint index = hashFast(word, TableLengthBits);
-                if (!this[(int)index])
+                foreach (uint word in XORWords)
                 {
-                    yes = false;
-                    break;
+                    uint index = hashFast(word, TableLengthBits);
+                    if (!this[(int)index])
+                    {
+                        yes = false;
+                        break;
+                    }
                 }
             }
-            rwl.ReleaseReaderLock();
+            finally { rwl.ReleaseReaderLock(); }
             if (!yes)
                 stats.Increment(Strings.QueryNotForwarded, 1);
             return yes;
@@ -160,7 +163,7 @@ namespace CalleLix.Swapper.P2PStack
             }
         }
 
-        public double PercentFull { get { return (double)BitsSetCount / Bitmap.Length; } }
+        public double PercentFull { get { return Bitmap == null ? 0 : (double)BitsSetCount / Bitmap.Length; } }
         public bool Readonly { [DebuggerStepThrough] get { return Readonly_p; } }
 
         protected static uint hashFast(uint x, byte bits)
@@ -180,7 +183,7 @@ namespace CalleLix.Swapper.P2PStack
             char c;
             int unmappedIndex = 0;
             bool reading = false;
-            if (wordbuf == null) wordbuf = new byte[1024];
+            if (wordbuf == null || wordbuf.Length < size + 3) wordbuf = new byte[Math.Max(1024, size + 3)];
             byte[] workBuf = wordbuf;
             int length;
             for (int i = 0; i < size; i++)
@@ -450,6 +453,7 @@ namespace CalleLix.Swapper.P2PStack
                             IsValid = false;
                             Reset = true;
                             TableLength = r.TableLength;
+                            TableLengthBits_p = 0;
                             Infinity = r.Infinity;
                             if (r.TableLength > Vs.MaxInputTableLength)
                                 throw new RouteTableException(string.Format("Reported TableLength {0} exceeds maximum allowed", r.TableLength));
