@@ -820,7 +820,7 @@ namespace CalleLix.Swapper.P2PStack {
         /// reports the match and creates no connection.
         /// </summary>
         public override bool IncomingConnection(bool check, Socket s, byte[] buf) {
-            string s2 = Raw.Buf2String(buf, 0, Math.Max(buf.Length, 10));
+            string s2 = Raw.Buf2String(buf, 0, Math.Min(buf.Length, 10));
             if (s2.IndexOf("GNUTELLA ") == 0) {
                 if (!check) {
                     ConnectionGnutellaGnet cgg = new ConnectionGnutellaGnet(this, s, stats, new Pong(Pong.PongSource.Incoming, (IPEndPoint)s.RemoteEndPoint, 0, 0, null));
