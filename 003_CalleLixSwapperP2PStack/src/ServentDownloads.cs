@@ -493,7 +493,7 @@ namespace CalleLix.Swapper.P2PStack
                             if (!check)
                             {
                                 var t = ((TodoItem) todos[0]);
-                                ConnectToDownload(t.t, t.hit, new SocketSleeve(socket, null));
+                                return ConnectToDownload(t.t, t.hit, new SocketSleeve(socket, null));
                             }
                             return true;
                         }
