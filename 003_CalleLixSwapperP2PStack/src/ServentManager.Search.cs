@@ -37,8 +37,9 @@ namespace CalleLix.Swapper.P2PStack
             if (searchParams == null) { throw new ArgumentNullException("searchParams"); }
             foreach (ISearchEngine e in SearchEngines)
             {
-                // A handler is added on every search and never removed, so repeated searches add
-                // duplicate subscriptions and each engine's results are delivered more than once.
+                // The handler is removed before it is added, so repeated searches keep a single
+                // subscription and each engine's results are delivered once.
+                e.ResultsFound -= new SearchEngineResultEventHandler(e_ResultsFound);
                 e.ResultsFound += new SearchEngineResultEventHandler(e_ResultsFound);
                 e.Search(searchParams);
             }
