@@ -137,8 +137,8 @@ namespace CalleLix.Swapper.P2PStack
             byte[] buf)
         {
             ConnectionWebserver c;
-            // The length is at least 10, so a buffer shorter than 10 bytes is still read as 10.
-            string sBuf = Raw.Buf2String(buf, 0, Math.Max(buf.Length, 10));
+            // The length is at most 10, so only the start of the buffer is read for the method.
+            string sBuf = Raw.Buf2String(buf, 0, Math.Min(buf.Length, 10));
             string[] result = RegexHelpers.Matches(sBuf, rMethod, false);
             // Exactly one "word followed by space" match must be found; none or several means the
             // buffer is not treated as an HTTP request.
