@@ -157,8 +157,12 @@ namespace CalleLix.Swapper.P2PStack
             public void AddPath(string path)
             {
                 FieldSet("Server.DateChecked", DateTime.UtcNow);
-                KnownShares.Add(path);
-                UnIndexedPaths.Enqueue(path);
+                lock (this)
+                {
+                    if (KnownShares.Contains(path)) return;
+                    KnownShares.Add(path);
+                    UnIndexedPaths.Enqueue(path);
+                }
                 GetMore(null);
             }
 
@@ -177,6 +181,7 @@ namespace CalleLix.Swapper.P2PStack
                    
             }
 
+            [MethodImpl(MethodImplOptions.Synchronized)]
             protected void GetBatch(int maxBatchSize)
             {
                 int fileCount = 0;
@@ -453,7 +458,7 @@ namespace CalleLix.Swapper.P2PStack
         public void Cancel(Guid searchId)
         {
             // Removing the parameters makes a running search stop before the next server.
-            SearchDataBySearchId.Remove(searchId);
+            lock (SearchDataBySearchId) SearchDataBySearchId.Remove(searchId);
         }
 
         protected virtual void Search(Object state)
@@ -472,7 +477,8 @@ namespace CalleLix.Swapper.P2PStack
                 if (be==null) return;
                 for(;serverIndex<servers.Length;serverIndex++)
                 {
-                    var searchParams = SearchDataBySearchId[searchId] as SearchParams;
+                    SearchParams searchParams;
+                    lock (SearchDataBySearchId) searchParams = SearchDataBySearchId[searchId] as SearchParams;
                     if (searchParams==null) return;
                     var server = servers[serverIndex];
                     IFileSource[] results = SearchEngineHelpers.QuickFilter(server.FileSourceGetter.Items, searchParams.Criteria, null);
@@ -501,7 +507,7 @@ namespace CalleLix.Swapper.P2PStack
         public void Search(SearchParams searchParams)
         {
             if (searchParams==null) throw new ArgumentNullException("searchParams");
-            SearchDataBySearchId[searchParams.SearchId]=searchParams;
+            lock (SearchDataBySearchId) SearchDataBySearchId[searchParams.SearchId]=searchParams;
             // At most two searches run at once on their own queue.
             iqacSearch.QueueUserWorkItem(new WaitCallback(Search), searchParams.SearchId, true);
         }
