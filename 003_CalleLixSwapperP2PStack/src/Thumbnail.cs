@@ -69,7 +69,8 @@ namespace CalleLix.Swapper.P2PStack
           return true;
         }
         MemoryStream tms = new MemoryStream();
-        ms.Save(tms, System.Drawing.Imaging.ImageFormat.Png);
+        using (var sized = ms.GetThumbnailImage(s.Width, s.Height, cbThumbnailAbort, IntPtr.Zero))
+          sized.Save(tms, System.Drawing.Imaging.ImageFormat.Png);
         // The stream is rewound after Save so the response starts from the first byte of the PNG;
         // tms.Length still covers the whole image.
         tms.Seek(0, SeekOrigin.Begin);
