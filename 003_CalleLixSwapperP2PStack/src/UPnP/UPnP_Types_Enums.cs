@@ -15,6 +15,7 @@ namespace CalleLix.Swapper.P2PStack.UPnP
 		PendingDisconnect,
 		Disconnecting,
 		Disconnected,
+		Connecting = Connection,
 	}
 
 	/// <summary>
