@@ -132,7 +132,7 @@ namespace CalleLix.Swapper.P2PStack.UPnP
     }
     public void AddPortMapping(WANIPPortMappingEntry e)
     {
-      InvokeAction("AddPortMapping", new object[] {e.RemoteHost, (short)e.ExternalPort, e.PortMappingProtocol.ToString(), (short)e.InternalPort, e.InternalClient, e.PortMappingEnabled, e.PortMappingDescription, Convert.ToUInt32(e.PortMappingLeaseDuration.TotalSeconds)});
+      InvokeAction("AddPortMapping", new object[] {e.RemoteHost, (ushort)e.ExternalPort, e.PortMappingProtocol.ToString(), (ushort)e.InternalPort, e.InternalClient, e.PortMappingEnabled, e.PortMappingDescription, Convert.ToUInt32(e.PortMappingLeaseDuration.TotalSeconds)});
     }
     public void DeletePortMapping(string remoteHost, int externalPort, WANIPPortMappingProtocol portMappingProtocol)
     {
