@@ -42,10 +42,10 @@ namespace CalleLix.Swapper.P2PStack
 			try
 			{	if ( this.MyStorage!=null )
 				{
-					using (Image image = this.GetImage(fs))
+					Image image = this.GetImage(fs);
 					{
-						// Only the side effect of GetImage matters here; the image is disposed and
-						// the bytes are read back from storage by urn.
+						// Only the side effect of GetImage matters here; the image may be shared
+						// through the cache, so it is left alive and the bytes are read back from storage by urn.
 						if (null == image) return null;
 					}
 
@@ -92,7 +92,13 @@ namespace CalleLix.Swapper.P2PStack
 					{
 						using (var cfis = this.MyStorage.OpenStream(bn))
 						{
-							rc = Image.FromStream(cfis);
+							var ims = new MemoryStream();
+							var buf = new byte[4096];
+							int n;
+							while ((n = cfis.Read(buf, 0, buf.Length)) > 0) ims.Write(buf, 0, n);
+							ims.Position = 0;
+							rc = Image.FromStream(ims);
+							GUIStuff.CacheImageById.Add(cacheKey, rc);
 						}
 					}
 				}
