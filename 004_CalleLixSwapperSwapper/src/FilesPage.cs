@@ -783,8 +783,11 @@ namespace CalleLix.Swapper.Swapper
 				cp.Dock = files.Count == 1 ? DockStyle.Fill : DockStyle.Top;
 				p.Controls.Add(cp);
 			}
+			Control[] oldInfoControls = new Control[MyInfoPanel.Controls.Count];
+			MyInfoPanel.Controls.CopyTo(oldInfoControls, 0);
 			MyInfoPanel.Controls.Clear();
 			MyInfoPanel.Controls.Add(p);
+			foreach (Control oldInfoControl in oldInfoControls) oldInfoControl.Dispose();
 		}
 
 		private Panel CreateExplorerBarGroup(string title, Image i, Control c)
