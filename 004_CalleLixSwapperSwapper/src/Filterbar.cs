@@ -305,6 +305,7 @@ namespace CalleLix.Swapper.Swapper
 			{
 				// The filter list is rebuilt only if this pane was actually filtering.
 				fb.Items_p.Remove(this);
+				fb.RecalcWorker -= new System.EventHandler(this.RecalcWorkerStarter);
 				if (filter!=null)
 				{
 					fb.UpdateFalgOutFilters();
@@ -335,6 +336,11 @@ namespace CalleLix.Swapper.Swapper
 		{ get { return FalgIn_p; } 
 			set 
 			{
+				if (FalgIn_p!=null)
+				{
+					FalgIn_p.ItemsAdded -= new CalleLix.ZALDETOR.Stuff.CollectionEventHandler(FalgIn_ItemsAdded);
+					FalgIn_p.ItemsRemoved -= new CalleLix.ZALDETOR.Stuff.CollectionEventHandler(FalgIn_ItemsRemoved);
+				}
 				FalgIn_p=value;
 				this.OnFalgInChanged(EventArgs.Empty);
 			}
@@ -377,6 +383,13 @@ namespace CalleLix.Swapper.Swapper
 				{
 					this.Invoke(new CalleLix.ZALDETOR.Stuff.DelegateParams0(Clear));
 					return;
+				}
+				for (int i=checkedListBox1.Items.Count-1; i>=0; i--)
+				{
+					if (((CheckedItem) checkedListBox1.Items[i]).fc!=null)
+					{
+						checkedListBox1.SetItemChecked(i, false);
+					}
 				}
 				for (int i=Items.Length-1; i>=0; i--)
 				{
@@ -531,6 +544,10 @@ namespace CalleLix.Swapper.Swapper
 				if (this.RecalcNotIndexed.Count>0 && ShouldDoBackgroundWork)
 				{
 					Dirty=true;
+				}
+				else if (Dirty && ShouldDoBackgroundWork)
+				{
+					Recalc();
 				}
 			}
 		}
@@ -693,7 +710,15 @@ namespace CalleLix.Swapper.Swapper
 		private delegate void AddRemoveDelegate(ArrayList added, ArrayList removed);
 		private void AddRemove(ArrayList added, ArrayList removed)
 		{
-			CalleLix.ZALDETOR.Stuff.RemoveItems(checkedListBox1.Items, removed);
+			ArrayList stale=new ArrayList();
+			foreach (CheckedItem ci in removed)
+			{
+				if (ci.fc==null)
+				{
+					stale.Add(ci);
+				}
+			}
+			CalleLix.ZALDETOR.Stuff.RemoveItems(checkedListBox1.Items, stale);
 			checkedListBox1.Items.AddRange(CalleLix.ZALDETOR.Stuff.ObjectCollectionToObjectArray(added));
 			this.labelNoFilters.Visible=(checkedListBox1.Items.Count==0);
 		}
