@@ -242,8 +242,8 @@ namespace CalleLix.Swapper.Swapper
 		{
 			lock (this)
 			{
-				// ItemCheck fires before the checked state changes, so the count here is the one
-				// from before the click.
+				// ItemCheck fires before the checked state changes, so the handler defers this call
+				// until the click has been applied.
 				if (!this.GUIPaused && this.checkedListBoxMonitor.CheckedItems.Count > 0)
 				{
 					if (!this.ndehRegistered)
@@ -264,7 +264,10 @@ namespace CalleLix.Swapper.Swapper
 
 		private void checkedListBoxMonitor_ItemCheck(object sender, System.Windows.Forms.ItemCheckEventArgs e)
 		{
-			this.RegisterMyself();
+			if (this.IsHandleCreated)
+				this.BeginInvoke(new MethodInvoker(this.RegisterMyself));
+			else
+				this.RegisterMyself();
 		}
 
 		protected override void OnGUIPausedChanged(EventArgs e)
@@ -387,6 +390,15 @@ namespace CalleLix.Swapper.Swapper
 			// item order. A type not listed in the switch keeps the base offset, so it is filtered
 			// by the Ping checkbox of its direction.
 			if (i<0||!this.checkedListBoxMonitor.GetItemChecked(i)) return;
+			if (this.ConnectionFilterSet.Count>0)
+			{
+				bool match=false;
+				foreach (Connection c in e.cs)
+				{
+					if (this.ConnectionFilterSet.Contains(Convert.ToInt32(c.ID))) match=true;
+				}
+				if (!match) return;
+			}
 			// The queue is synchronized because this handler can run off the UI thread. Items are
 			// only built later, in PopulateListing.
 			this.qNew.Enqueue(e);
