@@ -84,14 +84,15 @@ namespace CalleLix.Swapper.Swapper
     }
 
     /// <summary>
-    /// Tag must be a Pair of playlist path and IFieldApplicator[]. Loads, appends and saves with no
-    /// error handling, so failures reach the caller.
+    /// Tag must be a Pair of playlist path and IFieldApplicator[]. Loads, appends and saves; does
+    /// nothing if the playlist cannot be loaded, and other failures reach the caller.
     /// </summary>
     static public void PlaylistAddTo(object sender, EventArgs args)
     {
       var m = (MenuItem2)sender;
       var p = (Stuff.Pair)m.Tag;
       var o = Playlist.Load(App.Instance.serventManager.fs, (String)p.a);
+      if (null == o) return;
       o.AppendItems((IFieldApplicator[])p.b);
       o.Save();
     }

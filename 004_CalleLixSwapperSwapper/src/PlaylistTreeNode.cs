@@ -36,7 +36,7 @@ namespace CalleLix.Swapper.Swapper
       playlist = Playlist.Load(serventManager.fs, i.FullName);
       // Items with no file path are skipped and take no position; a repeated path keeps a single
       // entry.
-      for (var j = 0; j < playlist.Items.Length; j++)
+      for (var j = 0; null != playlist && j < playlist.Items.Length; j++)
       {
         var ifa = playlist.Items[j];
         var FileName = (String)FieldApplicator.FieldGet(ifa, "M.Internal.FilePath", null);
