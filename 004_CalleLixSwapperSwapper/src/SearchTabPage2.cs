@@ -27,8 +27,8 @@ namespace CalleLix.Swapper.Swapper
 
       this.qf = qf;
       qf.AcceptedHitCount+=new CalleLix.Swapper.P2PStack.QueryFilter.AcceptedHitCountDelegate(qf_AcceptedHitCount);
-      // qf_NewHit is subscribed here and again further down, so each hit is enqueued twice. The
-      // merge by id in PeriodicUpdate folds the second copy into the same composite.
+      // qf_NewHit is subscribed here; further down it is removed before being subscribed again, so
+      // each hit is enqueued once.
       qf.NewHit+=new CalleLix.Swapper.P2PStack.QueryFilter.NewHitEventHandler(qf_NewHit);
 
       qf.efInclusion=Vs.ExtensionInclusionFilter;
@@ -61,6 +61,7 @@ namespace CalleLix.Swapper.Swapper
       // The client counts as firewalled when it has never accepted an incoming connection.
       qf.BehindFirewall = !App.Instance.serventManager.IncomingTcpVerified;
       qf.Pause = false;
+      qf.NewHit-=new CalleLix.Swapper.P2PStack.QueryFilter.NewHitEventHandler(qf_NewHit);
       qf.NewHit+=new CalleLix.Swapper.P2PStack.QueryFilter.NewHitEventHandler(qf_NewHit);
       SetText();
 
