@@ -50,10 +50,13 @@ namespace CalleLix.Swapper.Swapper
 			}
 			set
 			{
-				if (null!=splitter1)
-					splitter1.Visible=!value;
-				if (null!=moreInfo1)
-					moreInfo1.Visible=!value;
+				if (null!=splitter1 && null!=moreInfo1)
+				{
+					if (value)
+						moreInfo1_ClosePressed(this, EventArgs.Empty);
+					else
+						TabPageListingWithInfo_InfoPanelDataChanged(this, EventArgs.Empty);
+				}
 				base.LabelNoListingShown=value;
 			}
 		}
