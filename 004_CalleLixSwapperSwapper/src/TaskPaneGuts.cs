@@ -82,13 +82,13 @@ namespace CalleLix.Swapper.Swapper
           catch(Exception) {}
 
           Type t = ta.vi.VarType();
-          if (t.IsAssignableFrom(typeof(Control)))
+          if (typeof(Control).IsAssignableFrom(t))
           {
             Label gl = new Label();
             gl.Text = ta.Text+":";
             al.Add(gl);
-            al.Add(ta.Context);
-            ((Control)ta.Context).TabIndex=tabIndex++;
+            al.Add(ta.vi.Val);
+            ((Control)ta.vi.Val).TabIndex=tabIndex++;
             continue;
           }
           else if (t.IsEnum)
