@@ -599,21 +599,21 @@ namespace CalleLix.Swapper.Swapper
 					}
 					try
 					{
-						foreach (string needymcneededmetadatafieldname in fa.FieldNames)
+						foreach (string fieldName in fa.FieldNames)
 						{
-							if (fa.FieldGet(needymcneededmetadatafieldname, out test))
+							if (fa.FieldGet(fieldName, out test))
 							{
 								if (test!=null)
 								{
-									hdi[needymcneededmetadatafieldname]=test;
+									hdi[fieldName]=test;
 								}
 							}
 						}
 						if (!IsFilterable && i>3)
 						{
-							foreach (string needymcneededmetadatafieldname in hdi.Keys)
+							foreach (string fieldName in hdi.Keys)
 							{
-								int cc=((IList) hdi[needymcneededmetadatafieldname]).Count;
+								int cc=((IList) hdi[fieldName]).Count;
 								// A field counts as varying when it has at least 2 distinct values
 								// and the distinct values make up at most 80% of the items seen.
 								// For example, 3 values over 10 items gives 0.3 and qualifies; 10
@@ -664,32 +664,32 @@ namespace CalleLix.Swapper.Swapper
 				IDictionary exist=new System.Collections.Specialized.HybridDictionary(checkedListBox1.Items.Count);
 				RecalcWorkerAdded.Clear();
 				RecalcWorkerRemoved.Clear();
-				foreach (CheckedItem chksk in checkedListBox1.Items)
+				foreach (CheckedItem checkedItem in checkedListBox1.Items)
 				{
-					exist[chksk.Field]=chksk;
+					exist[checkedItem.Field]=checkedItem;
 				}
-				foreach (string needymcneededmetadatafieldname in hdi.Keys)
+				foreach (string fieldName in hdi.Keys)
 				{
-					int cc=((IList) hdi[needymcneededmetadatafieldname]).Count;
+					int cc=((IList) hdi[fieldName]).Count;
 					if (cc>1 && (((float) cc)/((float) this.ItemsRecalcedInSession))<=.8)
 					{
-						CheckedItem chksk=(CheckedItem) CalleLix.ZALDETOR.Stuff.DictionaryFind(exist, needymcneededmetadatafieldname, null);
-						if (chksk==null)
+						CheckedItem checkedItem=(CheckedItem) CalleLix.ZALDETOR.Stuff.DictionaryFind(exist, fieldName, null);
+						if (checkedItem==null)
 						{
-							RecalcWorkerAdded.Add(new CheckedItem(needymcneededmetadatafieldname, needymcneededmetadatafieldname));
+							RecalcWorkerAdded.Add(new CheckedItem(fieldName, fieldName));
 						}
 						else
 						{ 
-							chksk.Touched=now; 
+							checkedItem.Touched=now; 
 						}
 					}
 				}
 
-				foreach (CheckedItem chksk in checkedListBox1.Items)
+				foreach (CheckedItem checkedItem in checkedListBox1.Items)
 				{
-					if (chksk.Touched!=now)
+					if (checkedItem.Touched!=now)
 					{
-						RecalcWorkerRemoved.Add(chksk);
+						RecalcWorkerRemoved.Add(checkedItem);
 					}
 				}
 				CalleLix.ZALDETOR.Stats.Vs.statsDebug.Increment("FILTERBAR TICKS",Environment.TickCount-now);
