@@ -1137,13 +1137,13 @@ namespace CalleLix.Swapper.P2PStack
 
       this.UserAgent = nvHeadersRemote.Get("User-Agent");
 
-      string smack = nvHeadersRemote.Get("X-Ultrapeer");
-      if (smack != null)
+      string headerValue = nvHeadersRemote.Get("X-Ultrapeer");
+      if (headerValue != null)
       {
         Stature statureParsed = (origin == Connection.Origin.Out) ? Stature.NormalNode : Stature.ShieldedNode;
         try
         {
-          if (bool.Parse(smack))
+          if (bool.Parse(headerValue))
           {
             statureParsed = Stature.UltraPeer;
           }
@@ -1163,28 +1163,28 @@ namespace CalleLix.Swapper.P2PStack
       }
       try
       {
-        smack = nvHeadersRemote.Get("Servent-ID");
-        if (smack != null && smack.Length == 32)
+        headerValue = nvHeadersRemote.Get("Servent-ID");
+        if (headerValue != null && headerValue.Length == 32)
         {
-          WebHelpers.ServentID(smack, out this.ServentId);
+          WebHelpers.ServentID(headerValue, out this.ServentId);
         }
       }
       catch (Exception)
       {}
 
-      smack = nvHeadersRemote.Get("X-Max-TTL");
-      if (smack != null)
+      headerValue = nvHeadersRemote.Get("X-Max-TTL");
+      if (headerValue != null)
       {
         // The peer's X-Max-TTL is capped at TTLInitial; a bad value keeps the current setting.
         this.MaxInitialQueryTTL = System.Math.Min((int)DescriptorHeader.TTLInitial,
-          Stuff.ParseInt32(smack, this.MaxInitialQueryTTL));
+          Stuff.ParseInt32(headerValue, this.MaxInitialQueryTTL));
       }
 
-      smack = nvHeadersRemote.Get("Remote-IP");
-      if (smack != null)
+      headerValue = nvHeadersRemote.Get("Remote-IP");
+      if (headerValue != null)
         try
         {
-          this.AddrFromRemote = IPAddress.Parse(smack);
+          this.AddrFromRemote = IPAddress.Parse(headerValue);
           if (Connection.Origin.Out == this.origin)
             serventGnutella.serventManager.RemoteClaimedLocalAddrAdd(this.AddrFromRemote);
         }
@@ -1193,14 +1193,14 @@ namespace CalleLix.Swapper.P2PStack
 
       if (ServentGnutella.Vs.UseCompression)
       {
-        smack = this.nvHeadersRemote.Get("Accept-Encoding");
-        if (smack == "deflate")
+        headerValue = this.nvHeadersRemote.Get("Accept-Encoding");
+        if (headerValue == "deflate")
         {
           this.ss.stOut = new Compression.DeflateStream(this.ss.stOut, false, true);
           this.CompressionOut = true;
         }
-        smack = this.nvHeadersRemote.Get("Content-Encoding");
-        if (smack == "deflate")
+        headerValue = this.nvHeadersRemote.Get("Content-Encoding");
+        if (headerValue == "deflate")
         {
           this.ss.stIn = new Compression.InflateStream(this.ss.stIn, false);
           this.CompressionIn = true;
@@ -1692,10 +1692,10 @@ namespace CalleLix.Swapper.P2PStack
           state = Connection.State.Negotiating;
           stats.Increment("ConnectAsPeer Success", 1);
           string line1;
-          NameValueCollection _nvCxnT1 = this.serventGnutella.HeadersPart1;
-          _nvCxnT1.Add("Listen-IP", ServentGnutella.Node(this.serventManager.ServentEndPointTcpExternal));
+          NameValueCollection nvRequest = this.serventGnutella.HeadersPart1;
+          nvRequest.Add("Listen-IP", ServentGnutella.Node(this.serventManager.ServentEndPointTcpExternal));
           line1 = HTTPHeaders.Print(string.Format("GNUTELLA CONNECT/{0}",
-            Format.Version(ProtocolVersion)), _nvCxnT1, false);
+            Format.Version(ProtocolVersion)), nvRequest, false);
 
           byte[] bOut = Raw.String2Buf(line1);
           ss.Write(bOut);

@@ -81,7 +81,7 @@ namespace CalleLix.Swapper.P2PStack.TransferStuff
             dbentries.Sort(LoadComparer.Instance);
             for (int y=0; y<dbentries.Count; y++)
             {
-                bool yeahTotallyRemove=true;
+                bool noTransferLoaded=true;
                 DictionaryEntry de = (DictionaryEntry) dbentries[y];
                 string filename=(string) de.Value;
 
@@ -109,7 +109,7 @@ namespace CalleLix.Swapper.P2PStack.TransferStuff
                                 // that file.
                                 t.SaveFilename=filename;
                                 ht[t.lfid]=t;
-                                yeahTotallyRemove=false;
+                                noTransferLoaded=false;
                                 ncombinedtransfers+=(t.State == FileSourceState.TransferFinal) ? 1 : 0;
                             }
                             catch (Exception inner)
@@ -129,7 +129,7 @@ namespace CalleLix.Swapper.P2PStack.TransferStuff
                         r.Close();
                     // A file that gave no transfers, whether through errors or duplicates, is
                     // deleted, except the combined store.
-                    if (yeahTotallyRemove && String.Compare(StoreFilename, filename, true)!=0)
+                    if (noTransferLoaded && String.Compare(StoreFilename, filename, true)!=0)
                         Stuff.FileDelete(filename);
                 }
             }

@@ -100,7 +100,7 @@ namespace CalleLix.ZALDETOR.Forms
     /// then fills cParent with it. Stabilize at the end stops further relayout on child visibility
     /// or size changes.
     /// </summary>
-    public static ControlBar DoTheRightThing(Control cParent, ControlBarOrientation Orientation, ControlAlignment Alignment)
+    public static ControlBar WrapChildren(Control cParent, ControlBarOrientation Orientation, ControlAlignment Alignment)
     {
       ControlBar cb = new ControlBar();
       cb.Orientation = Orientation;
@@ -113,9 +113,9 @@ namespace CalleLix.ZALDETOR.Forms
       return cb;
     }
 
-    public static ControlBar DoTheRightThing(Control cParent)
+    public static ControlBar WrapChildren(Control cParent)
     {
-      return DoTheRightThing(cParent, ControlBarOrientation.Horizontal, ControlAlignment.Middle);
+      return WrapChildren(cParent, ControlBarOrientation.Horizontal, ControlAlignment.Middle);
     }
 
     [DefaultValue(ControlBarOrientation.Horizontal), Browsable(true), Category("Layout")]

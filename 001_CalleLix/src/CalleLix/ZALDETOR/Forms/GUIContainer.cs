@@ -111,12 +111,12 @@ namespace CalleLix.ZALDETOR.Forms
 		}
 
 
-		private int inpapa=0;
+		private int populateEntrants=0;
 		private void PopulateEx(bool Force, object UserData)
 		{
 			// Only the first concurrent entrant populates, unless Force is set. Every path
 			// decrements the counter once to balance the increment.
-			bool b = (1==System.Threading.Interlocked.Increment(ref inpapa));
+			bool b = (1==System.Threading.Interlocked.Increment(ref populateEntrants));
 			if (b || Force)
 			{	
 				try
@@ -126,14 +126,14 @@ namespace CalleLix.ZALDETOR.Forms
 				catch (Exception x) { ExceptionManager.Publish(x);}
 				finally
 				{
-					System.Threading.Interlocked.Decrement(ref inpapa);
+					System.Threading.Interlocked.Decrement(ref populateEntrants);
 
 					// This is set even when PopulateA throws.
 					tcPopulateLast = Environment.TickCount;
 				}
 			}
 			else
-				System.Threading.Interlocked.Decrement(ref inpapa);
+				System.Threading.Interlocked.Decrement(ref populateEntrants);
 		}
 
 		protected virtual void PopulateA(bool Force, object UserData)
