@@ -283,7 +283,7 @@ namespace Swapper.Tests
 		}
 	}
 
-	/// <summary>J14 downloads on the Downloads page, each from an HTTP source on 127.0.0.1 or a started copy.</summary>
+	/// <summary>Downloads on the Downloads page, each from an HTTP source on 127.0.0.1 or a started copy.</summary>
 	[Collection("App current folder")]
 	public class DownloadsTests : IClassFixture<DownloadsTests.Started>
 	{

@@ -294,7 +294,7 @@ namespace Swapper.Tests
 	}
 
 	/// <summary>
-	/// J8 sharing files and J20 the file library and its playlists, on one started App whose shared
+	/// Sharing files and the file library and its playlists, on one started App whose shared
 	/// folder (the completed files folder) holds a few files, two of them of one size, and a playlist
 	/// naming a file that does not exist.
 	/// </summary>

@@ -139,7 +139,7 @@ namespace Swapper.Tests
 	}
 
 	/// <summary>
-	/// J9 join the network, J11 be a Gnutella node, J12/J13 search and J19 push, between copies on
+	/// Joining the network, being a Gnutella node, search and push, between copies on
 	/// 127.0.0.1.
 	/// </summary>
 	[Collection("App current folder")]

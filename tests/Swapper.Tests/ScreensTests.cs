@@ -149,8 +149,8 @@ namespace Swapper.Tests
 	}
 
 	/// <summary>
-	/// The screens J5 home page, J12 advanced search, J21 theater, J22 debug page and J25 column choice
-	/// on one started App; J6 tip of the day on its dialog alone.
+	/// The screens home page, advanced search, theater, debug page and column choice on one started
+	/// App; tip of the day on its dialog alone.
 	/// </summary>
 	[Collection("App current folder")]
 	public class ScreensTests : IClassFixture<ScreensTests.Started>

@@ -205,7 +205,7 @@ namespace Swapper.Tests
 	}
 
 	/// <summary>
-	/// J1 start, J2 quit, J3 crash report and J7 options, each from the program's own start or
+	/// Start, quit, crash report and options, each from the program's own start or
 	/// its own classes. A started program gets a data folder of its own and a free port written
 	/// into its core settings, the way a second copy is set up.
 	/// </summary>
