@@ -738,7 +738,7 @@ namespace CalleLix.Swapper.P2PStack
               int sleepAmt = DownloadQueueToken.PollNextTicks;
               CloseResources();
               CLog clog = new CLog(this, string.Format("DownloadQueue Sleeping for {0}ms", sleepAmt));
-              ((ServentManager)serventManager).FireNewLog(clog);
+              serventManager.FireNewLog(clog);
               ServentBase.TimerThread.Add(new TimerCallback(DownloadQueuePoll), 0, sleepAmt);
               return;
             }

@@ -139,7 +139,7 @@ namespace CalleLix.Swapper.P2PStack
       int bLength = 0;
       // The hit count is stored in a single byte, so at most MaxResults entries go into one
       // message. Any items past that are dropped.
-      Length = Math.Min(MaxResults, (int)Length);
+      Length = Math.Min(MaxResults, Length);
       Result[] pendingResults = new Result[Length];
       // A null filter falls back to the default URN filter.
       if (null == urnFilter) { urnFilter = Query.Vs.urnFilterDefaultIn; }

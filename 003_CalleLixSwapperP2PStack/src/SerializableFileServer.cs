@@ -128,8 +128,7 @@ namespace CalleLix.Swapper.P2PStack {
       ID = fs.ID;
       EndPoint = fs.EndPoint;
       Name = fs.Name;
-      foreach (IFileSource xx in fs.FileSourceGetter.Items) {
-        IFileSource x = (IFileSource) xx;
+      foreach (IFileSource x in fs.FileSourceGetter.Items) {
         SerializableFileSource nfs = new SerializableFileSource(x);
         nfs.FileServer = this;
         fileSourceGetter.a.Add(nfs);

@@ -1234,7 +1234,7 @@ namespace CalleLix.Swapper.Swapper
         if (CurrentShowPathInfo != fstp.ShowPathInfo)
         {
           Dirty = true;
-          ((object[])dr)[0] = CreateNameField();
+          dr[0] = CreateNameField();
         }
         base.ChangeFields();
       }

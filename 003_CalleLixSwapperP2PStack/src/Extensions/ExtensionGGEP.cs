@@ -231,7 +231,7 @@ namespace CalleLix.Swapper.P2PStack.Extensions
             GGEPMungedLength.Write(
                boHeader.buffer, 
                boHeader.offset + OffsetDataLength, 
-               (uint)value);
+               value);
          }
       }
 
