@@ -403,8 +403,7 @@ namespace CalleLix.Swapper.P2PStack {
 			}
 
             public static IExtensionData Create(BufferOffset bo) {
-				ExtensionDataMetaResponse m = new ExtensionDataMetaResponse(bo);
-				return m;
+				return new ExtensionDataMetaResponse(bo);
 			}
 		}
 

@@ -98,13 +98,11 @@ namespace CalleLix.Swapper.P2PStack
 		{
 			get
 			{
-				int x= Raw.ReadInt32FromBuf(bRaw, 16);
-				return x;
+				return Raw.ReadInt32FromBuf(bRaw, 16);
 			}
 			set
 			{
-				int x=(int)value;
-				Raw.WriteInt32ToBuf(bRaw,16,x);
+				Raw.WriteInt32ToBuf(bRaw,16,value);
 			}
 		}
 

@@ -364,8 +364,7 @@ namespace CalleLix.Swapper.P2PStack {
             try {
                 if (protocol == null) protocol = "http";
                 string s = String.Format("{0}://{1}:{2}/get/{3}/{4}", protocol, host, port, fileIndex, HttpUtility.UrlPathEncode(fileName));
-                Uri u = new Uri(s);
-                return u;
+                return new Uri(s);
             } catch (Exception ex) {
                 ExceptionManager.Publish(ex);
                 return null;
@@ -387,8 +386,7 @@ namespace CalleLix.Swapper.P2PStack {
                 nvp.Add("FileIndex", fileIndex.ToString());
             string s2 = Format.DictionaryURLEncode(nvp);
             string s = String.Format("{0}://{1}?{2}", "gnet-push", Format.Host(Stuff.Empty.ipEndPointZero), s2);
-            Uri u = new Uri(s);
-            return u;
+            return new Uri(s);
         }
 
         /// <summary>
@@ -402,8 +400,7 @@ namespace CalleLix.Swapper.P2PStack {
                 nvp.Add("FileIndex", fileIndex.ToString());
             string s2 = Format.DictionaryURLEncode(nvp);
             string s = String.Format("{0}://{1}?{2}", "gnet-push-proxy", Format.Host(proxy), s2);
-            Uri u = new Uri(s);
-            return u;
+            return new Uri(s);
         }
 
         public static Uri CreateUri(string protocol,string host,int port, string urn) {
@@ -430,8 +427,7 @@ namespace CalleLix.Swapper.P2PStack {
                         break;
                 }
                 string s = String.Format("{0}://{1}:{2}/{3}?{4}", protocol, host, port, urlSpecial, urn);
-                Uri u = new Uri(s, true);
-                return u;
+                return new Uri(s, true);
             } catch (Exception ex) {
                 ExceptionManager.Publish(ex);
                 return null;
@@ -1433,8 +1429,7 @@ namespace CalleLix.Swapper.P2PStack {
                 l = dh.Length;
                 arr = dh.GetRawData();
             }
-            SendPacketInfo spi = new SendPacketInfo(dh, p, arr, l);
-            return spi;
+            return new SendPacketInfo(dh, p, arr, l);
         }
 
         public event SearchEngineResultEventHandler ResultsFound;

@@ -331,9 +331,7 @@ namespace CalleLix.Swapper.P2PStack
                     if (Limits.MaxPerTransferPerPeriod > WatermarkCountPerTransfer.Increment(ti.t, 1, t0))
                     {
                         todoConsidered++;
-                        int t_x = Environment.TickCount;
-                        bool t1st = ConnectToDownload(ti.t, ti.hit, null);
-                        if (t1st) todoInProgress++;
+                        if (ConnectToDownload(ti.t, ti.hit, null)) todoInProgress++;
                     }
                 }
                 t0 = Environment.TickCount - t0;

@@ -46,8 +46,7 @@ namespace CalleLix.ZALDETOR
 
       public Boolean Test(int test)
       {
-        Boolean b = (Stuff.IPAddress2Int(this.addr) & Stuff.IPAddress2Int(this.mask))==(test & Stuff.IPAddress2Int(this.mask));
-        return b;
+        return (Stuff.IPAddress2Int(this.addr) & Stuff.IPAddress2Int(this.mask))==(test & Stuff.IPAddress2Int(this.mask));
       }
 
       public static ICollection Load(String csv)

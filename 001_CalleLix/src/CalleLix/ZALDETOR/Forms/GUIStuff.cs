@@ -215,8 +215,7 @@ namespace CalleLix.ZALDETOR.Forms
                     HeightSrc = side;
                 }
             }
-            Size s = new Size(WidthSrc, HeightSrc);
-            return s;
+            return new Size(WidthSrc, HeightSrc);
         }
         public static Font CreateFont(string familyName, float emSize)
         {

@@ -79,8 +79,7 @@ namespace CalleLix.ZALDETOR.Forms {
 		/// </summary>
 		protected TreeNode NodeAtPoint(Point pt) {
 			pt = PointToClient(pt);
-			TreeNode tn = GetNodeAt(pt);
-			return tn;
+			return GetNodeAt(pt);
 		}
 
 		bool ExpandNodesOnDragOver_p = false;
