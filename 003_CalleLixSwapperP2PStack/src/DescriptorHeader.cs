@@ -128,11 +128,11 @@ namespace CalleLix.Swapper.P2PStack
       {
         // Returns null rather than an endpoint when the address is uninitialized or the port looks
         // suspicious.
-        IPEndPoint ipep = ServentGnutella.ReadGnutellaFormattedIPEndPoint(bRaw, 0, 13);
+        IPEndPoint ipep = ServentGnutella.ReadGnutellaFormattedIPEndPoint(bRaw, Offsets.Addr, Offsets.Port);
         if (ZALDETOR.Stuff.IsIpAddressInitialized(ipep.Address) && !ServentGnutella.IsPortSuspicious(ipep.Port)) return ipep;
         return null;
       }
-      set { ServentGnutella.WriteGnutellaFormattedIPEndPoint(value, bRaw, 0, 13); }
+      set { ServentGnutella.WriteGnutellaFormattedIPEndPoint(value, bRaw, Offsets.Addr, Offsets.Port); }
     }
 
     public override DescriptorHeader.PayloadDescriptor GetDescriptor() { return DescriptorHeader.PayloadDescriptor.DescriptorHeader; }

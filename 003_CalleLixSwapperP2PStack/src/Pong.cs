@@ -72,14 +72,14 @@ namespace CalleLix.Swapper.P2PStack
 
         public int NumSharedFiles
         {
-            get { return Raw.ReadInt32FromBuf(bRaw, 6); }
-            set { Raw.WriteInt32ToBuf(bRaw, 6, value); }
+            get { return Raw.ReadInt32FromBuf(bRaw, Offsets.NumSharedFiles); }
+            set { Raw.WriteInt32ToBuf(bRaw, Offsets.NumSharedFiles, value); }
         }
 
         public int NumSharedKBytes
         {
-            get { return Raw.ReadInt32FromBuf(bRaw, 10); }
-            set { Raw.WriteInt32ToBuf(bRaw, 10, value); }
+            get { return Raw.ReadInt32FromBuf(bRaw, Offsets.NumSharedKBytes); }
+            set { Raw.WriteInt32ToBuf(bRaw, Offsets.NumSharedKBytes, value); }
         }
 
         public int tcConnectAttempt = 0;
@@ -102,14 +102,14 @@ namespace CalleLix.Swapper.P2PStack
                 // value out of date; the setter updates both.
                 if (null == ipEndPoint)
                 {
-                    ipEndPoint = ServentGnutella.ReadGnutellaFormattedIPEndPoint(bRaw, 2, 0);
+                    ipEndPoint = ServentGnutella.ReadGnutellaFormattedIPEndPoint(bRaw, Offsets.Addr, Offsets.Port);
                 }
                 return ipEndPoint;
             }
             set
             {
                 ipEndPoint = value;
-                ServentGnutella.WriteGnutellaFormattedIPEndPoint(value, bRaw, 2, 0);
+                ServentGnutella.WriteGnutellaFormattedIPEndPoint(value, bRaw, Offsets.Addr, Offsets.Port);
             }
         }
 

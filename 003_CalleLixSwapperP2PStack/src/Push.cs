@@ -47,10 +47,10 @@ namespace CalleLix.Swapper.P2PStack
 
 		protected override ICollection ExtensionsGet()
 		{
-			if(bRaw.Length>26)
+			if(bRaw.Length>SpecLength)
 			{
 				BufferOffset bo=new BufferOffset(bRaw);
-				bo.Advance(26);
+				bo.Advance(SpecLength);
 				return ExtensionBase.LoadMany(bo,"Push");
 			}
 			else return Stuff.Empty.listEmpty;
@@ -98,11 +98,11 @@ namespace CalleLix.Swapper.P2PStack
 		{
 			get
 			{
-				return Raw.ReadInt32FromBuf(bRaw, 16);
+				return Raw.ReadInt32FromBuf(bRaw, Offsets.FileIndex);
 			}
 			set
 			{
-				Raw.WriteInt32ToBuf(bRaw,16,value);
+				Raw.WriteInt32ToBuf(bRaw,Offsets.FileIndex,value);
 			}
 		}
 

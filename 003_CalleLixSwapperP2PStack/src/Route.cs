@@ -109,7 +109,7 @@ namespace CalleLix.Swapper.P2PStack
 			Interlocked.Increment(ref Route.TotalCreated);
 			// Five header bytes then the patch data; Length must match the bytes copied, as
 			// DataRaw spans the rest of the buffer.
-			this.bRaw = new byte[5 + Length];
+			this.bRaw = new byte[Offsets.Data + Length];
 			this.variant = Variant.Patch;
 			this.SeqNo = SeqNo;
 			this.SeqSize = SeqSize;

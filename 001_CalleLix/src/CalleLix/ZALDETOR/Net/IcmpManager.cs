@@ -152,13 +152,13 @@ namespace CalleLix.ZALDETOR.Net
 
 			public byte[] ToArray()
 			{
-				byte[] buf = new byte[8+Payload.Length];
-				buf[0] = (byte)Type;
-				buf[1] = SubCode;
-				BitConverter.GetBytes(CheckSum).CopyTo(buf,2);
-				BitConverter.GetBytes(IPAddress.NetworkToHostOrder((Int16)Identifier)).CopyTo(buf, 4);
-				BitConverter.GetBytes(IPAddress.NetworkToHostOrder((Int16)SequenceNumber)).CopyTo(buf, 6);
-				Payload.CopyTo(buf, 8);
+				byte[] buf = new byte[Offsets.Payload+Payload.Length];
+				buf[Offsets.Type] = (byte)Type;
+				buf[Offsets.SubCode] = SubCode;
+				BitConverter.GetBytes(CheckSum).CopyTo(buf,Offsets.CheckSum);
+				BitConverter.GetBytes(IPAddress.NetworkToHostOrder((Int16)Identifier)).CopyTo(buf, Offsets.Identifier);
+				BitConverter.GetBytes(IPAddress.NetworkToHostOrder((Int16)SequenceNumber)).CopyTo(buf, Offsets.SequenceNumber);
+				Payload.CopyTo(buf, Offsets.Payload);
 				return buf;
 			}
 
@@ -167,8 +167,8 @@ namespace CalleLix.ZALDETOR.Net
 				byte[] b = this.ToArray();
 				// The checksum field is zeroed first, so the stored value never feeds into its own
 				// calculation.
-				b[2]=0;
-				b[3]=0;
+				b[Offsets.CheckSum]=0;
+				b[Offsets.CheckSum+1]=0;
 				int Total = 0;
 				for (int i=0; i<b.Length; i+=2)
 				{
