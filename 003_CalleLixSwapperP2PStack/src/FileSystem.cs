@@ -630,7 +630,7 @@ namespace CalleLix.Swapper.P2PStack
         RouteTable rt = CurrentRouteTable_p;
         if (CurrentRouteTableStale)
         {
-          if (0 == LeftToBeIndexed || Environment.TickCount > CurrentRouteTableTicks + 120000)
+          if (0 == LeftToBeIndexed || unchecked((uint)(Environment.TickCount - CurrentRouteTableTicks)) > 120000)
           {
             if (mCRT.WaitOne(0, false))
             {
