@@ -53,6 +53,21 @@ namespace CalleLix.Swapper.P2PStack
         }
 
         /// <summary>
+        /// Reads until buf is full or the stream ends, and answers how many bytes came.
+        /// </summary>
+        private static int ReadUntilFull(System.IO.Stream st, byte[] buf)
+        {
+            int cnt = 0;
+            while (cnt < buf.Length)
+            {
+                int n = st.Read(buf, cnt, buf.Length - cnt);
+                if (n <= 0) break;
+                cnt += n;
+            }
+            return cnt;
+        }
+
+        /// <summary>
         /// Never throws: any failure ends parsing and is appended as a Packet carrying only the
         /// exception, so callers must check ex on the last entry.
         /// </summary>
@@ -67,13 +82,7 @@ namespace CalleLix.Swapper.P2PStack
                     {
                         // A zero-byte read at a header boundary is the only clean end of stream; a
                         // short read is an error.
-                        int cnt = 0;
-                        while (cnt < dh_bytes.Length)
-                        {
-                            int n = st.Read(dh_bytes, cnt, dh_bytes.Length - cnt);
-                            if (n <= 0) break;
-                            cnt += n;
-                        }
+                        int cnt = ReadUntilFull(st, dh_bytes);
                         if (cnt == 0) return packet_list; // EOS
                         // Reads go on until the header is whole, so only an end of stream inside
                         // it is reported as incomplete.
@@ -85,13 +94,7 @@ namespace CalleLix.Swapper.P2PStack
                     if (pll < 0 || pll > ConnectionGnutellaGnet.Vs.PayloadLengthMax) throw new P2PStackException(string.Format("Invalid payload length = {0}", pll));
                     byte[] p_bytes = new byte[pll];
                     {
-                        int cnt = 0;
-                        while (cnt < p_bytes.Length)
-                        {
-                            int n = st.Read(p_bytes, cnt, p_bytes.Length - cnt);
-                            if (n <= 0) break;
-                            cnt += n;
-                        }
+                        int cnt = ReadUntilFull(st, p_bytes);
                         if (p_bytes.Length != cnt) throw new P2PStackException("Incomplete Packet");
                     }
                     Payload p = null;
