@@ -92,12 +92,7 @@ namespace CalleLix.Swapper.P2PStack
 					{
 						using (var cfis = this.MyStorage.OpenStream(bn))
 						{
-							var ims = new MemoryStream();
-							var buf = new byte[4096];
-							int n;
-							while ((n = cfis.Read(buf, 0, buf.Length)) > 0) ims.Write(buf, 0, n);
-							ims.Position = 0;
-							rc = Image.FromStream(ims);
+							rc = Image.FromStream(new MemoryStream(StreamStuff.ToArray(cfis)));
 							GUIStuff.CacheImageById.Add(cacheKey, rc);
 						}
 					}
