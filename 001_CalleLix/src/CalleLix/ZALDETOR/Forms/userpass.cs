@@ -54,18 +54,10 @@ namespace CalleLix.ZALDETOR.Forms
 						{
 							PasswordTable = Load(PasswordDatabaseFilename, Key, IV);
 						}
-						catch (System.IO.FileNotFoundException)
+						catch (Exception e) when (e is System.IO.FileNotFoundException || e is System.IO.DirectoryNotFoundException || e is ArgumentNullException)
 						{
-							// No file yet, so the next Save creates it from this empty table.
-							PasswordTable = CreateAuthenticationTable(null);
-						}
-						catch (System.IO.DirectoryNotFoundException)
-						{
-							PasswordTable = CreateAuthenticationTable(null);
-						}
-						catch (System.ArgumentNullException)
-						{
-							// No file is named, so the table is kept in memory only.
+							// No file yet, so the next Save creates it from this empty table; with no
+							// file named, the table is kept in memory only.
 							PasswordTable = CreateAuthenticationTable(null);
 						}
 						catch (Exception e)
