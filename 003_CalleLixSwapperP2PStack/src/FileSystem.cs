@@ -400,7 +400,7 @@ namespace CalleLix.Swapper.P2PStack
     {
       try
       {
-        var lfs = FindByName(System.IO.Path.GetFileName(FullPath), -1);
+        var lfs = Match(new Query(System.IO.Path.GetFileName(FullPath))).FirstOrDefault(m => m.IsReady && 0 == string.Compare(m.FullName, FullPath, true));
         if (lfs == null) return;
         if (TransferList.Contains(lfs))
           TransferList.Remove(lfs);

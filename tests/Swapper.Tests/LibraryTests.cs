@@ -118,6 +118,12 @@ namespace Swapper.Tests
 			return !Until(() => null == Ready(name));
 		}
 
+		/// <summary>Whether the file at the path is still in the library a while after it went.</summary>
+		public bool StaysIndexedAt(string path)
+		{
+			return !Until(() => !Fs.ReadyItems.Cast<ILocalFileSource>().Any(i => path == i.FullName));
+		}
+
 		/// <summary>Whether a search of the library by the name (shared files only) finds it.</summary>
 		public bool Found(string name)
 		{
@@ -325,6 +331,8 @@ namespace Swapper.Tests
 				}
 				File.WriteAllText(Path.Combine(Shared, "notes.txt"), "things to share");
 				File.WriteAllText(Path.Combine(Shared, "gone.txt"), "to be deleted!!");
+				File.WriteAllText(Path.Combine(Shared, "twin.txt"), "one twin");
+				File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(Shared, "Old")).FullName, "twin.txt"), "the other twin");
 				Directory.CreateDirectory(Path.Combine(Shared, "Playlists"));
 				File.WriteAllText(Path.Combine(Shared, "Playlists", "old.m3u"),
 					"#EXTM3U\n" + Path.Combine(Shared, "notes.txt") + "\n" + Path.Combine(Shared, "lost.mp3") + "\n");
@@ -440,6 +448,13 @@ namespace Swapper.Tests
 			File.Delete(Path.Combine(started.Shared, "gone.txt"));
 			Assert.False(app.StaysIndexed("gone.txt"), "the file deleted on disk is still in the library");
 			app.Rows("", None, new[] { "gone.txt" });
+			// Of two files of one name in two shared folders, the other one stays, on disk and in the library.
+			string twin = Path.Combine(started.Shared, "Old", "twin.txt");
+			Assert.NotNull(app.Describe("twin.txt"));
+			File.Delete(Path.Combine(started.Shared, "twin.txt"));
+			Assert.False(app.StaysIndexedAt(Path.Combine(started.Shared, "twin.txt")), "the deleted twin is still in the library");
+			Assert.True(File.Exists(twin), "the other twin was deleted");
+			Assert.NotNull(app.Describe("twin.txt"));
 		}
 
 		[Fact]
