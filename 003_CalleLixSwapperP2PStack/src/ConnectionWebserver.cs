@@ -256,7 +256,7 @@ namespace CalleLix.Swapper.P2PStack
 			}
 		}
 
-		protected void UploadData(string What, string status, NameValueCollection nvResponse, object UserData, Stream st, byte[] bData, int Length)
+		protected void UploadData(string What, string status, NameValueCollection nvResponse, object UserData, Stream st, byte[] bData, long Length)
 		{
 			UploadData(What, status, null, nvResponse, UserData, st, bData, Length);
 		}
@@ -265,7 +265,7 @@ namespace CalleLix.Swapper.P2PStack
 		/// Writes the headers first, then the body from a stream, a buffer or an empty array. The
 		/// empty write still makes UploadDataComplete run for responses that have no body.
 		/// </summary>
-		protected void UploadData(string What, string status, NameValueCollection nvRequest, NameValueCollection nvResponse, object UserData, Stream st, byte[] bData, int Length)
+		protected void UploadData(string What, string status, NameValueCollection nvRequest, NameValueCollection nvResponse, object UserData, Stream st, byte[] bData, long Length)
 		{
 			try
 			{
@@ -296,7 +296,7 @@ namespace CalleLix.Swapper.P2PStack
 				}
 				else if (bData != null)
 				{
-					ss.Write(bData, 0, Length, cp, UserData);
+					ss.Write(bData, 0, (int)Length, cp, UserData);
 				}
 				else
 				{
@@ -492,7 +492,7 @@ namespace CalleLix.Swapper.P2PStack
 				span.HeadersIncoming = new NameValueCollection(wh);
 				span.HeadersOutgoing = new NameValueCollection(nvResponse);
 			}
-			UploadData("File", status, nvResponse, wi, inStr, null, (int)length);
+			UploadData("File", status, nvResponse, wi, inStr, null, length);
 		}
 
 		public void IncomingMethod(string method, byte[] buf)
@@ -884,7 +884,7 @@ namespace CalleLix.Swapper.P2PStack
 		{
 			if (span != null)
 			{
-				int processed = -1;
+				long processed = -1;
 				if (ssreq != null)
 				{
 					try { processed = ssreq.bytesProcessed; }

@@ -405,6 +405,10 @@ namespace Swapper.Tests
 			byte[] file = Bytes(5, 3000000);
 			File.WriteAllBytes(Path.Combine(shared, "ranges.bin"), file);
 			string urn = LibraryTests.Sha1Urn(Path.Combine(shared, "ranges.bin"));
+			using (FileStream big = File.Create(Path.Combine(shared, "big.bin")))
+			{
+				big.SetLength(2200000000);
+			}
 			string n2r = "/uri-res/N2R?" + urn;
 			using (Process copy = NetworkTests.StartListening(home, port))
 			using (Relay relay = new Relay(port))
@@ -418,6 +422,23 @@ namespace Swapper.Tests
 						+ "&url=" + Uri.EscapeDataString("http://127.0.0.1:" + relay.Port + n2r));
 					Assert.Equal(file, started.App.Arrived("ranges.bin", 60000));
 					Assert.InRange(relay.Connections, 1, ServentDownloads.Limits.DownloadSingleAddress);
+					// A file of more than 2 GB, once hashed, is sent whole: its body follows the headers.
+					byte[] got = new byte[100000];
+					int n = 0;
+					for (sw.Restart(); !Encoding.ASCII.GetString(got).StartsWith("HTTP/1.1 200") && sw.ElapsedMilliseconds < 60000; Thread.Sleep(500))
+					{
+						using (TcpClient c = new TcpClient("127.0.0.1", port))
+						{
+							c.ReceiveTimeout = 10000;
+							byte[] get = Encoding.ASCII.GetBytes("GET /get/0/big.bin HTTP/1.0\r\n\r\n");
+							c.GetStream().Write(get, 0, get.Length);
+							for (int r = n = 0; n < got.Length && 0 < (r = c.GetStream().Read(got, n, got.Length - n)); n += r)
+							{
+							}
+						}
+					}
+					Assert.StartsWith("HTTP/1.1 200", Encoding.ASCII.GetString(got));
+					Assert.Equal(got.Length, n);
 				}
 				finally
 				{

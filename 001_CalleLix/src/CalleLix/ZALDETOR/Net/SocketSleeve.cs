@@ -50,8 +50,8 @@ namespace CalleLix.ZALDETOR.Net
 		public class Request
 		{
 			public readonly SocketSleeve ss;
-			public int bytesDesired;
-			public int bytesProcessed;
+			public long bytesDesired;
+			public long bytesProcessed;
 			internal readonly CompletionProc cp;
 			internal readonly object UserData;
 			internal readonly int tcStart = Environment.TickCount;
@@ -86,7 +86,7 @@ namespace CalleLix.ZALDETOR.Net
 			public readonly byte[] Buf;
 			public object UserData;
 			public readonly Exception ex;
-			public readonly int bytesProcessed;
+			public readonly long bytesProcessed;
 			public readonly int ticks;
 
 			public Return(bool Success, byte[] Buf, object UserData)
@@ -590,11 +590,11 @@ namespace CalleLix.ZALDETOR.Net
 						readIoPending = true;
 						if (req.partial)
 						{
-							chunk = req.bytesDesired;
+							chunk = (int)req.bytesDesired;
 						}
 						else if (req.regex == null)
 						{
-							chunk = req.bytesDesired - req.bytesProcessed + Math.Max(0, ReadAheadPrefetch);
+							chunk = (int)(req.bytesDesired - req.bytesProcessed) + Math.Max(0, ReadAheadPrefetch);
 						}
 						else if (ReadAheadPrefetch > 0)
 						{
@@ -626,7 +626,7 @@ namespace CalleLix.ZALDETOR.Net
 		/// </summary>
 		private bool Consume(Request req)
 		{
-			int n = Math.Min(aheadLen, req.bytesDesired - req.bytesProcessed);
+			int n = (int)Math.Min(aheadLen, req.bytesDesired - req.bytesProcessed);
 			if (req.partial)
 			{
 				if (n == 0) return false;
@@ -635,11 +635,11 @@ namespace CalleLix.ZALDETOR.Net
 			}
 			if (n > 0) Take(req, n);
 			if (req.regex == null) return req.bytesProcessed >= req.bytesDesired;
-			Match mt = req.regex.Match(Latin1.GetString(req.acc, 0, req.bytesProcessed));
+			Match mt = req.regex.Match(Latin1.GetString(req.acc, 0, (int)req.bytesProcessed));
 			if (!mt.Success) return false;
 			// What follows the match goes back in front of ahead for the next read.
 			int end = mt.Index + mt.Length;
-			int back = req.bytesProcessed - end;
+			int back = (int)req.bytesProcessed - end;
 			if (back > 0)
 			{
 				byte[] b = new byte[back + aheadLen];
@@ -657,10 +657,10 @@ namespace CalleLix.ZALDETOR.Net
 			if (req.bytesProcessed + n > req.acc.Length)
 			{
 				byte[] b = new byte[Math.Max(req.acc.Length * 2, req.bytesProcessed + n)];
-				Buffer.BlockCopy(req.acc, 0, b, 0, req.bytesProcessed);
+				Buffer.BlockCopy(req.acc, 0, b, 0, (int)req.bytesProcessed);
 				req.acc = b;
 			}
-			Buffer.BlockCopy(ahead, 0, req.acc, req.bytesProcessed, n);
+			Buffer.BlockCopy(ahead, 0, req.acc, (int)req.bytesProcessed, n);
 			req.bytesProcessed += n;
 			aheadLen -= n;
 			Buffer.BlockCopy(ahead, n, ahead, 0, aheadLen);
@@ -713,10 +713,10 @@ namespace CalleLix.ZALDETOR.Net
 		/// </summary>
 		private int BytesToMatch(Request req, byte[] b, int got)
 		{
-			string s = Latin1.GetString(req.acc, 0, req.bytesProcessed) + Latin1.GetString(b, 0, got);
+			string s = Latin1.GetString(req.acc, 0, (int)req.bytesProcessed) + Latin1.GetString(b, 0, got);
 			Match mt = req.regex.Match(s);
 			if (!mt.Success) return got;
-			return Math.Max(1, Math.Min(got, mt.Index + mt.Length - req.bytesProcessed));
+			return Math.Max(1, Math.Min(got, mt.Index + mt.Length - (int)req.bytesProcessed));
 		}
 
 		private void ReadDone(IAsyncResult iar)
@@ -827,12 +827,12 @@ namespace CalleLix.ZALDETOR.Net
 		/// Sends Length bytes read from st, which is closed at the end; the returned Request
 		/// shows the progress.
 		/// </summary>
-		public Request Write(Stream st, int Length, CompletionProc cp, object UserData)
+		public Request Write(Stream st, long Length, CompletionProc cp, object UserData)
 		{
 			return Enqueue(WriteRequest(cp, UserData, null, 0, Length, st));
 		}
 
-		private Request WriteRequest(CompletionProc cp, object UserData, byte[] buf, int offset, int count, Stream st)
+		private Request WriteRequest(CompletionProc cp, object UserData, byte[] buf, int offset, long count, Stream st)
 		{
 			Request req = new Request(this, cp, UserData);
 			req.buf = buf;
@@ -976,14 +976,14 @@ namespace CalleLix.ZALDETOR.Net
 					{
 						b = writeIoBuf;
 						off = 0;
-						n = req.st.Read(b, 0, Math.Min(b.Length, req.bytesDesired - req.bytesProcessed));
+						n = req.st.Read(b, 0, (int)Math.Min(b.Length, req.bytesDesired - req.bytesProcessed));
 						if (n <= 0) throw new EndOfStreamException("The stream ended before Length bytes");
 					}
 					else
 					{
 						b = req.buf;
-						off = req.offset + req.bytesProcessed;
-						n = req.bytesDesired - req.bytesProcessed;
+						off = req.offset + (int)req.bytesProcessed;
+						n = (int)(req.bytesDesired - req.bytesProcessed);
 					}
 					writeIoStream = so;
 					writeIoCount = n;
