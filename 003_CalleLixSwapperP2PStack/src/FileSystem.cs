@@ -983,8 +983,8 @@ namespace CalleLix.Swapper.P2PStack
     public Interfaces.ILocalFileSource Download(Interfaces.IFileSource fs, Interfaces.DownloadAttributes downloadAttributes, out bool newlyCreated)
     {
       var lr = Download(fs, downloadAttributes);
-      newlyCreated = lr.NewlyCreated;
-      return lr.FileSource;
+      newlyCreated = null != lr && lr.NewlyCreated;
+      return null == lr ? null : lr.FileSource;
     }
     public DownloadRequestResult Download(Interfaces.IFileSource fileSource, Interfaces.DownloadAttributes downloadAttributes)
     {

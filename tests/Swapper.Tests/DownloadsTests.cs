@@ -51,6 +51,16 @@ namespace Swapper.Tests
 			return File.Exists(path) ? File.ReadAllBytes(path) : null;
 		}
 
+		/// <summary>
+		/// What a search result marked for download does with each further source: a HoleFill
+		/// download, which joins only a download in progress; whether it joined one.
+		/// </summary>
+		public bool HoleFill(string url)
+		{
+			bool created;
+			return null != app.serventManager.fs.Download(FileSourceHelpers.Create(new Uri(url)), DownloadAttributes.HoleFill, out created);
+		}
+
 		/// <summary>The most download connections the App held at once while Arrived waited.</summary>
 		public int MostDownloadConnections;
 
@@ -382,6 +392,12 @@ namespace Swapper.Tests
 				started.App.DownloadUrl("http://127.0.0.1:" + source.Port + "/stalled.bin");
 				Assert.Equal(file, started.App.Arrived("stalled.bin", 40000));
 			}
+		}
+
+		[Fact]
+		public void AFurtherSourceOfAFileNotDownloadingIsLeftOut()
+		{
+			Assert.False(started.App.HoleFill("http://127.0.0.1:" + StartQuitOptionsTests.FreePort() + "/none.bin"));
 		}
 
 		[Fact]
