@@ -546,10 +546,13 @@ namespace CalleLix.Swapper.P2PStack
                 Indexed[ti.ID] = ti;
 
                 wfe.FileSource = ti;
-                wfe.Node = IndexDoc.CreateElement("FileSource");
-                OnIndexSource(wfe);
-                IndexDoc.DocumentElement.AppendChild(wfe.Node);
-                FileSourceByXmlIndexNodeMap[wfe.Node] = ti;
+                lock (IndexDoc)
+                {
+                  wfe.Node = IndexDoc.CreateElement("FileSource");
+                  OnIndexSource(wfe);
+                  IndexDoc.DocumentElement.AppendChild(wfe.Node);
+                  FileSourceByXmlIndexNodeMap[wfe.Node] = ti;
+                }
 
                 if (24 == (Indexed.Count % 25))
                 {
@@ -695,8 +698,13 @@ namespace CalleLix.Swapper.P2PStack
         TranslateArgs.Query = q;
         TranslateArgs.XPath = null;
         OnTranslateQuery(TranslateArgs);
-        var nodes = IndexDoc.SelectNodes(TranslateArgs.XPath);
-        if (0 == nodes.Count) return NoItems;
+        XmlNodeList nodes;
+        // Count reads the whole selection, so it is taken while the walker's changes wait.
+        lock (IndexDoc)
+        {
+          nodes = IndexDoc.SelectNodes(TranslateArgs.XPath);
+          if (0 == nodes.Count) return NoItems;
+        }
         TempMatchCache.Clear();
         for (int i = nodes.Count - 1; 0 <= i; i--)
         {
