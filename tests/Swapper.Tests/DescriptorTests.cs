@@ -206,6 +206,14 @@ namespace Swapper.Tests
 		}
 
 		[Fact]
+		public void AVendorMessageTooShortForItsIdentificationIsSkipped()
+		{
+			byte[] all = new byte[DescriptorHeader.SpecLength + 3];
+			new DescriptorHeader(Id(40), DescriptorHeader.PayloadDescriptor.VendorMessage, 3, 1, 0).GetRawData().CopyTo(all, 0);
+			Assert.Empty(GnutellaPacketProcessor.Parse(new BufferOffset(all)));
+		}
+
+		[Fact]
 		public void QueryStatusResponseKeepsQueryIdAndHits()
 		{
 			GnutellaPacketProcessor.Packet packet = RoundTrip(new QueryStatusResponse(Id(30), 42));

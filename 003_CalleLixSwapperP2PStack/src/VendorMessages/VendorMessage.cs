@@ -103,7 +103,8 @@ namespace CalleLix.Swapper.P2PStack.VendorMessages
     {
       System.Threading.Interlocked.Increment(ref VendorMessage.TotalCreated);
       this.bRaw = bRaw;
-      Id_p = VendorMessage.Identification.Create(bRaw, 0);
+      // A payload too short for its identification has none; Validate2 then refuses it.
+      if (bRaw.Length >= VendorMessage.SpecLengthMin) Id_p = VendorMessage.Identification.Create(bRaw, 0);
     }
     protected VendorMessage(VendorMessage.Identification id, int PayloadLength)
     {
