@@ -9,6 +9,7 @@ using System.Threading;
 using System.Windows.Forms;
 using CalleLix.Swapper.P2PStack.Interfaces;
 using CalleLix.Swapper.Swapper;
+using CalleLix.ZALDETOR;
 using CalleLix.ZALDETOR.Forms;
 using Xunit;
 
@@ -244,6 +245,15 @@ namespace Swapper.Tests
 			string decoded = started.App.DecodeInDebugPage("000102030405060708090A0B0C0D0E0F 80 07 00 0A000000\r\n0000 73776170706572 00");
 			Assert.Contains("Type=\"Query\"", decoded);
 			Assert.Contains("Criteria=\"swapper\"", decoded);
+		}
+
+		[Fact]
+		public void TheStatsPagesInvokeQueueTotalsCountTheDnsQueuesCalls()
+		{
+			long queued = InvokeQueueAsyncCall.Vs.Stats.GetVal("Queued");
+			InvokeQueueAsyncCall.Vs.iqacDns.QueueCall(null, typeof(Thread), "MemoryBarrier");
+			InvokeQueueAsyncCall.Vs.iqacDns.Finish();
+			Assert.Equal(queued + 1, InvokeQueueAsyncCall.Vs.Stats.GetVal("Queued"));
 		}
 
 		[Fact]

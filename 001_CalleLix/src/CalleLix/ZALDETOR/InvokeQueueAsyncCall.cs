@@ -16,8 +16,9 @@ namespace CalleLix.ZALDETOR
 		public sealed class Vs
 		{
 			private Vs() { }
-			public static InvokeQueueAsyncCall iqacDns=new InvokeQueueAsyncCall(2);
+			// Stats comes first: each queue's Stats, iqacDns's too, totals into it.
 			public static readonly Stats Stats=new Stats();	
+			public static InvokeQueueAsyncCall iqacDns=new InvokeQueueAsyncCall(2);
 		}//endclass "Vs Statics"
 		#endregion
 
