@@ -115,9 +115,7 @@ namespace CalleLix.Swapper.P2PStack
 		public int CountType(Connection.Type type)
 		{
 			int a,b;
-			// Only connections in the Closed state are counted here, not every connection of the
-			// type.
-			CountType(type, Connection.State.Closed, 0, out a, out b);
+			CountType(type, Connection.State.Any, 0, out a, out b);
 			return a;
 		}
 		public void CountType(Connection.Type type, Connection.State state, int RemoteMachineID, out int ctype, out int caddr)
