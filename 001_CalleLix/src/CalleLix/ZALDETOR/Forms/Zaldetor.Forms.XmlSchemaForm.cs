@@ -219,11 +219,13 @@ public class XmlSchemaForm
   {
     DebugMessages.WriteLine("Found {0} type {1}", el.Name, el.SchemaType);
 
-    // Named simple types land in the final branch and use the type name; inline simple types are
-    // skipped.
-    if (el.SchemaType is XmlSchemaComplexType)
+    // A complex type, inline, or named or reached through an element ref as the schema compiled
+    // it, gives nested fields; anyType (an untyped element's) does not. Named simple types land in
+    // the final branch and use the type name; inline simple types are skipped.
+    XmlSchemaComplexType ct = (el.SchemaType ?? el.ElementSchemaType) as XmlSchemaComplexType;
+    if (ct != null && XmlTypeCode.Item != ct.TypeCode)
     {
-      CreateForm(el, (XmlSchemaComplexType)el.SchemaType, cParent, x, ref y);
+      CreateForm(el, ct, cParent, x, ref y);
     }
     else if (el.SchemaType is XmlSchemaSimpleType)
     {
