@@ -8,13 +8,13 @@ namespace Sysalio.SitePreview.Shell
 	/// which one is valid.
 	/// </summary>
 	[StructLayout(LayoutKind.Explicit)]
- 	public struct STRRET
+ 	public unsafe struct STRRET
  	{ [FieldOffset(0)] public int uType;                 // One of the STRRET_* values
 		/// <summary>
 		/// Only valid when uType selects the pointer form; the caller owns and must free it.
 		/// </summary>
 		[FieldOffset(4)] public IntPtr pOleStr;             // must be freed by caller of GetDisplayNameOf
 		[FieldOffset(4)] public uint uOffset;               // Offset into SHITEMID
-		[FieldOffset(8), MarshalAs(UnmanagedType.ByValArray, SizeConst=260)] private char[] cStr;
+		[FieldOffset(4)] private fixed byte cStr[260];
 	}
 }
